@@ -489,6 +489,7 @@ namespace melneMex
                     mySerialPort.Parity = Parity.None;
                     mySerialPort.DataBits = 8;
                     mySerialPort.StopBits = StopBits.One;
+                    Mavnet.GetInstance(Interface_types.Serial);
 
                     logger.Info("Opening the serial port at {0}:{1}", mySerialPort.PortName, mySerialPort.BaudRate);
                     try
@@ -713,7 +714,7 @@ namespace melneMex
             Logger logger = LogManager.GetCurrentClassLogger();
             try
             {
-                mavnetParserSerial.ParseBytes(e);
+                Mavnet.GetInstance().Udp_client_PacketReceived(e);
                 sendUDPtoGCS(e);
                 HandleSerialData(e);
             }
@@ -742,6 +743,7 @@ namespace melneMex
                 byte[] buffer = new byte[bytes];
                 mySerialPort.Read(buffer, 0, bytes);
 
+                Mavnet.GetInstance().Uart_DataReceived(buffer);
                 sendUDPtoGCS(buffer);
                 HandleSerialData(buffer);
 
@@ -1072,7 +1074,7 @@ namespace melneMex
                 
                 var configInstance = mavnetConfig.GetInstance();
 
-                dictSerials.Add(configInstance.appConfig["MAVNET_SERIAL_NUMBER"]);
+                dictSerials.Add(configInstance.appConfig["SERIAL_NUMBER"]);
 
                 //Append all connected sensor serial numbers, not just the first one
                 dictSerials.AddRange(SensorManager.GetSensorSerialNumbers());

@@ -1,5 +1,5 @@
 using NLog;
-using static TaldalixCore.Mavlink.MAVLink;
+using static MavnetCore.Mavlink.MAVLink;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using System.Timers;
 
 namespace melneMex
 {
-    public class taldalixAnnotation
+    public class mavnetAnnotation
     {
         private NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         private static Object UploadAnnotation_padlock = new Object();
@@ -32,10 +32,10 @@ namespace melneMex
         /// 
         /// </summary>
         public Dictionary<string, string> annotationAttributes = new Dictionary<string, string>();
-        public taldalixAnnotation()
+        public mavnetAnnotation()
         {
             annotationAttributes["Type"] = ((Byte)ANNOTATION_TYPE.ANNOTATION).ToString(); // default type is just an annotation
-            annotationAttributes["CommGroup"] = taldalixConfig.GetInstance().appConfig["CommGroup"];
+            annotationAttributes["CommGroup"] = mavnetConfig.GetInstance().appConfig["CommGroup"];
             annotationAttributes["Visibility"] = "Local"; //local -- by default
             annotationAttributes["Color"] = "FFFFFF";
         }
@@ -88,11 +88,11 @@ namespace melneMex
         /// <summary>
         /// Initializes Longitude & Latitude
         /// </summary>
-        public taldalixPosition Position
+        public mavnetPosition Position
         {
             get
             {
-                taldalixPosition p = new taldalixPosition();
+                mavnetPosition p = new mavnetPosition();
                 if (annotationAttributes.ContainsKey("Lon"))
                 {
                     p.Longitude = Double.Parse(annotationAttributes["Lon"]);
@@ -138,7 +138,7 @@ namespace melneMex
             try
             {
                 log.Info("Enqueuing Annotation: {0}", this.ToString());
-                taldalixAnnotationManager mAM = taldalixAnnotationManager.GetInstance();
+                mavnetAnnotationManager mAM = mavnetAnnotationManager.GetInstance();
                 AnnotationRecord record = new AnnotationRecord();
                 record.load(this);
                 mAM.Records.Add(record);
@@ -172,7 +172,7 @@ namespace melneMex
 
                 try
                 {
-                    var webClient = Taldalix.GetInstance().webclient;
+                    var webClient = Mavnet.GetInstance().webclient;
                     var jsonPayload = JsonConvert.SerializeObject(annotation, Newtonsoft.Json.Formatting.Indented);
                     HttpRequestMessage reqMessage = new HttpRequestMessage(HttpMethod.Post, "/api/PutAnnotation");
                     reqMessage.Content = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
@@ -232,11 +232,11 @@ namespace melneMex
         }
     }
 
-    public class taldalixInfrastructureAnnotation : taldalixAnnotation
+    public class mavnetInfrastructureAnnotation : mavnetAnnotation
     {
         private NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
-        public taldalixInfrastructureAnnotation(taldalixPosition pos)
+        public mavnetInfrastructureAnnotation(mavnetPosition pos)
         {
             this.Type = ANNOTATION_TYPE.ANNOTATION_INFRASTRUCTURE;
             this.InfrastructureType = INFRASTRUCTURE_TYPES.UNKNOWN;

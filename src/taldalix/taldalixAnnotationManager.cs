@@ -10,9 +10,9 @@ using Newtonsoft.Json;
 
 namespace melneMex
 {
-    public class taldalixAnnotationManager : DbContext
+    public class mavnetAnnotationManager : DbContext
     {
-        private static taldalixAnnotationManager _instance = null;
+        private static mavnetAnnotationManager _instance = null;
         private static readonly object _padlock = new object();
 
         public System.Timers.Timer annotationTimer;
@@ -25,10 +25,10 @@ namespace melneMex
 
         private NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
-        private taldalixAnnotationManager()
+        private mavnetAnnotationManager()
         {
             // set the DB location
-            this.DbPath = taldalixConfig.GetInstance().GetConfigString("AnnotationDbName", "AnnotationDb.db");
+            this.DbPath = mavnetConfig.GetInstance().GetConfigString("AnnotationDbName", "AnnotationDb.db");
             log.Info("AnnotationDb storing database at {0}", DbPath);
 
             this.Database.EnsureCreated();
@@ -45,14 +45,14 @@ namespace melneMex
             this.annotationTimer.Start();
         }
 
-            public static taldalixAnnotationManager GetInstance()
+            public static mavnetAnnotationManager GetInstance()
             {
                 lock (_padlock)
                 {
 
                     if (_instance == null)
                     {
-                        _instance = new taldalixAnnotationManager();
+                        _instance = new mavnetAnnotationManager();
                     }
                 }
                 return _instance;
@@ -117,9 +117,9 @@ namespace melneMex
                             return;
                         }
 
-                        var currentMode = taldalixCommMgr.GetInstance().CurrentCOMMMode;
+                        var currentMode = mavnetCommMgr.GetInstance().CurrentCOMMMode;
 
-                        if (currentMode == TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.LOS)
+                        if (currentMode == MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.LOS)
                         {
                             return;
                         }
@@ -130,13 +130,13 @@ namespace melneMex
                         annotation = JsonConvert.DeserializeObject<Dictionary<String, String>>(anno.AnnotationAttributes);
                         if (annotation != null)
                         {
-                            if (currentMode == TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET)
+                            if (currentMode == MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET)
                             {
-                                successfulUpload = taldalixAnnotation.UploadAnnotationWeb(annotation);
+                                successfulUpload = mavnetAnnotation.UploadAnnotationWeb(annotation);
                             }
                             else
                             {
-                                successfulUpload = taldalixAnnotation.UploadAnnotationSat(annotation);
+                                successfulUpload = mavnetAnnotation.UploadAnnotationSat(annotation);
                             }
                         }
 

@@ -18,7 +18,7 @@ namespace melneMex
         {
         }
 
-        public void load(taldalixAnnotation a)
+        public void load(mavnetAnnotation a)
         {
             this.AnnotationAttributes = JsonConvert.SerializeObject(a.annotationAttributes, Newtonsoft.Json.Formatting.Indented);
         }

@@ -3,11 +3,11 @@ using System;
 namespace melneMex
 {
     /// <summary>
-    /// This is a generic class for a message to taldalix.
+    /// This is a generic class for a message to mavnet.
     /// It stores what the message is and over which transports it can be dispatched.
     /// The actual type of message is used to later deserialize this.
     /// </summary>
-    public class taldalixMessage
+    public class mavnetMessage
     {
         public commMsgTypes MessageType;
         // Which of these will the message be sent through?
@@ -19,7 +19,7 @@ namespace melneMex
 
         public bool Sent;
 
-        public taldalixMessage(commMsgTypes id)
+        public mavnetMessage(commMsgTypes id)
         {
             this.MessageType = id;
             this.AllowableTransferMethods = 6;  // By default messages may go via cellular and satellite.

@@ -14,11 +14,11 @@ namespace melneMex
     /// 
     /// This may be overkill as of 11.20.2023
     /// </summary>
-    public class taldalixCommMgr
+    public class mavnetCommMgr
     {
-        private static taldalixCommMgr? _instance = null;
+        private static mavnetCommMgr? _instance = null;
         private static readonly object _padlock = new object();
-        public CancellationTokenSource taldalixCommMgrToken;
+        public CancellationTokenSource mavnetCommMgrToken;
 
         public enum Destinations : uint
         {
@@ -33,11 +33,11 @@ namespace melneMex
         /// <summary>
         /// This is an ordered list of messages, deduped by message type.
         /// </summary>
-        private List<taldalixMessage> MsgQueue = new List<taldalixMessage>(200); //ordered instantly ready to dispatch messages
-        private List<taldalixMessage> miscMsgQueue = new List<taldalixMessage>(200); //ordered instantly ready to dispatch misc. messages
+        private List<mavnetMessage> MsgQueue = new List<mavnetMessage>(200); //ordered instantly ready to dispatch messages
+        private List<mavnetMessage> miscMsgQueue = new List<mavnetMessage>(200); //ordered instantly ready to dispatch misc. messages
         private object MsgQueue_padlock = new object();
-        private taldalixNetComm? netComm;
-        private taldalixSatComm satComm; // is there any need to ever get a reference to this after start?
+        private mavnetNetComm? netComm;
+        private mavnetSatComm satComm; // is there any need to ever get a reference to this after start?
 
         private System.Timers.Timer? InternetConnectivityTimer;
 
@@ -54,19 +54,19 @@ namespace melneMex
         // heartbeat timestamp
         public DateTime LastServerComm { get; set; } = DateTime.MinValue;
 
-        private TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE currentCOMMMode;  // Leave this to hold the current mode for now
+        private MavnetCore.Mavlink.MAVLink.COMM_INTERFACE currentCOMMMode;  // Leave this to hold the current mode for now
 
-        private taldalixCommMgr()
+        private mavnetCommMgr()
         {
-            taldalixCommMgrToken = new CancellationTokenSource();
-            MyServerAddress = taldalixConfig.GetInstance().GetConfigString("SERVER_ADDRESS", "https://dev.server.example");
+            mavnetCommMgrToken = new CancellationTokenSource();
+            MyServerAddress = mavnetConfig.GetInstance().GetConfigString("SERVER_ADDRESS", "https://dev.server.example");
 
             InternetConnectivityTimer = new System.Timers.Timer(); // start the timer for host connectivity
 
             if (IsCellularActive)
             {
-                netComm = taldalixNetComm.GetInstance();
-                currentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
+                netComm = mavnetNetComm.GetInstance();
+                currentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
             }
 
             if (IsSatelliteActive)
@@ -77,17 +77,17 @@ namespace melneMex
                     if (!OperatingSystem.IsWindows())
                     {
                         /// LEAVE THIS IN AT 3.8.2023, was failing to raise exception during dev. It crashes later, somehow.
-                        satComm = taldalixSatComm.GetInstance();
+                        satComm = mavnetSatComm.GetInstance();
                         if (!IsCellularActive)
                         {
                             /// ONlY if the Cellular default is not active do we switch to Satellite
-                            currentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
+                            currentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    // This solves an edge case for creating a taldalix instance on windows at 3.11.2023.
+                    // This solves an edge case for creating a mavnet instance on windows at 3.11.2023.
                     log.Warn("Satellite Connection failed. {0}", ex.Message);
                     satComm = null;
                     isConnectedtoSatellite = false;
@@ -96,14 +96,14 @@ namespace melneMex
             }
         }
 
-        public static taldalixCommMgr GetInstance()
+        public static mavnetCommMgr GetInstance()
         {
             lock (_padlock)
             {
 
                 if (_instance == null)
                 {
-                    _instance = new taldalixCommMgr();
+                    _instance = new mavnetCommMgr();
                 }
             }
             return _instance;
@@ -114,9 +114,9 @@ namespace melneMex
             if (_instance != null)
             {
                 _instance.InternetConnectivityTimer.Stop();// stop the timer for host connectivity
-                _instance.taldalixCommMgrToken.Cancel(); //cancel all executing tasks
-                OperatingSystem.IgnoreErrors(() => taldalixSatComm.Shutdown()); // shutdown the satellite
-                OperatingSystem.IgnoreErrors(() => taldalixNetComm.Shutdown()); // shutdown the cellular
+                _instance.mavnetCommMgrToken.Cancel(); //cancel all executing tasks
+                OperatingSystem.IgnoreErrors(() => mavnetSatComm.Shutdown()); // shutdown the satellite
+                OperatingSystem.IgnoreErrors(() => mavnetNetComm.Shutdown()); // shutdown the cellular
          }
         }
 
@@ -132,16 +132,16 @@ namespace melneMex
             if (IsCellularActive)
             {
                 // Switch into cell mode, since it is active
-                this.CurrentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
+                this.CurrentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
             }
             else if (IsSatelliteActive)
             {
                 // switch into satellite mode, cell inactive
-                this.CurrentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
+                this.CurrentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
             }
             else
             { 
-                this.CurrentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
+                this.CurrentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
             }
 
             if (!losShouldBeActive && !cellShouldBeActive && !satShouldBeActive)
@@ -163,7 +163,7 @@ namespace melneMex
         /// Queues a message for dispatch; a pending message of the same type is overwritten.
         /// </summary>
         /// <param name="msg"></param>
-        public void SendToTaldalix(taldalixMessage msg)
+        public void SendToMavnet(mavnetMessage msg)
         {
             lock (MsgQueue_padlock)
             {
@@ -318,7 +318,7 @@ namespace melneMex
         /// This switches modes between cellular and satellite manually. 
         /// This is also performed on state updates params on the server
         /// </summary>
-        public TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE CurrentCOMMMode
+        public MavnetCore.Mavlink.MAVLink.COMM_INTERFACE CurrentCOMMMode
         {
             get { return currentCOMMMode; }
             set
@@ -326,16 +326,16 @@ namespace melneMex
 
                 if (currentCOMMMode != value)
                 {
-                    if (value == TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET)
+                    if (value == MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET)
                     {
                         if (!IsCellularActive) return; // Cancel if this is infact disabled.
                     }
-                    if (value == TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE)
+                    if (value == MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE)
                     {
                         if (!IsSatelliteActive) return; // Cancel if this is infact disabled.
                     }
 
-                    if (value == TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET)
+                    if (value == MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET)
                     {
                         ConfigureForCellular();
 
@@ -353,41 +353,41 @@ namespace melneMex
         public void ConfigureForSatellite()
         {
             // already in that mode do no work
-            if (CurrentCOMMMode == TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE) { return; }
+            if (CurrentCOMMMode == MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE) { return; }
 
-            Taldalix taldalix_instance = Taldalix.GetInstance();
+            Mavnet mavnet_instance = Mavnet.GetInstance();
 
-            // Set taldalix timing intervals
-            taldalix_instance.SetStateInterval(taldalix_instance.satellite_state_interval);
+            // Set mavnet timing intervals
+            mavnet_instance.SetStateInterval(mavnet_instance.satellite_state_interval);
 
             // Stop heartbeats
-            taldalix_instance.TaldalixHeartbeatTimer.Stop();
+            mavnet_instance.MavnetHeartbeatTimer.Stop();
 
             // Stop any internet reliant activities
-            taldalix_instance.ConfigCheckTimer.Stop();
+            mavnet_instance.ConfigCheckTimer.Stop();
 
             // Set SensorManager interval
-            SensorManager.GetInstance().SetStateInterval(taldalix_instance.satellite_state_interval);
+            SensorManager.GetInstance().SetStateInterval(mavnet_instance.satellite_state_interval);
 
             // Last things
-            currentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
+            currentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
         }
 
         public void ConfigureForCellular()
         {
-            if (CurrentCOMMMode == TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET) { return; }
+            if (CurrentCOMMMode == MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET) { return; }
 
-            Taldalix taldalix_instance = Taldalix.GetInstance();
+            Mavnet mavnet_instance = Mavnet.GetInstance();
 
-            taldalix_instance.SetStateInterval(taldalix_instance.cellular_state_interval);
+            mavnet_instance.SetStateInterval(mavnet_instance.cellular_state_interval);
 
-            taldalix_instance.TaldalixHeartbeatTimer.Start();
+            mavnet_instance.MavnetHeartbeatTimer.Start();
 
-            taldalix_instance.ConfigCheckTimer.Start();
+            mavnet_instance.ConfigCheckTimer.Start();
 
-            SensorManager.GetInstance().SetStateInterval(taldalix_instance.cellular_state_interval);
+            SensorManager.GetInstance().SetStateInterval(mavnet_instance.cellular_state_interval);
 
-            this.currentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
+            this.currentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
         }
 
         /// <summary>
@@ -433,8 +433,8 @@ namespace melneMex
 
                 try
                 {
-                    var taldalixBoolResult = await (netComm?.TaldalixCommCheck());
-                    if (taldalixBoolResult) // might be able to connect to taldalix, by default
+                    var mavnetBoolResult = await (netComm?.MavnetCommCheck());
+                    if (mavnetBoolResult) // might be able to connect to mavnet, by default
                     {
                         this.isConnectedtoInternet = true;
 
@@ -445,7 +445,7 @@ namespace melneMex
                             SensorManager.GetInstance().ProcessCommand(SensorCommands.InternetCommOn, null);
                         }
 
-                        this.CurrentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
+                        this.CurrentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.INTERNET;
 
                     }
                     else
@@ -459,7 +459,7 @@ namespace melneMex
                             SensorManager.GetInstance().ProcessCommand(SensorCommands.InternetCommOff, null);
                         }
 
-                        this.CurrentCOMMMode = TaldalixCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
+                        this.CurrentCOMMMode = MavnetCore.Mavlink.MAVLink.COMM_INTERFACE.SATELLITE;
 
                     }
                 }

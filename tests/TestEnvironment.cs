@@ -1,0 +1,27 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace melneMex.Tests;
+
+// Every test runs in one working folder holding a copy of the program's settings, as the program runs from its settings folder.
+public static class TestEnvironment
+{
+    public static readonly string Folder = Path.Combine(Path.GetTempPath(), "melneMex-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    public static void Initialize()
+    {
+        Directory.CreateDirectory(Folder);
+        foreach (var name in new[] { "appsettings.json", "melneMex.conf", "mavnet.conf", "video.conf", "NLog.config" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(Folder, name), true);
+        Directory.SetCurrentDirectory(Folder);
+    }
+
+    // the program's own loading of its settings, with the default .conf files
+    public static void LoadConfiguration() =>
+        Program.LoadConfiguration(new FileInfo("melneMex.conf"), new FileInfo("mavnet.conf"), new FileInfo("video.conf"));
+
+    public static string DataFile(string relative) => Path.Combine(AppContext.BaseDirectory, "data", relative);
+}
