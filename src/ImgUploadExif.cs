@@ -7,6 +7,7 @@ using GroupDocs.Metadata.Formats.Image;
 using GroupDocs.Metadata.Standards.Exif;
 using Microsoft.VisualBasic;
 using RedCorners.ExifLibrary;
+using WorkflowCore.Interface;
 using WorkflowCore.Models;
 using ExifTag = RedCorners.ExifLibrary.ExifTag;
 
@@ -75,15 +76,17 @@ namespace melneMex
                     tag.Latitude = gpsTag.Value.Item1;
                     tag.Longitude = gpsTag.Value.Item2;
                 }
-                else { log.Warn(""); }
+                else { log.Warn("No GPS position in {0}", filename); return false; }
 
                 Object altitude = rcFile.Properties[ExifTag.GPSAltitude].Value;
                 Object altitude_ref = rcFile.Properties[ExifTag.GPSAltitudeRef].Value;
+                tag.Altitude = Convert.ToDouble(altitude) * (Convert.ToByte(altitude_ref) == 1 ? -1 : 1);
 
                 // Speed
                 if (rcFile.Properties.ContainsKey(ExifTag.GPSSpeed))
                 {
                     Object speed = rcFile.Properties[ExifTag.GPSSpeed].Value;
+                    tag.Speed = Convert.ToDouble(speed);
                 }
 
                 if (!isAnafi)
@@ -91,6 +94,8 @@ namespace melneMex
                     if (rcFile.Properties.ContainsKey(ExifTag.GPSImgDirection))
                     {
                         Object imgDir = rcFile.Properties[ExifTag.GPSImgDirection].Value;
+                        tag.Yaw = Convert.ToSingle(imgDir);
+                        tag.Course = tag.Yaw;
                     }
                     else
                     {
@@ -110,6 +115,7 @@ namespace melneMex
                     if (rcFile.Properties.ContainsKey(ExifTag.GPSDestDistance))
                     {
                         Object bearingTag = rcFile.Properties[ExifTag.GPSDestDistance].Value;
+                        tag.Pitch = Convert.ToSingle(bearingTag);
                     }
                     else
                     {

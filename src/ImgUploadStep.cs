@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using GroupDocs.Metadata.Formats.Image;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
+using WorkflowCore.Interface;
 using WorkflowCore.Models;
 
 namespace melneMex

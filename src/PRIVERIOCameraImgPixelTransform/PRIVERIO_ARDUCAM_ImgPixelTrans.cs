@@ -9,7 +9,7 @@ namespace melneMex
     {
         Logger log = LogManager.GetCurrentClassLogger();
 
-        public PRIVERIO_ARDUCAM_ImgPixelTrans() : base(cameraName: "ARDUCAM_1920x1080", x_pixel_count: 1920, y_pixel_count: 1080)
+        public PRIVERIO_ARDUCAM_ImgPixelTrans() : base("ARDUCAM_1920x1080", 1920, 1080)
         {
         }
 

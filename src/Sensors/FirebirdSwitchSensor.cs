@@ -113,7 +113,7 @@ namespace melneMex
         public override MavnetMessage get_sensor_message()
         {
             SensorManager s = SensorManager.GetInstance();
-            Alvolia arc = Mavnet.GetInstance().alvolia;
+            AlvoLia arc = Mavnet.GetInstance().alvolia;
             ArcSystem arc_sys = arc.arc_system;
 
 

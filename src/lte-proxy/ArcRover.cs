@@ -1,12 +1,10 @@
 using GeoCoordinatePortable;
 using MavnetCore.Mavlink;
-using MavnetCore.Mavlink.MAVLink;
-using MavnetParams.MavNetConfigParameters;
+using static MavnetCore.Mavlink.MAVLink;
 using NLog;
 using System;
 using static melneMex.Mavnet;
 using static melneMex.mavnetConfig;
-using static melneMex.mavnetLogger;
 using static melneMex.Program;
 
 namespace melneMex

@@ -482,7 +482,7 @@ namespace melneMex
                     if (template == null) return;
 
                     MAVLink.mavlink_heartbeat_t payload = new MAVLink.mavlink_heartbeat_t();
-                    payload.type = (byte)alvolia.arc_system.system_type;
+                    payload.type = alvolia.arc_system.system_type;
                     payload.system_status = template.system_status;
                     MavnetMessage msg = new MavnetMessage();
                     byte[] binMsg = msg.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.HEARTBEAT, payload, 255);

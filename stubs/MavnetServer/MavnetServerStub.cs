@@ -4,6 +4,7 @@
 // src/ImgUploadStep.cs, src/taldalix/taldalixAnnotation.cs.
 using System.Net;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -158,7 +159,9 @@ namespace MavnetServer
             }
         }
 
-        private static string Json(object o) => JsonSerializer.Serialize(o);
+        private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+        private static string Json(object o) => JsonSerializer.Serialize(o, JsonOptions);
 
         private static JsonObject ParseObject(byte[] body)
         {
@@ -259,7 +262,7 @@ namespace MavnetServer
         {
             var o = ParseObject(body);
             if (o == null) return (400, Json(new { Status = "Error", Message = "JSON object required" }));
-            string line = o.ToJsonString();
+            string line = o.ToJsonString(JsonOptions);
             lock (_lock)
             {
                 _annotations.Add(line);

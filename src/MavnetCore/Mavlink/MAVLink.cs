@@ -6,6 +6,7 @@
 // MAVLink way: non-extension fields stably sorted by element size (largest first), extension fields
 // after them in definition order. [MavArray(n)] gives the length of an array or char[] field, [MavExt]
 // marks an extension field.
+using System.Buffers.Binary;
 using System.Reflection;
 using System.Text;
 
@@ -210,14 +211,14 @@ namespace MavnetCore.Mavlink
             {
                 case TypeCode.Byte: dst[0] = Convert.ToByte(v); break;
                 case TypeCode.SByte: dst[0] = unchecked((byte)Convert.ToSByte(v)); break;
-                case TypeCode.UInt16: BitConverter.TryWriteBytes(dst, Convert.ToUInt16(v)); break;
-                case TypeCode.Int16: BitConverter.TryWriteBytes(dst, Convert.ToInt16(v)); break;
-                case TypeCode.UInt32: BitConverter.TryWriteBytes(dst, Convert.ToUInt32(v)); break;
-                case TypeCode.Int32: BitConverter.TryWriteBytes(dst, Convert.ToInt32(v)); break;
-                case TypeCode.UInt64: BitConverter.TryWriteBytes(dst, Convert.ToUInt64(v)); break;
-                case TypeCode.Int64: BitConverter.TryWriteBytes(dst, Convert.ToInt64(v)); break;
-                case TypeCode.Single: BitConverter.TryWriteBytes(dst, Convert.ToSingle(v)); break;
-                case TypeCode.Double: BitConverter.TryWriteBytes(dst, Convert.ToDouble(v)); break;
+                case TypeCode.UInt16: BinaryPrimitives.WriteUInt16LittleEndian(dst, Convert.ToUInt16(v)); break;
+                case TypeCode.Int16: BinaryPrimitives.WriteInt16LittleEndian(dst, Convert.ToInt16(v)); break;
+                case TypeCode.UInt32: BinaryPrimitives.WriteUInt32LittleEndian(dst, Convert.ToUInt32(v)); break;
+                case TypeCode.Int32: BinaryPrimitives.WriteInt32LittleEndian(dst, Convert.ToInt32(v)); break;
+                case TypeCode.UInt64: BinaryPrimitives.WriteUInt64LittleEndian(dst, Convert.ToUInt64(v)); break;
+                case TypeCode.Int64: BinaryPrimitives.WriteInt64LittleEndian(dst, Convert.ToInt64(v)); break;
+                case TypeCode.Single: BinaryPrimitives.WriteSingleLittleEndian(dst, Convert.ToSingle(v)); break;
+                case TypeCode.Double: BinaryPrimitives.WriteDoubleLittleEndian(dst, Convert.ToDouble(v)); break;
             }
         }
 
@@ -225,16 +226,16 @@ namespace MavnetCore.Mavlink
         {
             object v = Type.GetTypeCode(wire) switch
             {
-                TypeCode.Byte => src[0],
-                TypeCode.SByte => unchecked((sbyte)src[0]),
-                TypeCode.UInt16 => BitConverter.ToUInt16(src),
-                TypeCode.Int16 => BitConverter.ToInt16(src),
-                TypeCode.UInt32 => BitConverter.ToUInt32(src),
-                TypeCode.Int32 => BitConverter.ToInt32(src),
-                TypeCode.UInt64 => BitConverter.ToUInt64(src),
-                TypeCode.Int64 => BitConverter.ToInt64(src),
-                TypeCode.Single => BitConverter.ToSingle(src),
-                _ => BitConverter.ToDouble(src),
+                TypeCode.Byte => (object)src[0],
+                TypeCode.SByte => (object)unchecked((sbyte)src[0]),
+                TypeCode.UInt16 => (object)BinaryPrimitives.ReadUInt16LittleEndian(src),
+                TypeCode.Int16 => (object)BinaryPrimitives.ReadInt16LittleEndian(src),
+                TypeCode.UInt32 => (object)BinaryPrimitives.ReadUInt32LittleEndian(src),
+                TypeCode.Int32 => (object)BinaryPrimitives.ReadInt32LittleEndian(src),
+                TypeCode.UInt64 => (object)BinaryPrimitives.ReadUInt64LittleEndian(src),
+                TypeCode.Int64 => (object)BinaryPrimitives.ReadInt64LittleEndian(src),
+                TypeCode.Single => (object)BinaryPrimitives.ReadSingleLittleEndian(src),
+                _ => (object)BinaryPrimitives.ReadDoubleLittleEndian(src),
             };
             return declared.IsEnum ? Enum.ToObject(declared, v) : v;
         }

@@ -26,7 +26,7 @@ public static class CoordinatesDistanceExtensions
         return unitOfLength.ConvertFromMiles(dist);
     }
     
-    public static mavnetPosition position_offset(mavnetPosition target, double _bearing, double _distance) {
+    public static mavnetPosition position_offset(this mavnetPosition target, double _bearing, double _distance) {
         double distance = _distance / 1000; // distance in Km
         double radius = 6371; //earth's radius in Km
         

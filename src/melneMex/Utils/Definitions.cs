@@ -1,4 +1,4 @@
-using static melneMex.MavnetParams;
+using MavnetParams;
 
 namespace melneMex;
 

@@ -1,6 +1,6 @@
 using MavnetCore;
 using MavnetCore.Mavlink;
-using MavnetCore.Mavlink.MAVLink;
+using static MavnetCore.Mavlink.MAVLink;
 using NLog;
 using Sodium;
 using System;

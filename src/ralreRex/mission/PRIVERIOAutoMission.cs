@@ -1,4 +1,4 @@
-using MavnetCore.Mavlink.MAVLink;
+using static MavnetCore.Mavlink.MAVLink;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -195,7 +195,7 @@ namespace melneMex
         /// <param name="maxLength">the max length of the resultant payload in one message</param>
         /// <param name="msg">Not guaranteed to have bytes in it, but if so, they the will be disposable</param>
         /// <returns>true if dispatchable messages found, false otherwise</returns>
-        public bool GetNextMsg(out byte[] msg, Destinations transport, int maxLength)
+        public bool GetNextMsg(out byte[] msg, Destinations transport, int maxLength = int.MaxValue)
         {
             msg = Array.Empty<byte>();
             int count = 0;

@@ -1,6 +1,6 @@
 using System.Runtime.ExceptionServices;
 using NLog;
-using MavnetCore.Mavlink.MAVLink;
+using static MavnetCore.Mavlink.MAVLink;
 
 namespace melneMex
 {

@@ -12,7 +12,7 @@ using WorkflowCore.Models;
 using System.Reflection;
 using System.ComponentModel.DataAnnotations;
 using static System.Net.WebRequestMethods;
-using MavnetCore.Mavlink.MAVLink;
+using static MavnetCore.Mavlink.MAVLink;
 
 
 namespace melneMex
