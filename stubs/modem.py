@@ -39,6 +39,7 @@ class Modem:
         self.momsn = 0
         self.mtmsn = 0
         self.ra = False
+        self.rung = False       # the gateway rings once for the messages it was started with
         self.waiting = 0
         self.gateway = [m.encode() for m in args.mt_message]
         self.binary_needed = 0  # bytes still expected after AT+SBDWB (message + 2-byte checksum)
@@ -50,8 +51,8 @@ class Modem:
         return b"".join(b"\r\n" + l.encode() + b"\r\n" for l in lines) + b"\r\n" + result.encode() + b"\r\n"
 
     def ring(self):
-        if self.mta and self.gateway and not self.ra:
-            self.ra = True
+        if self.mta and self.gateway and not self.rung:
+            self.ra = self.rung = True
             self.waiting = len(self.gateway)
             return b"\r\nSBDRING\r\n"
         return b""

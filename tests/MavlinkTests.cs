@@ -90,5 +90,37 @@ public class MavlinkTests
         Assert.True(bytes.Length < 10 + 2 + MAVLink.GetMessageInfo(43009).length);     // trailing zeros trimmed
     }
 
+    [Fact]
+    public void Crc_extra_derived_from_a_definition_matches_the_published_one()
+    {
+        // The mavnet dialect's CRC_EXTRA is derived from its definitions; the same derivation gives the
+        // published values of standard messages (here with char[], int8 and extension fields).
+        foreach (var (id, published) in new (uint, byte)[] { (0, 50), (1, 124), (22, 220), (253, 83), (77, 143) })
+            Assert.Equal(published, MAVLink.CrcExtra(MAVLink.GetMessageInfo(id).name, MAVLink.GetMessageInfo(id).fields));
+    }
+
+    [Fact]
+    public void Command_sequence_must_follow_the_current_one_except_for_abort()
+    {
+        var land = new mavlink_mavnet_command_t { command = MAVNET_CMD.LAND, command_sequence = 9 };
+        Assert.Equal(8u, MavnetCore.ArcCommands.nextCommandSequence(7, land));
+        Assert.Equal(1u, MavnetCore.ArcCommands.nextCommandSequence(uint.MaxValue, land));
+        Assert.Equal(9u, MavnetCore.ArcCommands.nextCommandSequence(7, new mavlink_mavnet_command_t { command = MAVNET_CMD.ABORT, command_sequence = 9 }));
+    }
+
+    [Fact]
+    public void Mission_hash_ignores_the_sequence_fields_set_in_transit()
+    {
+        var items = new List<mavlink_mavnet_command_t> { new() { command = MAVNET_CMD.TAKEOFF, param4 = 30000 }, new() { command = MAVNET_CMD.LAND } };
+        var before = MavnetCore.ArcCommands.hashMission("survey", items);
+        var md5 = System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(MavnetCore.ArcCommands.missionToString("survey", items)));
+        Assert.Equal(Convert.ToHexString(md5).ToLowerInvariant(), before);
+
+        items[1].mission_sequence = 1; items[1].command_sequence = 0xDEADBEEF;
+        Assert.Equal(before, MavnetCore.ArcCommands.hashMission("survey", items));
+        items[1].param7 = 1;
+        Assert.NotEqual(before, MavnetCore.ArcCommands.hashMission("survey", items));
+    }
+
     static string JsonOf(object o) => System.Text.Json.JsonSerializer.Serialize(o, o.GetType(), new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
 }

@@ -139,7 +139,7 @@ namespace melneMex
             });
 
             //////// update config because how we restart the thermal cam is not robust
-            updateThermalBitrate("/usr/local/echopilot/melneMex/video.conf", bitrateKbps);
+            OperatingSystem.IgnoreErrors(() => updateThermalBitrate("/usr/local/echopilot/melneMex/video.conf", bitrateKbps)); // the video service's file, absent off the device
             
         }
         

@@ -113,7 +113,7 @@ namespace melneMex
             LogManager.GetCurrentClassLogger().Info("Sending new bitrate to camera of {0}", bitrateKbps.ToString());   
             OperatingSystem.IgnoreErrors(() => ShellHelper.Bash(String.Format("echo \"bitrate {0}\" > /tmp/pistreamer", bitrateKbps.ToString())));
 
-            updateEOBitrate("/usr/local/echopilot/melneMex/video.conf", bitrateKbps);
+            OperatingSystem.IgnoreErrors(() => updateEOBitrate("/usr/local/echopilot/melneMex/video.conf", bitrateKbps)); // the video service's file, absent off the device
         }
 
         private static void updateEOBitrate(string filePath, uint newBitrate)

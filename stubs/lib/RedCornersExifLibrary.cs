@@ -62,7 +62,7 @@ namespace RedCorners.ExifLibrary
 
         void Add(ExifTag tag, object value) => Properties[tag] = new ExifProperty(tag, value);
 
-        void AddRational(Directory dir, int tagType, ExifTag tag)
+        void AddRational(MetadataExtractor.Directory dir, int tagType, ExifTag tag)
         {
             if (dir.TryGetRational(tagType, out Rational r)) Add(tag, r.ToSingle());
         }

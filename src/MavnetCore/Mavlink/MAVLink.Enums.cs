@@ -173,6 +173,12 @@ namespace MavnetCore.Mavlink
             H264 = 1,
         }
 
+        /// <summary>EKF_STATUS_REPORT.flags (ardupilotmega.xml); the code copies it whole.</summary>
+        [Flags]
+        public enum EKF_STATUS_FLAGS : ushort
+        {
+        }
+
         /// <summary>Used as a type only (a gimbal driver keeps its mount mode).</summary>
         public enum MAV_MOUNT_MODE : byte
         {

@@ -446,7 +446,7 @@ namespace MavnetCore.Mavlink
             public float pos_vert_variance;
             public float compass_variance;
             public float terrain_alt_variance;
-            public ushort flags;
+            public EKF_STATUS_FLAGS flags;
             [MavExt] public float airspeed_variance;
         }
         /// <summary>HOME_POSITION (242)</summary>
@@ -740,7 +740,7 @@ namespace MavnetCore.Mavlink
             public byte gps_satellites_visible;
             public ushort voltage_battery;
             public sbyte battery_remaining;
-            public ushort ekf_status_flags;
+            public EKF_STATUS_FLAGS ekf_status_flags;
         }
 
         /// <summary>MAVNET_STATE_ROVER (43010)</summary>
@@ -845,7 +845,7 @@ namespace MavnetCore.Mavlink
             public byte gps_satellites_visible;
             public ushort voltage_battery;
             public sbyte battery_remaining;
-            public ushort ekf_status_flags;
+            public EKF_STATUS_FLAGS ekf_status_flags;
         }
 
         /// <summary>MAVNET_PARAM_COPTER (43020): the copter parameter set (sent on request, applied when received).</summary>

@@ -72,14 +72,21 @@ namespace MavnetCore.Mavlink
             }
         }
 
-        static readonly Dictionary<Type, (int size, string name)> wire_types = new()
+        // (size, XML type name) of a wire element type; a method, not a static table, so that it does not
+        // depend on the order in which the partial class's static fields are initialised.
+        static (int size, string name)? WireType(Type t) => Type.GetTypeCode(t) switch
         {
-            { typeof(byte), (1, "uint8_t") }, { typeof(sbyte), (1, "int8_t") },
-            { typeof(ushort), (2, "uint16_t") }, { typeof(short), (2, "int16_t") },
-            { typeof(uint), (4, "uint32_t") }, { typeof(int), (4, "int32_t") },
-            { typeof(float), (4, "float") },
-            { typeof(ulong), (8, "uint64_t") }, { typeof(long), (8, "int64_t") },
-            { typeof(double), (8, "double") },
+            TypeCode.Byte => (1, "uint8_t"),
+            TypeCode.SByte => (1, "int8_t"),
+            TypeCode.UInt16 => (2, "uint16_t"),
+            TypeCode.Int16 => (2, "int16_t"),
+            TypeCode.UInt32 => (4, "uint32_t"),
+            TypeCode.Int32 => (4, "int32_t"),
+            TypeCode.Single => (4, "float"),
+            TypeCode.UInt64 => (8, "uint64_t"),
+            TypeCode.Int64 => (8, "int64_t"),
+            TypeCode.Double => (8, "double"),
+            _ => null,
         };
 
         static message_field[] WireFields(Type type)
@@ -95,11 +102,12 @@ namespace MavnetCore.Mavlink
                     if (t == typeof(string)) { mf.is_string = true; t = typeof(byte); }
                     else if (t.IsArray) t = t.GetElementType();
                     if (t.IsEnum) t = Enum.GetUnderlyingType(t);
-                    if (!wire_types.TryGetValue(t, out var wt) || (mf.length == 0) != !(f.FieldType.IsArray || mf.is_string))
+                    var wt = WireType(t);
+                    if (wt == null || (mf.length == 0) != !(f.FieldType.IsArray || mf.is_string))
                         throw new InvalidOperationException($"{type.Name}.{f.Name}: unsupported field declaration");
                     mf.element = t;
-                    mf.element_size = wt.size;
-                    mf.type_name = mf.is_string ? "char" : wt.name;
+                    mf.element_size = wt.Value.size;
+                    mf.type_name = mf.is_string ? "char" : wt.Value.name;
                     return mf;
                 }).ToList();
             // OrderByDescending is a stable sort, as the MAVLink generator's is.

@@ -145,7 +145,7 @@ class EchoTherm : ICamera
     {
         NLog.LogManager.GetCurrentClassLogger().Info("Sending new bitrate to Thermal camera of {0}", bitrateKbps.ToString());
         OperatingSystem.IgnoreErrors(() => ShellHelper.Bash( $"gst-client element_set thermalSrc thermalEncoder video_bitrate {bitrateKbps * 1000}" ), null);
-        updateThermalBitrate("/usr/local/lanraren/melneMex/video.conf", bitrateKbps);
+        OperatingSystem.IgnoreErrors(() => updateThermalBitrate("/usr/local/lanraren/melneMex/video.conf", bitrateKbps)); // the video service's file, absent off the device
     }
 
     static void updateThermalBitrate(string filePath, uint newBitrate)

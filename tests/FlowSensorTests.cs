@@ -1,0 +1,37 @@
+using System;
+using System.Device.I2c;
+using System.IO;
+using melneMex.Devices;
+using Xunit;
+
+namespace melneMex.Tests
+{
+    public class FlowSensorTests
+    {
+        [Fact]
+        public void Flow_sensor_as_FlowSensor_builds_it_reads_the_flow()
+        {
+            // no I2C bus here: the driver runs against its stand-in, whose flow comes from SFM3300_SIM_FLOW_SLM
+            Environment.SetEnvironmentVariable("SFM3300_SIM_FLOW_SLM", "3.25");
+            var sensor = new SFM3300(64, 1);
+            Environment.SetEnvironmentVariable("SFM3300_SIM_FLOW_SLM", null);
+
+            sensor.ResetDevice();
+            sensor.StartMeasurements();
+
+            Assert.Equal(3.25f, sensor.GetFlowInSlm(), 3);
+        }
+
+        [Fact]
+        public void Reading_with_a_bad_crc_is_rejected()
+        {
+            var device = new SimulatedSFM3300(new I2cConnectionSettings(1, 64)) { FlowSlm = -12.5f };
+            var sensor = new SFM3300(64, 1, device);
+            sensor.StartMeasurements();
+            Assert.Equal(-12.5f, sensor.GetFlowInSlm(), 3);
+
+            device.CorruptCrc = true;
+            Assert.Throws<IOException>(() => sensor.GetFlowInSlm());
+        }
+    }
+}

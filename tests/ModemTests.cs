@@ -1,0 +1,177 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using SatelliteManager;
+using Xunit;
+
+namespace melneMex.Tests
+{
+    /// <summary>
+    /// The Iridium driver against stubs/modem.py on a pseudo-terminal, and ModemManagerStatus against stubs/bin/mmcli.
+    /// </summary>
+    public class ModemTests
+    {
+        static string Repo([CallerFilePath] string thisFile = "")
+        {
+            return Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
+        }
+
+        /// <summary>Starts the modem stand-in; its stdout (the commands it got) goes to Output.</summary>
+        sealed class StandInModem : IDisposable
+        {
+            public readonly string Link = $"/tmp/iridium-test-{Guid.NewGuid():N}";
+            public readonly StringBuilder Output = new StringBuilder();
+            readonly Process process;
+
+            public StandInModem(string args)
+            {
+                process = Process.Start(new ProcessStartInfo("python3", $"{Repo()}/stubs/modem.py --link {Link} {args}")
+                {
+                    RedirectStandardOutput = true,
+                    UseShellExecute = false,
+                });
+                process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+                process.BeginOutputReadLine();
+                for (int i = 0; i < 100 && !File.Exists(Link); i++)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+
+            public IridiumModemDriver StartDriver()
+            {
+                // as Program.TestSatellite and mavnetSatComm set it up
+                var driver = new IridiumModemDriver();
+                driver.SetSerialPort(Link);
+                driver.SetBaudRate(19200);
+                driver.SetParity(BuildHelpers.SetParityHelper("N"));
+                driver.SetDataBits(8);
+                driver.SetStopBits(BuildHelpers.SetStopBitsHelper("One"));
+                driver.SetModemHardware(new HardwareController(), false);
+                driver.Start();
+                return driver;
+            }
+
+            public void Dispose()
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+        }
+
+        /// <summary>mavnetSatComm appends a 2-byte sum before SendMessage.</summary>
+        static byte[] WithChecksum(string text, int error = 0)
+        {
+            byte[] msg = Encoding.ASCII.GetBytes(text);
+            int sum = msg.Sum(b => b) + error;
+            return msg.Concat(new[] { (byte)(sum >> 8), (byte)sum }).ToArray();
+        }
+
+        [Fact]
+        public void Sat_loop_reads_identity_signal_and_pending_messages()
+        {
+            using var modem = new StandInModem("--imei 300234069999990 --signal 3 --mt-message hello --mt-message world");
+            var driver = modem.StartDriver();
+
+            driver.GetDeviceInfo();
+            driver.ReadSatelliteStatus();
+            driver.CheckBufferActions();
+
+            Assert.Equal("300234069999990", driver.GetImei());
+            Assert.Contains("TA16005", driver.GetRevision());
+            Assert.Equal("Iridium", driver.GetManufacturer());
+            Assert.Equal(3, driver.GetRssi());
+            Assert.Equal(2, driver.GetMtPendingMessages());
+            Assert.True(driver._data.ringActivated);
+            driver._modem.Close();
+        }
+
+        [Fact]
+        public void Ring_alert_brings_the_mt_message_and_the_mo_message_goes_out()
+        {
+            using var modem = new StandInModem("--mt-message hello --mt-message world");
+            var driver = modem.StartDriver();
+            driver.ReadSatelliteStatus();
+            driver.CheckBufferActions();
+
+            driver.ReceiveMessage();
+            Assert.Equal("hello", Encoding.ASCII.GetString(driver._data.receivedMessageList.Single()));
+            Assert.Equal(1, driver._gssMessagesWaiting);
+            Assert.False(driver._data.ringActivated);
+
+            driver.SendMessage(WithChecksum("up1"));
+            driver.CheckBufferActions();
+            driver.ReadSatelliteStatus();
+            Assert.False(driver._status.IsMoMessageInBuffer);
+            Assert.True(driver._status.IsMtMessageInBuffer);   // the session also brought "world"
+            lock (modem.Output) Assert.Contains("MO delivered (3 bytes): b'up1'", modem.Output.ToString());
+            driver._modem.Close();
+        }
+
+        [Fact]
+        public void Failed_session_keeps_the_mo_message_for_a_retry()
+        {
+            using var modem = new StandInModem("--signal 0");
+            var driver = modem.StartDriver();
+
+            Assert.Throws<SatelliteServiceError>(() => driver.SendMessage(WithChecksum("up1")));
+            driver.CheckBufferActions();
+            driver.ReadSatelliteStatus();
+            Assert.True(driver._status.IsMoMessageInBuffer);
+            Assert.False(driver.IsConnected());
+            driver._modem.Close();
+        }
+
+        [Fact]
+        public void Bad_checksum_is_refused_by_the_modem()
+        {
+            using var modem = new StandInModem("");
+            var driver = modem.StartDriver();
+
+            var e = Assert.Throws<SatelliteServiceError>(() => driver.SendMessage(WithChecksum("up1", error: 1)));
+            Assert.Contains("result 2", e.Message);
+            driver._modem.Close();
+        }
+
+        [Fact]
+        public void Modem_answering_error_fails_the_start()
+        {
+            using var modem = new StandInModem("--error");
+            var e = Assert.Throws<SatelliteServiceError>(() => modem.StartDriver());
+            Assert.Contains("ERROR", e.Message);
+        }
+
+        [Fact]
+        public void ModemManagerStatus_parses_gstatus_into_rssi_and_temperature()
+        {
+            // the code runs /usr/bin/mmcli: the stand-in must be linked there (README)
+            string standIn = Path.Combine(Repo(), "stubs", "bin", "mmcli");
+            if (!File.Exists("/usr/bin/mmcli"))
+            {
+                File.CreateSymbolicLink("/usr/bin/mmcli", standIn);
+            }
+            Assert.Equal(standIn, new FileInfo("/usr/bin/mmcli").ResolveLinkTarget(true)?.FullName);
+
+            string state = Path.Combine(Path.GetTempPath(), $"mmcli-state-{Guid.NewGuid():N}.json");
+            File.WriteAllText(state, "{\"temperature\": 52, \"rsrp\": -100}");
+            Environment.SetEnvironmentVariable("MMCLI_STATE", state);
+            try
+            {
+                var mm = ModemManagerStatus.GetInstance();
+                Assert.Equal(52, mm.GetModemManagerTemp());
+                // RSRP -100 in [-140, -44] -> 100/96 * 41
+                Assert.Equal(43, mm.GetRSSI());
+                Assert.Equal("Attached", mm.GetItem("PS state"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MMCLI_STATE", null);
+                File.Delete(state);
+            }
+        }
+    }
+}

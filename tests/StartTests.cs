@@ -1,0 +1,173 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using MavnetCore.Mavlink;
+using MavnetServer;
+using Xunit;
+
+namespace melneMex.Tests;
+
+// `start`: the relay between the FMU and the ground-station links, and the link to the MavNet server
+public class StartTests
+{
+    static byte[] Heartbeat(byte sysid = 1) => new MavnetMessage().GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.HEARTBEAT,
+        new MAVLink.mavlink_heartbeat_t { type = MAVLink.MAV_TYPE.QUADROTOR, autopilot = MAVLink.MAV_AUTOPILOT.ARDUPILOTMEGA, mavlink_version = 3 }, sysid, 1);
+
+    static UdpClient Peer()
+    {
+        var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        peer.Client.ReceiveTimeout = 5000;
+        return peer;
+    }
+
+    static int Port(UdpClient c) => ((IPEndPoint)c.Client.LocalEndPoint).Port;
+
+    static int FreePort()
+    {
+        using var c = Peer();
+        return Port(c);
+    }
+
+    static void SetStreaming(string value)
+    {
+        var field = typeof(Program).GetField("currentStreaming", BindingFlags.NonPublic | BindingFlags.Static);
+        field.SetValue(null, Enum.Parse(field.FieldType, value));
+    }
+
+    // with FMU_SERIAL a UDP port, the program listens for the FMU there and relays to TELEM_LOS
+    static (UdpClient fmu, UdpClient gcs, int fmuPort) StartRelay()
+    {
+        TestEnvironment.LoadConfiguration();
+        var fmu = Peer();
+        var gcs = Peer();
+        var config = mavnetConfig.GetInstance().appConfig;
+        config["TELEM_LOS"] = ",127.0.0.1:" + Port(gcs);
+        int fmuPort = FreePort();
+        config["FMU_SERIAL"] = fmuPort.ToString();
+        Program.Start_TELEM_Interface();
+        Program.Start_FMU_Interface();
+        return (fmu, gcs, fmuPort);
+    }
+
+    [Fact]
+    public void TelemetryAddressesAreToldApartAsStartOpensTheirLinks()
+    {
+        Assert.True(Utils.IsMulticastAddress("239.255.145.50"));
+        Assert.False(Utils.IsMulticastAddress("127.0.0.1"));
+        Assert.True(Utils.IsBroadcastAddress("255.255.255.255"));
+        Assert.False(Utils.IsBroadcastAddress("127.0.0.1"));
+        var subnet = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
+            .FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address) && a.PrefixLength < 32);
+        if (subnet != null)
+        {
+            var bytes = subnet.Address.GetAddressBytes();
+            var mask = subnet.IPv4Mask.GetAddressBytes();
+            for (int i = 0; i < 4; i++) bytes[i] |= (byte)~mask[i];
+            Assert.True(Utils.IsBroadcastAddress(new IPAddress(bytes).ToString()));   // the directed broadcast of a local subnet
+            Assert.False(Utils.IsBroadcastAddress(subnet.Address.ToString()));
+        }
+    }
+
+    [Fact]
+    public void FmuBytesReachTheGroundStationAndItsBytesReachTheFmu()
+    {
+        var (fmu, gcs, fmuPort) = StartRelay();
+        var heartbeat = Heartbeat();
+        fmu.Send(heartbeat, new IPEndPoint(IPAddress.Loopback, fmuPort));
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        Assert.Equal(heartbeat, gcs.Receive(ref from));
+
+        var fromGcs = Heartbeat(255);
+        gcs.Send(fromGcs, from);
+        var back = new IPEndPoint(IPAddress.Any, 0);
+        Assert.Equal(fromGcs, fmu.Receive(ref back));
+        Assert.Equal(fmuPort, back.Port);
+    }
+
+    [Fact]
+    public void WithLosOnlySelectedNothingGoesOutOnTheBackupLink()
+    {
+        var iface = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up &&
+            n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork));
+        Assert.True(iface != null, "the backup link needs an interface that is up");
+        var (fmu, gcs, fmuPort) = StartRelay();
+        using var backup = Peer();
+        backup.Client.ReceiveTimeout = 1500;
+        mavnetConfig.GetInstance().appConfig["TELEM_BACKUP"] = iface.Name + ",127.0.0.1:" + Port(backup);
+        Program.Start_TELEM_BACKUP_Interface();
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        try
+        {
+            fmu.Send(Heartbeat(), new IPEndPoint(IPAddress.Loopback, fmuPort));
+            gcs.Receive(ref from);
+            backup.Receive(ref from);   // all links carry it
+
+            SetStreaming("LOS_ONLY");
+            fmu.Send(Heartbeat(), new IPEndPoint(IPAddress.Loopback, fmuPort));
+            gcs.Receive(ref from);
+            Assert.Throws<SocketException>(() => backup.Receive(ref from));
+        }
+        finally
+        {
+            SetStreaming("ALL");
+            mavnetConfig.GetInstance().appConfig["TELEM_BACKUP"] = null;
+        }
+    }
+
+    [Fact]
+    public void RegistrationReachesTheServerAndItsAnswerReachesMavnet()
+    {
+        var (fmu, gcs, fmuPort) = StartRelay();
+        var server = new MavnetServerStub("http://127.0.0.1:5080/", Path.Combine(TestEnvironment.Folder, "server"));
+        server.Start();
+        try
+        {
+            fmu.Send(Heartbeat(), new IPEndPoint(IPAddress.Loopback, fmuPort));   // the FMU's heartbeat creates the vehicle
+            var mavnet = Mavnet.GetInstance();
+            Assert.True(SpinWait.SpinUntil(() => mavnet.alvolia.arc_system != null, 5000));
+
+            var answers = new List<MavnetMessage>();
+            mavnet.MyMavNetMavlink.PacketReceived += (_, m) => { lock (answers) answers.Add(m); };
+            var serial = mavnetConfig.GetInstance().appConfig["SERIAL_NUMBER"];
+            var queued = new MavnetMessage().GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.HEARTBEAT,
+                new MAVLink.mavlink_heartbeat_t { type = MAVLink.MAV_TYPE.GCS, autopilot = MAVLink.MAV_AUTOPILOT.INVALID }, 200, 0);
+            server.Queue(serial, queued);
+
+            mavnet.RegisterWithServer();
+            Assert.True(SpinWait.SpinUntil(() => server.Frames.Any(f => f.MsgId == (uint)MAVLink.MAVLINK_MSG_ID.MAVNET_COMM_REGISTRATION && f.Serial == serial), 15000));
+            Assert.True(SpinWait.SpinUntil(() => { lock (answers) return answers.Any(m => m.system_id == 200); }, 15000));
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
+    [Fact]
+    public void ResetSeqZeroesTheBootCounterOnlyWhenTheServerAgrees()
+    {
+        TestEnvironment.LoadConfiguration();
+        var server = new MavnetServerStub("http://127.0.0.1:5080/", Path.Combine(TestEnvironment.Folder, "server"));
+        server.Start();
+        var files = new[] { "melneMex.conf", "mavnet.conf", "video.conf" }.Select(f => new FileInfo(f)).ToArray();
+        try
+        {
+            var config = mavnetConfig.GetInstance();
+            foreach (var serial in SensorManager.GetSensorSerialNumbers().Append(config.appConfig["SERIAL_NUMBER"]))
+                server.RefuseReset.Add(serial);
+            config.UpdateConfig("BootCounter", 42);
+            Program.ResetSequenceCounter(files[0], files[1], files[2]);
+            Assert.Equal("42", config.appConfig["BootCounter"]);
+            Assert.Contains(config.appConfig["SERIAL_NUMBER"], server.ResetRequests);
+
+            server.RefuseReset.Clear();
+            Program.ResetSequenceCounter(files[0], files[1], files[2]);
+            Assert.Equal("0", config.appConfig["BootCounter"]);
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+}
