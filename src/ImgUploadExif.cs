@@ -81,6 +81,7 @@ namespace melneMex
                 Object altitude = rcFile.Properties[ExifTag.GPSAltitude].Value;
                 Object altitude_ref = rcFile.Properties[ExifTag.GPSAltitudeRef].Value;
                 tag.Altitude = Convert.ToDouble(altitude) * (Convert.ToByte(altitude_ref) == 1 ? -1 : 1);
+                if (rcFile.Properties.ContainsKey(ExifTag.DateTimeOriginal)) tag.UTCTime = ((DateTime)rcFile.Properties[ExifTag.DateTimeOriginal].Value).ToUniversalTime();
 
                 // Speed
                 if (rcFile.Properties.ContainsKey(ExifTag.GPSSpeed))

@@ -1156,6 +1156,7 @@ namespace melneMex
                 while (true)
                 {
                     mm.Update();
+                    logger.Info($"MMCLI RSSI: {mm.GetRSSI()}% Temperature: {mm.GetModemManagerTemp()} System mode: {mm.GetItem("System mode")} PS state: {mm.GetItem("PS state")}");
                     Thread.Sleep(10000);
                 }
             }

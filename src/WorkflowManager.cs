@@ -54,7 +54,6 @@ namespace melneMex
             {
                 if (_instance == null) return;
                 _instance.host.Stop();
-                _instance.serviceProvider.Dispose();
                 _instance = null;
             }
         }

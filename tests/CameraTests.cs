@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using MavnetCore.Mavlink;
 using Xunit;
@@ -21,9 +22,7 @@ public class CameraTests : IDisposable
     public CameraTests()
     {
         TestEnvironment.LoadConfiguration();
-        var repo = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "stubs", "bin"))) repo = Path.GetDirectoryName(repo);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(repo, "stubs", "bin") + ":" + savedPath);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot(), "stubs", "bin") + ":" + savedPath);
         Environment.SetEnvironmentVariable("MELNEMEX_STUB_LOG", stubLog);
         File.Delete(stubLog);
         Set("TELEM_LOS", ",127.0.0.1:" + ((IPEndPoint)gcs.Client.LocalEndPoint).Port);
@@ -42,6 +41,9 @@ public class CameraTests : IDisposable
         Environment.SetEnvironmentVariable("MELNEMEX_STUB_LOG", savedStubLog);
         gcs.Dispose();
     }
+
+    // this file's folder is tests/ (the test assembly may be built elsewhere, e.g. with --artifacts-path)
+    static string RepoRoot([CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file));
 
     void Set(string key, string value)
     {

@@ -56,10 +56,25 @@ namespace melneMex.Tests
                 return driver;
             }
 
+            /// <summary>Whether the stand-in printed the text within 2 s.</summary>
+            public bool Printed(string text)
+            {
+                for (int i = 0; i < 40; i++)
+                {
+                    lock (Output)
+                    {
+                        if (Output.ToString().Contains(text)) return true;
+                    }
+                    Thread.Sleep(50);
+                }
+                return false;
+            }
+
             public void Dispose()
             {
                 process.Kill();
                 process.WaitForExit();
+                File.Delete(Link);
             }
         }
 
@@ -108,7 +123,7 @@ namespace melneMex.Tests
             driver.ReadSatelliteStatus();
             Assert.False(driver._status.IsMoMessageInBuffer);
             Assert.True(driver._status.IsMtMessageInBuffer);   // the session also brought "world"
-            lock (modem.Output) Assert.Contains("MO delivered (3 bytes): b'up1'", modem.Output.ToString());
+            Assert.True(modem.Printed("MO delivered (3 bytes): b'up1'"));
             driver._modem.Close();
         }
 
@@ -150,9 +165,14 @@ namespace melneMex.Tests
         {
             // the code runs /usr/bin/mmcli: the stand-in must be linked there (README)
             string standIn = Path.Combine(Repo(), "stubs", "bin", "mmcli");
-            if (!File.Exists("/usr/bin/mmcli"))
+            var mmcli = new FileInfo("/usr/bin/mmcli");
+            if (mmcli.LinkTarget?.EndsWith("stubs/bin/mmcli") == true)
             {
-                File.CreateSymbolicLink("/usr/bin/mmcli", standIn);
+                mmcli.Delete();   // the stand-in of another checkout
+            }
+            if (!File.Exists(mmcli.FullName))
+            {
+                File.CreateSymbolicLink(mmcli.FullName, standIn);
             }
             Assert.Equal(standIn, new FileInfo("/usr/bin/mmcli").ResolveLinkTarget(true)?.FullName);
 

@@ -170,8 +170,8 @@ namespace melneMex
                     set_ROI(data as mavnetPosition);
                     break;
                 case SensorCommands.TakePicture:
-                    var fov = (float)data;
-                    DoCameraCmd(NvCommands.Take_Snapshot, fov);
+                    // data is the image position (mavnetImagePosition); the snapshot needs none of it
+                    DoCameraCmd(NvCommands.Take_Snapshot);
                     break;
                 case SensorCommands.PanLeft:
                     lastManualPosition.adjust_gimbal_position(-1, 0, 0);
@@ -233,6 +233,9 @@ namespace melneMex
             finally
             {
                 Initialized = false;
+                MavlinkHeartbeatTimer.Stop();
+                gimbal_in_udp?.Close();
+                gimbal_out_udp?.Close();
             }
         }
 
@@ -241,6 +244,7 @@ namespace melneMex
             set_gimbal_mode(SENSOR_CAMERAGIMBAL_MODE_FLAG.SENSOR_CAMERAGIMBAL_MODE_FORWARD);
             DoCameraCmd(NvCommands.Set_FOV, 65.0F);
             set_gimbal_videomode(SENSOR_CAMERAGIMBAL_VIDEO_FLAG.SENSOR_CAMERAGIMBAL_VIDEO_EO);  //test critical
+            MavlinkHeartbeatTimer.Enabled = Initialized;   // the sockets are open: heartbeat, time and FMU state to the gimbal
         }
 
         public override void StopSensor()
@@ -261,6 +265,11 @@ namespace melneMex
         {
             SensorManager sensors = SensorManager.GetInstance();
 
+            // no MavNet message for the gimbal: log what it last reported
+            foreach (var report in report_buffer)
+            {
+                log.Info("Gimbal report {0}: {1}", report.Key, report.Value);
+            }
             return null;
         }
 
@@ -450,7 +459,7 @@ namespace melneMex
             }
             finally
             {
-                MavlinkHeartbeatTimer.Enabled = true;   // restart the timer for the next interval...
+                MavlinkHeartbeatTimer.Enabled = Initialized;   // restart the timer for the next interval, unless shut down
             }
         }
 
@@ -576,9 +585,6 @@ namespace melneMex
         private void point_gimbal(CameraGimbalSensor_Position newPosition)
         {
             log.Debug("SettingGimbal Position to {0}", newPosition.ToString());
-
-            SysReport report = new SysReport();
-            MavlinkParseSysReport(report_buffer["0"].toBytes(), ref report);
 
             SendDigiCamCtrlMsg(0, 4, newPosition.Pitch, newPosition.Pan);   
 
@@ -721,7 +727,7 @@ namespace melneMex
                             param4 = 0, // NA
                             param5 = (float)pos.lat,
                             param6 = (float)pos.lon,
-                            param7 = (float)(double.IsNaN(pos.GroundASL) ? pos.alt : pos.GroundASL * 1000000L), // the ROI target altitude is given in ASL
+                            param7 = (float)(double.IsNaN(pos.GroundASL) ? pos.alt : pos.GroundASL), // the ROI target altitude is given in ASL
                             target_system = (byte)gimbal_component_id,
                             target_component = 0
                         }, (byte)melneMexGCSId, 0);
@@ -799,6 +805,9 @@ namespace melneMex
                 {
                     return;
                 }
+
+                // the latest of each report, by MavReportType for the V2_EXTENSION ones ("0" = SystemReport)
+                report_buffer[msg.payload is mavlink_v2_extension_t ext ? ext.message_type.ToString() : msg.message_name] = msg;
 
                 switch (msg.payload)
                 {

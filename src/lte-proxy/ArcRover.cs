@@ -96,6 +96,20 @@ namespace melneMex
             return true;
         }
 
+        public override void WriteParameters()
+        {
+            mavnetConfig cfg = mavnetConfig.GetInstance();
+            cfg.UpdateConfig("WP_RADIUS", (int)ArduParams["WP_RADIUS"].value);
+            cfg.UpdateConfig("FS_BATT_ENABLE", (int)ArduParams["FS_BATT_ENABLE"].value);
+            cfg.UpdateConfig("FS_BATT_VOLTAGE", (int)ArduParams["FS_BATT_VOLTAGE"].value);
+            cfg.UpdateConfig("FENCE_ENABLE", (int)ArduParams["FENCE_ENABLE"].value);
+            cfg.UpdateConfig("FENCE_RADIUS", (int)ArduParams["FENCE_RADIUS"].value);
+            cfg.UpdateConfig("FS_THR_ENABLE", (int)ArduParams["FS_THR_ENABLE"].value);
+            cfg.UpdateConfig("WPNAV_SPEED", (int)ArduParams["WPNAV_SPEED"].value);
+            cfg.UpdateConfig("MAVLINK_ENABLE", (int)ArduParams["MAVLINK_ENABLE"].value);
+            cfg.UpdateConfig("FS_EKF_ACTION", (int)ArduParams["FS_EKF_ACTION"].value);
+        }
+
         public override void set_hold_mode()
         {
             set_mode_("HOLD");

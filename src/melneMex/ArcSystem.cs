@@ -456,7 +456,7 @@ namespace melneMex
             }
 
             MavnetMessage msg = new MavnetMessage();
-            msg.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.PARAM_SET,
+            var set_param = msg.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.PARAM_SET,
                 new MAVLink.mavlink_param_set_t()
                 {
                     param_id = _param_id,
@@ -466,6 +466,7 @@ namespace melneMex
                     target_component = 0
                 }, 255, 0);
             parameterTimestamp = DateTime.Now;
+            this.mavnet.SendToAPM(set_param);
         }
 
         /// <summary>
@@ -936,7 +937,7 @@ new MAVLink.mavlink_command_long_t()
         /// <param name="_points"></param>
         public void send_rally_points(int _numRallyPoints, mavnetPosition[] _points)
         {
-            if (this.alvolia.apm_mission_manager.current_state != AlvoLia.APM_Mission_Manager.MainState.CLEAR)
+            if (this.alvolia.apm_mission_manager.current_state != APMMissionState.CLEAR)
             {
                 log.Warn("Mission State is not CLEAR, ignoring request");
                 return;

@@ -217,7 +217,7 @@ namespace melneMex
                         mavlink_item.command_sequence = cachedmission.short_hash;
                         mavlink_item.mission_sequence = (UInt16)(i + 1);
                         var missionMessageItem = new MavnetCore.Mavlink.MavnetMessage();
-                        var missionItembin = missionMessageItem.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.MISSION_ITEM,
+                        var missionItembin = missionMessageItem.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.MAVNET_COMMAND,
                                    mavlink_item, (byte)mavnet.MySysID, (byte)0, -1);
 
                         mavnetCommMgr.GetInstance().SendToMavnet(new mavnetMessage(commMsgTypes.mavnet_missionitem) { binMsg = missionItembin });

@@ -18,6 +18,7 @@ namespace RedCorners.ExifLibrary
         GPSTrack,
         GPSImgDirection,
         GPSDestDistance,
+        DateTimeOriginal,
     }
 
     public class ExifProperty
@@ -44,6 +45,8 @@ namespace RedCorners.ExifLibrary
             var ifd0 = dirs.OfType<ExifIfd0Directory>().FirstOrDefault();
             string description = ifd0?.GetString(ExifDirectoryBase.TagImageDescription);
             if (description != null) file.Add(ExifTag.ImageDescription, description);
+            var subIfd = dirs.OfType<ExifSubIfdDirectory>().FirstOrDefault();
+            if (subIfd != null && subIfd.TryGetDateTime(ExifDirectoryBase.TagDateTimeOriginal, out DateTime taken)) file.Add(ExifTag.DateTimeOriginal, taken);
 
             var gps = dirs.OfType<GpsDirectory>().FirstOrDefault();
             if (gps != null)

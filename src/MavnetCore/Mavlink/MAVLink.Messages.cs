@@ -20,8 +20,12 @@ namespace MavnetCore.Mavlink
             SERVO_OUTPUT_RAW = 36,
             MISSION_ITEM = 39,
             MISSION_REQUEST = 40,
+            MISSION_SET_CURRENT = 41,
+            MISSION_COUNT = 44,
+            MISSION_CLEAR_ALL = 45,
             MISSION_ITEM_REACHED = 46,
             MISSION_ACK = 47,
+            MISSION_REQUEST_INT = 51,
             REQUEST_DATA_STREAM = 66,
             MISSION_ITEM_INT = 73,
             VFR_HUD = 74,
@@ -83,8 +87,12 @@ namespace MavnetCore.Mavlink
             new message_info(36, "SERVO_OUTPUT_RAW", 222, typeof(mavlink_servo_output_raw_t)),
             new message_info(39, "MISSION_ITEM", 254, typeof(mavlink_mission_item_t)),
             new message_info(40, "MISSION_REQUEST", 230, typeof(mavlink_mission_request_t)),
+            new message_info(41, "MISSION_SET_CURRENT", 28, typeof(mavlink_mission_set_current_t)),
+            new message_info(44, "MISSION_COUNT", 221, typeof(mavlink_mission_count_t)),
+            new message_info(45, "MISSION_CLEAR_ALL", 232, typeof(mavlink_mission_clear_all_t)),
             new message_info(46, "MISSION_ITEM_REACHED", 11, typeof(mavlink_mission_item_reached_t)),
             new message_info(47, "MISSION_ACK", 153, typeof(mavlink_mission_ack_t)),
+            new message_info(51, "MISSION_REQUEST_INT", 196, typeof(mavlink_mission_request_int_t)),
             new message_info(66, "REQUEST_DATA_STREAM", 148, typeof(mavlink_request_data_stream_t)),
             new message_info(73, "MISSION_ITEM_INT", 38, typeof(mavlink_mission_item_int_t)),
             new message_info(74, "VFR_HUD", 20, typeof(mavlink_vfr_hud_t)),
@@ -291,6 +299,37 @@ namespace MavnetCore.Mavlink
             public ushort seq;
             public byte target_system;
             public byte target_component;
+            [MavExt] public MAV_MISSION_TYPE mission_type;
+        }
+        /// <summary>MISSION_SET_CURRENT (41)</summary>
+        public class mavlink_mission_set_current_t
+        {
+            public byte target_system;
+            public byte target_component;
+            public ushort seq;
+        }
+        /// <summary>MISSION_COUNT (44)</summary>
+        public class mavlink_mission_count_t
+        {
+            public byte target_system;
+            public byte target_component;
+            public ushort count;
+            [MavExt] public MAV_MISSION_TYPE mission_type;
+            [MavExt] public uint opaque_id;
+        }
+        /// <summary>MISSION_CLEAR_ALL (45)</summary>
+        public class mavlink_mission_clear_all_t
+        {
+            public byte target_system;
+            public byte target_component;
+            [MavExt] public MAV_MISSION_TYPE mission_type;
+        }
+        /// <summary>MISSION_REQUEST_INT (51)</summary>
+        public class mavlink_mission_request_int_t
+        {
+            public byte target_system;
+            public byte target_component;
+            public ushort seq;
             [MavExt] public MAV_MISSION_TYPE mission_type;
         }
         /// <summary>MISSION_ITEM_REACHED (46)</summary>

@@ -17,7 +17,7 @@ public class SensorManager
 
     private System.Timers.Timer SensorStateTimer;
     private readonly Dictionary<int, ISensor> sensors = new();
-    private static int NextCompId = 25; // start at 25 simply as a way to make it apparent that component ID and payload ID are different.
+    private int NextCompId = 25; // start at 25 simply as a way to make it apparent that component ID and payload ID are different.
     private bool _initialized;
 
     private SensorManager()
@@ -64,7 +64,6 @@ public class SensorManager
     {
         try
         {
-            SensorManager mgr = GetInstance();
             lock (_padlock)
             {
                 foreach (KeyValuePair<int, ISensor> item in sensors)
@@ -84,7 +83,7 @@ public class SensorManager
         }
         finally
         {
-            SensorStateTimer.Enabled = true;
+            if (_instance == this) { SensorStateTimer.Enabled = true; } // not after ShutdownSensors disposed it
         }
     }
 
@@ -218,7 +217,7 @@ public class SensorManager
                 {
                     try
                     {
-                        switch (topic.ToUpper())
+                        switch (topic.Trim().ToUpper())
                         {
                             case "GRIPPER": AddSensor(new GripperPayload(compId)); break;
                             case "SWITCH": AddSensor(new SwitchSensor(compId)); break;
@@ -228,6 +227,8 @@ public class SensorManager
                             case "FLOW": AddSensor(new FlowSensor(compId)); break;
                             case "BATTERY": AddSensor(new BatterySensor(compId)); break;
                             case "GIMBAL": AddSensor(new GimbalSensor(compId)); break;
+                            case "SUPERVOLO": AddSensor(new SuperVoloSensor(compId)); break;
+                            case "PRIVERIO": AddSensor(new PRIVERIOSensor(compId)); break;
                             default:
                                 throw new Exception(String.Format("Could not find sensor {0}", topic));
                         }

@@ -23,10 +23,10 @@ public class SuperVoloSensor : ISensor
             throw new Exception("SuperVoloSensor missing serial number!");
         }
 
-        ParamDictionary.Add("BATTERY_VOLTAGE", new(key: "BATTERY_VOLTAGE", value: 0, valuetype: default));
-        ParamDictionary.Add("BATTERY_SOC", new(key: "BATTERY_SOC", value: 0, valuetype: default));
-        ParamDictionary.Add("BATTERY_CONSUMED", new(key: "BATTERY_CONSUMED", value: 0, valuetype: default));
-        ParamDictionary.Add("FUEL_LEVEL", new(key: "FUEL_LEVEL", value: 0, valuetype: default));
+        ParamDictionary.Add("BATTERY_VOLTAGE", new(key: "BATTERY_VOLTAGE", _value: 0, _type: default));
+        ParamDictionary.Add("BATTERY_SOC", new(key: "BATTERY_SOC", _value: 0, _type: default));
+        ParamDictionary.Add("BATTERY_CONSUMED", new(key: "BATTERY_CONSUMED", _value: 0, _type: default));
+        ParamDictionary.Add("FUEL_LEVEL", new(key: "FUEL_LEVEL", _value: 0, _type: default));
     }
 
     public override Boolean Initialize()

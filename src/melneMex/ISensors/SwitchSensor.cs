@@ -22,7 +22,7 @@ class SwitchSensor : ISensor
         SerialNumber = mavnetConfig.GetInstance().GetConfigString("Sensor_Serial_Number_Switch", "EMPTY");
 
         State = false;
-        ParamDictionary.Add("STATUS", new(key: "STATUS", inHash: false, value: (byte)0, valuetype: default));
+        ParamDictionary.Add("STATUS", new(key: "STATUS", _inHash: false, _value: (byte)0, _type: default));
     }
 
     public override Boolean Initialize()

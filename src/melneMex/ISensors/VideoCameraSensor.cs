@@ -28,7 +28,7 @@ public class VideoCameraSensor : ISensor
         }
 
         IsCameraActive = false;
-        ParamDictionary.Add(StatusKey, new(key: StatusKey, value: (byte)0, valuetype: default, inHash: false));
+        ParamDictionary.Add(StatusKey, new(key: StatusKey, _value: (byte)0, _type: default, _inHash: false));
     }
 
     public override Boolean Initialize()

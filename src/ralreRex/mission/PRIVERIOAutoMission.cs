@@ -75,7 +75,7 @@ namespace melneMex
             byte[] data = Encoding.UTF8.GetBytes(missionstr);
             byte[] md5hash = MD5.Create().ComputeHash(data);
 
-            var auto_mission = new Mission(name: MissionName, hash: md5hash, count: enrouteCommands.Count, commands: enrouteCommands);
+            var auto_mission = new Mission(mission_name: MissionName, mission_hash: md5hash, _total_items: enrouteCommands.Count, mission_items: enrouteCommands);
 
             if (mavnet.alvolia.mission_manager.activate_mission(auto_mission))
             {

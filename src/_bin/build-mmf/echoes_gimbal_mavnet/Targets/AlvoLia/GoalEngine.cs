@@ -571,7 +571,7 @@ namespace melneMex
                     clear_inflight_commands();
                     if (!GCSPassthru)
                     {
-                        if (arc_system.alvolia.apm_mission_manager.current_state != MissionManager.State.Idle)
+                        if (arc_system.alvolia.apm_mission_manager.current_state != APMMissionState.CLEAR)
                         {
                             arc_system.set_mode_("AUTO");
                         }
@@ -957,7 +957,7 @@ namespace melneMex
                         var ex = Mavnet.GetInstance().alvolia.mission_executor;
 
                         //if the mission manager is busy, we wait. We want to do nothing until the FCU has heard us
-                        if (Mavnet.GetInstance().alvolia.apm_mission_manager.current_state != MissionManager.State.Idle)
+                        if (Mavnet.GetInstance().alvolia.apm_mission_manager.current_state != APMMissionState.CLEAR)
                         {
                             return;
                         }

@@ -1,0 +1,151 @@
+using System.Drawing;
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using MavnetServer;
+using melneMex;
+using NLog.Targets;
+using WorkflowCore.Persistence.Sqlite;
+using Xunit;
+
+namespace melneMex.Tests
+{
+    /// <summary>
+    /// The image jobs (upload_image, upload_procimage_dir, work) through the workflow host WorkflowManager builds,
+    /// against the MavNet server stand-in. Runs in a scratch working directory (appsettings.json, workflows.db).
+    /// </summary>
+    public class ImageTests
+    {
+        static readonly string Images = Path.Combine(AppContext.BaseDirectory, "data", "images");
+        static readonly Lazy<MavnetServerStub> Env = new(Setup);
+        static MavnetServerStub Server => Env.Value;
+
+        static MavnetServerStub Setup()
+        {
+            string work = Path.Combine(Path.GetTempPath(), "melneMex-imagetests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            int port;
+            using (var l = new TcpListener(IPAddress.Loopback, 0)) { l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; }
+            var settings = new Dictionary<string, string>
+            {
+                ["SERVER_ADDRESS"] = $"http://127.0.0.1:{port}", ["SERIAL_NUMBER"] = "IMGTEST-1", ["DEVICE_TOKEN"] = "token",
+                ["CallSign"] = "IMGTEST", ["CommGroup"] = "GRP",
+                ["PRIVERIO_DockerShare"] = Path.Combine(work, "container"), ["PRIVERIO_ProcessedImgDir"] = Path.Combine(work, "processed"),
+            };
+            File.WriteAllText(Path.Combine(work, "appsettings.json"), Newtonsoft.Json.JsonConvert.SerializeObject(settings));
+            foreach (var conf in new[] { "melneMex.conf", "mavnet.conf", "video.conf" }) File.WriteAllText(Path.Combine(work, conf), "");
+            Directory.SetCurrentDirectory(work);
+            foreach (var kv in settings) mavnetConfig.GetInstance().appConfig[kv.Key] = kv.Value; // if another test made it first
+
+            var server = new MavnetServerStub($"http://127.0.0.1:{port}/", Path.Combine(work, "server"));
+            server.Start();
+            return server;
+        }
+
+        static ImgUploadObject UploadOf(string image) => new ImgUploadObject
+        {
+            Name = "CAMTST_" + Path.GetFileName(image), Mission = "cam test", Notes = "cam test", AnnotationColor = Color.Blue,
+            ImageFile = image, UsePosition = false, Upload = true, Exit = false,
+        };
+
+        static PutFileRecord WaitForUpload(string name, int seconds)
+        {
+            for (int i = 0; i < seconds * 10; i++)
+            {
+                var put = Server.PutFiles.FirstOrDefault(p => p.Fields.GetValueOrDefault("AnnotationName") == name);
+                if (put != null) return put;
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        [Fact]
+        public void UploadedImageReachesServerWithItsPosition()
+        {
+            _ = Server;
+            string image = Path.Combine(Images, "P0430049.JPG");
+            var data = UploadOf(image);
+
+            WorkflowManager.GetInstance().host.StartWorkflow("ImgUploadWorkflow_Id", 1, data).Wait();
+
+            var put = WaitForUpload(data.Name, 20);
+            Assert.NotNull(put);
+            Assert.Equal("P0430049.JPG", put.FileName);
+            Assert.Equal(36.1012, double.Parse(put.Fields["Lat"], CultureInfo.InvariantCulture), 4);
+            Assert.Equal(-84.2021, double.Parse(put.Fields["Lon"], CultureInfo.InvariantCulture), 4);
+            Assert.Equal(new FileInfo(image).Length, put.Size);
+            Assert.StartsWith("2024-04-30T", put.Fields["DateTime"]); // when it was taken (DateTimeOriginal), not when it was read
+        }
+
+        [Fact]
+        public void YoloLabelGivesGroundPositionNearTheImageForANadirCamera()
+        {
+            _ = Server;
+            var results = new PRIVERIO_Results(new FileInfo(Path.Combine(Images, "labels", "P0430048.txt")));
+            Assert.True(new ReadImageExif().ReadGeoTag(Path.Combine(Images, "P0430048.JPG"), out mavnetImagePosition camera));
+
+            Assert.Equal(2, results.items.Count);
+            var centre = results.items[0].GetAnnotation(camera);   // detection at the image centre
+            var offCentre = results.items[1].GetAnnotation(camera); // 0.6, 0.4: right of and above the centre
+            Assert.Equal("GRP-P0430048-0", centre.Name);
+            Assert.Equal("FF0000", offCentre.Color); // class 1: damaged pole
+
+            // 30 m above ground, looking straight down: the centre pixel is under the camera, the other a few metres off
+            Assert.True(centre.Position.GetDistanceTo(camera) < 2.0, $"centre {centre.Position} camera {camera}");
+            double d = offCentre.Position.GetDistanceTo(camera);
+            Assert.InRange(d, 2.0, 10.0);
+            Assert.True(offCentre.Position.Latitude > camera.Latitude && offCentre.Position.Longitude > camera.Longitude); // north-east, course 0
+        }
+
+        [Fact]
+        public void ImageDirectoryWithoutLabelsIsRefused()
+        {
+            _ = Server;
+            string dir = Path.Combine(Path.GetTempPath(), "melneMex-nolabels-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(Images, "P0430048.JPG"), Path.Combine(dir, "P0430048.JPG"));
+            File.Copy(Path.Combine(Images, "labels", "P0430048.txt"), Path.Combine(dir, "P0430048.txt")); // beside, not in labels/
+
+            var memory = new MemoryTarget("imagetests") { Layout = "${message}" };
+            var config = NLog.LogManager.Configuration ?? new NLog.Config.LoggingConfiguration();
+            config.AddRuleForAllLevels(memory);
+            NLog.LogManager.Configuration = config;
+            var console = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                Program.UploadProcessedImageDirectory(new FileInfo("melneMex.conf"), new FileInfo("mavnet.conf"), new FileInfo("video.conf"), dir, "Mavnet");
+            }
+            finally { Console.SetOut(stdout); }
+
+            Assert.Contains("Labels directory is missing!", memory.Logs);
+            Assert.DoesNotContain("Computed Position", console.ToString());
+        }
+
+        [Fact]
+        public void WorkflowLeftQueuedByOneHostIsFinishedByTheNext()
+        {
+            _ = Server;
+            string image = Path.Combine(Images, "P0430048.JPG");
+            var data = UploadOf(image);
+            data.Name = "QUEUED_" + Guid.NewGuid().ToString("N");
+
+            // the first run stops before it gets to the workflow it has just queued
+            var firstHost = WorkflowManager.GetInstance().host;
+            WorkflowManager.Shutdown();
+            string id = firstHost.StartWorkflow("ImgUploadWorkflow_Id", 1, data).Result;
+            Assert.Null(WaitForUpload(data.Name, 2));
+
+            // `work`: the next run starts the host, which continues the workflow from workflows.db
+            WorkflowManager.GetInstance();
+            var put = WaitForUpload(data.Name, 30);
+            Assert.NotNull(put);
+            Assert.Equal(36.1, double.Parse(put.Fields["Lat"], CultureInfo.InvariantCulture), 4);
+
+            var store = new SqlitePersistenceProvider($"Data Source={WorkflowManager.DbFile}", false);
+            for (int i = 0; i < 50 && store.GetWorkflowInstance(id).Result.Status != WorkflowCore.Models.WorkflowStatus.Complete; i++) Thread.Sleep(100);
+            Assert.Equal(WorkflowCore.Models.WorkflowStatus.Complete, store.GetWorkflowInstance(id).Result.Status);
+        }
+    }
+}
