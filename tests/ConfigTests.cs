@@ -17,7 +17,7 @@ public class ConfigTests
         Assert.Equal("Override-7", config.appConfig["CallSign"]);
         Assert.Equal("simulator", config.GetConfigString("FlightPlatform"));
         Assert.Equal(14551, config.GetConfigInteger("FMU_SERIAL"));      // from melneMex.conf
-        Assert.Equal("MMX-0001", config.appConfig["SERIAL_NUMBER"]);  // from appsettings.json
+        Assert.Equal("254", config.appConfig["melneMexGCSId"]);  // from appsettings.json
 
         config.UpdateConfig("CellStateInterval", 7000);
         var fresh = new ConfigurationBuilder().SetBasePath(TestEnvironment.Folder).AddJsonFile("appsettings.json").Build();

@@ -21,6 +21,14 @@ public class StartTests
         return peer;
     }
 
+    // the next datagram equal to the expected one; other traffic of the program (heartbeats) is passed over
+    static IPEndPoint ReceiveThe(UdpClient c, byte[] expected)
+    {
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        while (!c.Receive(ref from).SequenceEqual(expected)) { }
+        return from;
+    }
+
     static int Port(UdpClient c) => ((IPEndPoint)c.Client.LocalEndPoint).Port;
 
     static int FreePort()
@@ -75,14 +83,11 @@ public class StartTests
         var (fmu, gcs, fmuPort) = StartRelay();
         var heartbeat = Heartbeat();
         fmu.Send(heartbeat, new IPEndPoint(IPAddress.Loopback, fmuPort));
-        var from = new IPEndPoint(IPAddress.Any, 0);
-        Assert.Equal(heartbeat, gcs.Receive(ref from));
+        var relay = ReceiveThe(gcs, heartbeat);
 
         var fromGcs = Heartbeat(255);
-        gcs.Send(fromGcs, from);
-        var back = new IPEndPoint(IPAddress.Any, 0);
-        Assert.Equal(fromGcs, fmu.Receive(ref back));
-        Assert.Equal(fmuPort, back.Port);
+        gcs.Send(fromGcs, relay);
+        Assert.Equal(fmuPort, ReceiveThe(fmu, fromGcs).Port);
     }
 
     [Fact]
@@ -96,17 +101,17 @@ public class StartTests
         backup.Client.ReceiveTimeout = 1500;
         mavnetConfig.GetInstance().appConfig["TELEM_BACKUP"] = iface.Name + ",127.0.0.1:" + Port(backup);
         Program.Start_TELEM_BACKUP_Interface();
-        var from = new IPEndPoint(IPAddress.Any, 0);
         try
         {
-            fmu.Send(Heartbeat(), new IPEndPoint(IPAddress.Loopback, fmuPort));
-            gcs.Receive(ref from);
-            backup.Receive(ref from);   // all links carry it
+            var heartbeat = Heartbeat(7);
+            fmu.Send(heartbeat, new IPEndPoint(IPAddress.Loopback, fmuPort));
+            ReceiveThe(gcs, heartbeat);
+            ReceiveThe(backup, heartbeat);   // all links carry it
 
             SetStreaming("LOS_ONLY");
-            fmu.Send(Heartbeat(), new IPEndPoint(IPAddress.Loopback, fmuPort));
-            gcs.Receive(ref from);
-            Assert.Throws<SocketException>(() => backup.Receive(ref from));
+            fmu.Send(heartbeat, new IPEndPoint(IPAddress.Loopback, fmuPort));
+            ReceiveThe(gcs, heartbeat);
+            Assert.Throws<SocketException>(() => ReceiveThe(backup, heartbeat));
         }
         finally
         {

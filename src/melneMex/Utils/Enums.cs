@@ -114,20 +114,21 @@ public enum GripperState
 // camera commands of the NV gimbal, sent as DO_DIGICAM_CONTROL param1
 public enum NvCommands
 {
-    Take_Snapshot = 0,
-    Set_Sensor = 1,
-    Set_FOV = 2,
-    Set_Laser = 3,
-    Set_Rec_State = 4,
+    Take_Snapshot = 1,
+    Set_Rec_State = 2,
+    Set_Sensor = 3,
+    Set_FOV = 4,
+    Set_Laser = 19,
 }
 
+// the NV gimbal's system modes (GimbalSensor.set_gimbal_mode sends Stow 0, GRR 6, Nadir 9)
 public enum NvSystemModes
 {
-    Stow,
-    Pilot,
-    Nadir,
-    GRR,
-    PTC,
+    Stow = 0,
+    Pilot = 1,
+    GRR = 6,
+    Nadir = 9,
+    PTC = 12,
 }
 
 public enum Batteries
