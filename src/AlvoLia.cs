@@ -160,7 +160,7 @@ namespace melneMex
                         var mission_reached = msg.payload as mavlink_mission_item_reached_t;
                         Mavnet.GetInstance().alvolia.apm_mission_manager.Process_mission_reached(mission_reached);
                     }
-                    if (msg.payload is mavlink_mission_request_t)
+                    if (msg.payload is mavlink_mission_request_t || msg.payload is mavlink_mission_request_int_t)
                     {
                         this.process_mission_request(msg);
                     }
@@ -260,6 +260,10 @@ namespace melneMex
                                     }
                                     break;
                                 }
+                        }
+                        if (param_updated)
+                        {
+                            this.arc_system.WriteParameters();
                         }
                     }
                     // Communication Config
@@ -391,6 +395,13 @@ namespace melneMex
         /// <param name="msg">MAVLink mavlink_mission_request_t msg</param>
         private void process_mission_request(MavnetMessage msg)
         {
+            if (msg.payload is mavlink_mission_request_int_t request_int)
+            {
+                if (request_int.target_system == this.mavnet.melneMexGCSId)
+                    apm_mission_manager.Process_mission_request(request_int);
+                return;
+            }
+
             var request = msg.payload as mavlink_mission_request_t;
             if (request.target_system != this.mavnet.melneMexGCSId)
             {
@@ -446,8 +457,8 @@ namespace melneMex
                             break;
                         case 1:
                         case 255:
-                            this.mavnet.cellular_state_interval = (int)(arc_command.param2 * 0.001);
-                            this.mavnet.satellite_state_interval = (int)(arc_command.param3 * 0.001);
+                            this.mavnet.cellular_state_interval = arc_command.param2; // ms, as Mavnet keeps them
+                            this.mavnet.satellite_state_interval = arc_command.param3;
                             break;
                         default:
                             this.log.Warn("Unknown parameter to SET_INTERVAL Message");

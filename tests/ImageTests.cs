@@ -12,51 +12,30 @@ namespace melneMex.Tests
 {
     /// <summary>
     /// The image jobs (upload_image, upload_procimage_dir, work) through the workflow host WorkflowManager builds,
-    /// against the MavNet server stand-in. Runs in a scratch working directory (appsettings.json, workflows.db).
+    /// against the MavNet server stand-in at SERVER_ADDRESS, in the tests' working folder (workflows.db is kept there).
     /// </summary>
     public class ImageTests
     {
-        static readonly string Images = Path.Combine(AppContext.BaseDirectory, "data", "images");
-        static readonly Lazy<MavnetServerStub> Env = new(Setup);
-        static MavnetServerStub Server => Env.Value;
+        static readonly string Images = TestEnvironment.DataFile("images");
 
-        static MavnetServerStub Setup()
+        static MavnetServerStub StartServer()
         {
-            string work = Path.Combine(Path.GetTempPath(), "melneMex-imagetests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            int port;
-            using (var l = new TcpListener(IPAddress.Loopback, 0)) { l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; }
-            var settings = new Dictionary<string, string>
-            {
-                ["SERVER_ADDRESS"] = $"http://127.0.0.1:{port}", ["SERIAL_NUMBER"] = "IMGTEST-1", ["DEVICE_TOKEN"] = "token",
-                ["CallSign"] = "IMGTEST", ["CommGroup"] = "GRP",
-                ["PRIVERIO_DockerShare"] = Path.Combine(work, "container"), ["PRIVERIO_ProcessedImgDir"] = Path.Combine(work, "processed"),
-            };
-            File.WriteAllText(Path.Combine(work, "appsettings.json"), Newtonsoft.Json.JsonConvert.SerializeObject(settings));
-            foreach (var conf in new[] { "melneMex.conf", "mavnet.conf", "video.conf" }) File.WriteAllText(Path.Combine(work, conf), "");
-            Directory.SetCurrentDirectory(work);
-            foreach (var kv in settings) mavnetConfig.GetInstance().appConfig[kv.Key] = kv.Value; // if another test made it first
-
-            var server = new MavnetServerStub($"http://127.0.0.1:{port}/", Path.Combine(work, "server"));
+            var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
             server.Start();
             return server;
         }
 
         static ImgUploadObject UploadOf(string image) => new ImgUploadObject
         {
-            Name = "CAMTST_" + Path.GetFileName(image), Mission = "cam test", Notes = "cam test", AnnotationColor = Color.Blue,
+            Name = "CAMTST_" + Guid.NewGuid().ToString("N"), Mission = "cam test", Notes = "cam test", AnnotationColor = Color.Blue,
             ImageFile = image, UsePosition = false, Upload = true, Exit = false,
         };
 
-        static PutFileRecord WaitForUpload(string name, int seconds)
+        static PutFileRecord WaitForUpload(MavnetServerStub server, string name, int seconds)
         {
-            for (int i = 0; i < seconds * 10; i++)
-            {
-                var put = Server.PutFiles.FirstOrDefault(p => p.Fields.GetValueOrDefault("AnnotationName") == name);
-                if (put != null) return put;
-                Thread.Sleep(100);
-            }
-            return null;
+            PutFileRecord put = null;
+            SpinWait.SpinUntil(() => (put = server.PutFiles.FirstOrDefault(p => p.Fields.GetValueOrDefault("AnnotationName") == name)) != null, seconds * 1000);
+            return put;
         }
 
         [Fact]

@@ -273,6 +273,11 @@ namespace melneMex
             return null;
         }
 
+        public override void SendState()
+        {
+            get_sensor_message();   // no MavNet state message for the gimbal: only log its reports
+        }
+
         public override byte[] get_sensor_param()
         {
             return null;

@@ -362,7 +362,7 @@ namespace melneMex
             if (!ArduParams["FS_BATT_ENABLE"].IsEqual(param.fs_batt_enable))
                 set_parameter("BATT_FS_LOW_ACT", param.fs_batt_enable, MAVLink.MAV_PARAM_TYPE.INT8);
 
-            if (!ArduParams["FS_BATT_VOLTAGE"].IsEqual((float)(param.fs_batt_voltage * 0.001)))
+            if (!ArduParams["FS_BATT_VOLTAGE"].IsEqual(param.fs_batt_voltage)) // mV, as kept
                 set_parameter("BATT_LOW_VOLT", (float)(param.fs_batt_voltage * 0.001), MAVLink.MAV_PARAM_TYPE.REAL32);
 
             if (!ArduParams["FENCE_ENABLE"].IsEqual(param.fence_enable))
@@ -382,7 +382,8 @@ namespace melneMex
                 alvolia.goal_engine.goal.speed = (int)(param.wpnav_speed / 10f);
             }
 
-            ArduParams["FS_EKF_ACTION"].IsEqual(param.fs_ekf_action);
+            if (!ArduParams["FS_EKF_ACTION"].IsEqual(param.fs_ekf_action))
+                set_parameter("FS_EKF_ACTION", param.fs_ekf_action, MAVLink.MAV_PARAM_TYPE.INT8);
             ArduParams["BATT_NUM_CELLS"].value = param.batt_num_cells;
             ArduParams["MAVLINK_ENABLE"].value = param.mavlink_enable;
 

@@ -963,7 +963,7 @@ new MAVLink.mavlink_command_long_t()
                         param4 = 0,
                         x = _points[i].LatitudeScaled(),
                         y = _points[i].LongitudeScaled(),
-                        z = _points[i].AltitudeScaled(),
+                        z = _points[i].alt, // m
                         mission_type = MAV_MISSION_TYPE.RALLY
                     };
                     wpl.Add(item);

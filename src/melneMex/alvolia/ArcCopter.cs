@@ -454,7 +454,7 @@ namespace melneMex
                 this.set_parameter("BATT_FS_LOW_ACT", param.fs_batt_enable, MAV_PARAM_TYPE.INT8);
             }
 
-            if (this.ArduParams["FS_BATT_VOLTAGE"].IsEqual((float)(param.fs_batt_voltage * 0.001)) == false)
+            if (this.ArduParams["FS_BATT_VOLTAGE"].IsEqual(param.fs_batt_voltage) == false) // mV, as kept
             {
                 this.set_parameter("BATT_LOW_VOLT", (float)(param.fs_batt_voltage * 0.001), MAV_PARAM_TYPE.REAL32);
             }

@@ -1245,12 +1245,15 @@ namespace melneMex
         }
 
 
+        // modes the goal engine puts the vehicle in (or follows when the FMU takes them itself); armed in any other mode, a pilot has it
+        static readonly string[] goal_engine_modes = { "GUIDED", "AUTO", "RTL", "LAND", "QRTL", "BRAKE", "HOLD" };
+
         public bool is_in_manual_override
         {
             get
             {
                 var mode = arc_system.mode;
-                return true;
+                return arc_system.is_armed && !goal_engine_modes.Contains(mode);
             }
         }
 
