@@ -574,6 +574,7 @@ namespace melneMex
                     logger.Info("Starting FMU Interface");
                     logger.Info("FMU Connected=false");
                     Start_FMU_Interface();
+                    SensorManager.GetInstance();
                 }
                 catch (Exception e)
                 {

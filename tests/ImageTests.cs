@@ -1,7 +1,5 @@
 using System.Drawing;
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using MavnetServer;
 using melneMex;
 using NLog.Targets;
@@ -41,49 +39,53 @@ namespace melneMex.Tests
         [Fact]
         public void UploadedImageReachesServerWithItsPosition()
         {
-            _ = Server;
             string image = Path.Combine(Images, "P0430049.JPG");
             var data = UploadOf(image);
+            var server = StartServer();
+            try
+            {
+                WorkflowManager.GetInstance().host.StartWorkflow("ImgUploadWorkflow_Id", 1, data).Wait();
 
-            WorkflowManager.GetInstance().host.StartWorkflow("ImgUploadWorkflow_Id", 1, data).Wait();
-
-            var put = WaitForUpload(data.Name, 20);
-            Assert.NotNull(put);
-            Assert.Equal("P0430049.JPG", put.FileName);
-            Assert.Equal(36.1012, double.Parse(put.Fields["Lat"], CultureInfo.InvariantCulture), 4);
-            Assert.Equal(-84.2021, double.Parse(put.Fields["Lon"], CultureInfo.InvariantCulture), 4);
-            Assert.Equal(new FileInfo(image).Length, put.Size);
-            Assert.StartsWith("2024-04-30T", put.Fields["DateTime"]); // when it was taken (DateTimeOriginal), not when it was read
+                var put = WaitForUpload(server, data.Name, 20);
+                Assert.NotNull(put);
+                Assert.Equal("P0430049.JPG", put.FileName);
+                Assert.Equal(36.1012, double.Parse(put.Fields["Lat"], CultureInfo.InvariantCulture), 4);
+                Assert.Equal(-84.2021, double.Parse(put.Fields["Lon"], CultureInfo.InvariantCulture), 4);
+                Assert.Equal(new FileInfo(image).Length, put.Size);
+                Assert.StartsWith("2024-04-30T", put.Fields["DateTime"]); // when it was taken (DateTimeOriginal), not when it was read
+            }
+            finally
+            {
+                server.Stop();
+                WorkflowManager.Shutdown();
+            }
         }
 
         [Fact]
         public void YoloLabelGivesGroundPositionNearTheImageForANadirCamera()
         {
-            _ = Server;
             var results = new PRIVERIO_Results(new FileInfo(Path.Combine(Images, "labels", "P0430048.txt")));
             Assert.True(new ReadImageExif().ReadGeoTag(Path.Combine(Images, "P0430048.JPG"), out mavnetImagePosition camera));
 
             Assert.Equal(2, results.items.Count);
             var centre = results.items[0].GetAnnotation(camera);   // detection at the image centre
             var offCentre = results.items[1].GetAnnotation(camera); // 0.6, 0.4: right of and above the centre
-            Assert.Equal("GRP-P0430048-0", centre.Name);
+            Assert.Equal(mavnetConfig.GetInstance().appConfig["CommGroup"] + "-P0430048-0", centre.Name);
             Assert.Equal("FF0000", offCentre.Color); // class 1: damaged pole
 
             // 30 m above ground, looking straight down: the centre pixel is under the camera, the other a few metres off
             Assert.True(centre.Position.GetDistanceTo(camera) < 2.0, $"centre {centre.Position} camera {camera}");
-            double d = offCentre.Position.GetDistanceTo(camera);
-            Assert.InRange(d, 2.0, 10.0);
+            Assert.InRange(offCentre.Position.GetDistanceTo(camera), 2.0, 10.0);
             Assert.True(offCentre.Position.Latitude > camera.Latitude && offCentre.Position.Longitude > camera.Longitude); // north-east, course 0
         }
 
         [Fact]
         public void ImageDirectoryWithoutLabelsIsRefused()
         {
-            _ = Server;
-            string dir = Path.Combine(Path.GetTempPath(), "melneMex-nolabels-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(TestEnvironment.Folder, "nolabels");
             Directory.CreateDirectory(dir);
-            File.Copy(Path.Combine(Images, "P0430048.JPG"), Path.Combine(dir, "P0430048.JPG"));
-            File.Copy(Path.Combine(Images, "labels", "P0430048.txt"), Path.Combine(dir, "P0430048.txt")); // beside, not in labels/
+            File.Copy(Path.Combine(Images, "P0430048.JPG"), Path.Combine(dir, "P0430048.JPG"), true);
+            File.Copy(Path.Combine(Images, "labels", "P0430048.txt"), Path.Combine(dir, "P0430048.txt"), true); // beside, not in labels/
 
             var memory = new MemoryTarget("imagetests") { Layout = "${message}" };
             var config = NLog.LogManager.Configuration ?? new NLog.Config.LoggingConfiguration();
@@ -96,7 +98,12 @@ namespace melneMex.Tests
             {
                 Program.UploadProcessedImageDirectory(new FileInfo("melneMex.conf"), new FileInfo("mavnet.conf"), new FileInfo("video.conf"), dir, "Mavnet");
             }
-            finally { Console.SetOut(stdout); }
+            finally
+            {
+                Console.SetOut(stdout);
+                config.RemoveTarget("imagetests");
+                NLog.LogManager.Configuration = config;
+            }
 
             Assert.Contains("Labels directory is missing!", memory.Logs);
             Assert.DoesNotContain("Computed Position", console.ToString());
@@ -105,26 +112,30 @@ namespace melneMex.Tests
         [Fact]
         public void WorkflowLeftQueuedByOneHostIsFinishedByTheNext()
         {
-            _ = Server;
-            string image = Path.Combine(Images, "P0430048.JPG");
-            var data = UploadOf(image);
-            data.Name = "QUEUED_" + Guid.NewGuid().ToString("N");
+            var data = UploadOf(Path.Combine(Images, "P0430048.JPG"));
+            var server = StartServer();
+            try
+            {
+                // the first run stops before it gets to the workflow it has just queued
+                var firstHost = WorkflowManager.GetInstance().host;
+                WorkflowManager.Shutdown();
+                string id = firstHost.StartWorkflow("ImgUploadWorkflow_Id", 1, data).Result;
+                Assert.Null(WaitForUpload(server, data.Name, 2));
 
-            // the first run stops before it gets to the workflow it has just queued
-            var firstHost = WorkflowManager.GetInstance().host;
-            WorkflowManager.Shutdown();
-            string id = firstHost.StartWorkflow("ImgUploadWorkflow_Id", 1, data).Result;
-            Assert.Null(WaitForUpload(data.Name, 2));
+                // `work`: the next run starts the host, which continues the workflow from workflows.db
+                WorkflowManager.GetInstance();
+                var put = WaitForUpload(server, data.Name, 30);
+                Assert.NotNull(put);
+                Assert.Equal(36.1, double.Parse(put.Fields["Lat"], CultureInfo.InvariantCulture), 4);
 
-            // `work`: the next run starts the host, which continues the workflow from workflows.db
-            WorkflowManager.GetInstance();
-            var put = WaitForUpload(data.Name, 30);
-            Assert.NotNull(put);
-            Assert.Equal(36.1, double.Parse(put.Fields["Lat"], CultureInfo.InvariantCulture), 4);
-
-            var store = new SqlitePersistenceProvider($"Data Source={WorkflowManager.DbFile}", false);
-            for (int i = 0; i < 50 && store.GetWorkflowInstance(id).Result.Status != WorkflowCore.Models.WorkflowStatus.Complete; i++) Thread.Sleep(100);
-            Assert.Equal(WorkflowCore.Models.WorkflowStatus.Complete, store.GetWorkflowInstance(id).Result.Status);
+                var store = new SqlitePersistenceProvider($"Data Source={WorkflowManager.DbFile}", false);
+                Assert.True(SpinWait.SpinUntil(() => store.GetWorkflowInstance(id).Result.Status == WorkflowCore.Models.WorkflowStatus.Complete, 5000));
+            }
+            finally
+            {
+                server.Stop();
+                WorkflowManager.Shutdown();
+            }
         }
     }
 }

@@ -108,7 +108,9 @@ public class VehicleTests : IDisposable
         Heartbeat(0);   // STABILIZE, disarmed
         Position();
 
-        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, Command(MAVNET_CMD.TAKEOFF, alvolia.command_sequence + 1) with { });
+        var takeoff_command = Command(MAVNET_CMD.TAKEOFF, alvolia.command_sequence + 1);
+        takeoff_command.param4 = 10000;  // mm
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, takeoff_command);
 
         Await<mavlink_command_long_t>(c => c.command == MAV_CMD.COMPONENT_ARM_DISARM && c.param1 == 1, 10000, () => { Heartbeat(0); Position(); });
         Assert.Contains(Sent<mavlink_set_mode_t>(), m => m.custom_mode == 4); // GUIDED
@@ -117,5 +119,128 @@ public class VehicleTests : IDisposable
         Position();
         var takeoff = Await<mavlink_command_long_t>(c => c.command == MAV_CMD.NAV_TAKEOFF);
         Assert.Equal(5f, takeoff.param7);  // TAKEOFF_ALTITUDE above the current height
+    }
+
+    [Fact]
+    public void Parameter_message_with_one_changed_value_sends_one_param_set_and_keeps_the_fmu_answer()
+    {
+        Heartbeat(0);
+        var p = alvolia.arc_system.ArduParams;
+        var param = new mavlink_mavnet_param_copter_t
+        {
+            target_system = (byte)mavnet.MySysID,
+            wp_radius = (ushort)p["WP_RADIUS"].value, fs_batt_enable = (byte)p["FS_BATT_ENABLE"].value,
+            fs_batt_voltage = (ushort)p["FS_BATT_VOLTAGE"].value, fence_enable = (byte)p["FENCE_ENABLE"].value,
+            fence_alt_max = (ushort)p["FENCE_ALT_MAX"].value, fence_radius = (ushort)p["FENCE_RADIUS"].value,
+            rtl_alt = (ushort)(p["RTL_ALT"].value + 1000), fs_thr_enable = (byte)p["FS_THR_ENABLE"].value,
+            wpnav_speed = (ushort)p["WPNAV_SPEED"].value, fs_ekf_action = (byte)p["FS_EKF_ACTION"].value,
+        };
+        var rtl_alt = param.rtl_alt;
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_PARAM_COPTER, param);
+
+        var set = Await<mavlink_param_set_t>(_ => true);
+        Thread.Sleep(300);
+        Assert.Single(Sent<mavlink_param_set_t>());
+        Assert.Equal(("RTL_ALT", (float)rtl_alt, FMU), (set.param_id, set.param_value, set.target_system));
+
+        FromFmu(MAVLINK_MSG_ID.PARAM_VALUE, new mavlink_param_value_t { param_id = "RTL_ALT", param_value = rtl_alt, param_type = set.param_type });
+        Assert.Equal((long)rtl_alt, mavnetConfig.GetInstance().GetConfigInteger("RTL_ALT"));
+    }
+
+    [Fact]
+    public void Transferred_mission_is_checked_and_its_two_rally_points_loaded_through_the_mission_protocol()
+    {
+        Heartbeat(0);
+        var items = new List<mavlink_mavnet_command_t>
+        {
+            new() { command = MAVNET_CMD.SET_RALLY_POINT, param5 = 473980000, param6 = 85460000, param7 = 30000 },
+            new() { command = MAVNET_CMD.SET_RALLY_POINT, param5 = 473990000, param6 = 85470000, param7 = 40000 },
+        };
+        var hash = MD5.HashData(Encoding.UTF8.GetBytes(MavnetCore.ArcCommands.missionToString("rally2", items)));
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_MISSION_TRANSFER, new mavlink_mavnet_mission_transfer_t
+        {
+            target_system = (byte)mavnet.MySysID, command_sequence = alvolia.command_sequence, transfer_direction = 0,
+            mission_parts = 2, mission_id = hash, mission_name = Encoding.ASCII.GetBytes("rally2".PadRight(16, '\0')),
+        });
+        for (int i = 0; i < items.Count; i++)
+        {
+            items[i].target_system = (byte)mavnet.MySysID;
+            items[i].mission_sequence = (ushort)(i + 1);
+            items[i].command_sequence = BitConverter.ToUInt32(hash, 0);
+            FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, items[i]);
+        }
+
+        var count = Await<mavlink_mission_count_t>(c => c.mission_type == MAV_MISSION_TYPE.RALLY);
+        Assert.Equal(2, count.count);
+        for (ushort seq = 0; seq < 2; seq++)
+        {
+            FromFmu(MAVLINK_MSG_ID.MISSION_REQUEST_INT, new mavlink_mission_request_int_t
+                { target_system = (byte)mavnet.melneMexGCSId, seq = seq, mission_type = MAV_MISSION_TYPE.RALLY });
+            var item = Await<mavlink_mission_item_int_t>(m => m.seq == seq && m.mission_type == MAV_MISSION_TYPE.RALLY);
+            Assert.Equal((items[seq].param5, items[seq].param6, items[seq].param7 / 1000f, MAV_CMD.NAV_RALLY_POINT),
+                (item.x, item.y, item.z, item.command));
+        }
+        Assert.Equal(APMMissionState.LOADING, alvolia.apm_mission_manager.current_state);
+        FromFmu(MAVLINK_MSG_ID.MISSION_ACK, new mavlink_mission_ack_t
+            { target_system = (byte)mavnet.melneMexGCSId, type = MAV_MISSION_RESULT.MAV_MISSION_ACCEPTED, mission_type = MAV_MISSION_TYPE.RALLY });
+
+        Assert.Equal(APMMissionState.CLEAR, alvolia.apm_mission_manager.current_state);
+        Assert.Equal("rally2", alvolia.mission_manager.active_mission.name);
+        Assert.Contains(Sent<mavlink_param_set_t>(), s => s.param_id == "RALLY_TOTAL" && s.param_value == 2);
+    }
+
+    [Fact]
+    public void Command_with_a_stale_command_sequence_is_refused()
+    {
+        Heartbeat(0);
+        var current = alvolia.command_sequence;
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, Command(MAVNET_CMD.PAUSE, current));
+        Thread.Sleep(300);
+        Assert.False(alvolia.goal_engine.goal.pause);
+        Assert.Empty(Sent<mavlink_set_mode_t>());
+        Assert.Equal(current, alvolia.command_sequence);
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, Command(MAVNET_CMD.PAUSE, current + 1));
+        Assert.True(alvolia.goal_engine.goal.pause);
+        Await<mavlink_set_mode_t>(m => m.custom_mode == 17);  // BRAKE
+    }
+
+    [Fact]
+    public void Targeted_land_uploads_a_mission_behind_the_home_item_and_switches_to_auto_when_accepted()
+    {
+        Heartbeat(4, armed: true);   // flying in GUIDED
+        FromFmu(MAVLINK_MSG_ID.GLOBAL_POSITION_INT,
+            new mavlink_global_position_int_t { lat = 473977420, lon = 85455940, alt = 508000, relative_alt = 20000 });
+        var land = Command(MAVNET_CMD.LAND, alvolia.command_sequence + 1);
+        (land.param5, land.param6) = (473980000, 85460000);
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, land);
+
+        Assert.Equal(3, Await<mavlink_mission_count_t>(c => c.mission_type == MAV_MISSION_TYPE.MISSION).count);
+        for (ushort seq = 0; seq < 3; seq++)
+            FromFmu(MAVLINK_MSG_ID.MISSION_REQUEST, new mavlink_mission_request_t { target_system = (byte)mavnet.melneMexGCSId, seq = seq });
+        var landing = Await<mavlink_mission_item_int_t>(m => m.seq == 2);
+        Assert.Equal((MAV_CMD.NAV_LAND, 473980000, 85460000), (landing.command, landing.x, landing.y));
+        Assert.Equal(20f, Await<mavlink_mission_item_int_t>(m => m.seq == 1 && m.command == MAV_CMD.NAV_WAYPOINT).z);
+        Assert.Empty(Sent<mavlink_set_mode_t>(m => m.custom_mode == 3));
+
+        FromFmu(MAVLINK_MSG_ID.MISSION_ACK, new mavlink_mission_ack_t { target_system = (byte)mavnet.melneMexGCSId });
+        Await<mavlink_set_mode_t>(m => m.custom_mode == 3);  // AUTO
+    }
+
+    [Fact]
+    public void Commands_are_ignored_while_a_pilot_flies_in_a_mode_the_goal_engine_does_not_command()
+    {
+        Heartbeat(5, armed: true);   // LOITER
+        Position();
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, Command(MAVNET_CMD.PAUSE, alvolia.command_sequence + 1));
+
+        Thread.Sleep(300);
+        Assert.False(alvolia.goal_engine.goal.pause);
+        Assert.Empty(Sent<mavlink_set_mode_t>());
     }
 }

@@ -818,6 +818,7 @@ namespace melneMex
                 {
                     case mavlink_command_long_t _:
                     case mavlink_command_ack_t _:
+                    case mavlink_system_time_t _:
                         break;
                     case mavlink_heartbeat_t heartbeat:
                         log.Debug("Gimbal HeartBeat Recv: Type:{0} Status:{1}", heartbeat.type, heartbeat.system_status);

@@ -134,6 +134,7 @@ public class SensorManager
             "Sensor_Serial_Number_ISSMS",
             "Sensor_Serial_Number_VideoCamera",
             "Sensor_Serial_Number_Switch",
+            "Sensor_Serial_Number_SuperVolo",
             "Sensor_Serial_Number_CameraGimbal"
         };
 

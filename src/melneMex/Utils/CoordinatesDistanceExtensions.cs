@@ -18,7 +18,7 @@ public static class CoordinatesDistanceExtensions
         double dist =
             Math.Sin(baseRad) * Math.Sin(targetRad) + Math.Cos(baseRad) *
             Math.Cos(targetRad) * Math.Cos(thetaRad);
-        dist = Math.Acos(dist);
+        dist = Math.Acos(Math.Min(1.0, dist)); // rounding can pass 1 for the same point
 
         dist = dist * 180 / Math.PI;
         dist = dist * 60 * 1.1515;
@@ -39,7 +39,7 @@ public static class CoordinatesDistanceExtensions
         //Calculating the new latitude
         double lat2 = Math.Asin(Math.Sin(lat1) * Math.Cos(distance / radius) + Math.Cos(lat1) * Math.Sin(distance / radius) * Math.Cos(brng));
 
-        double dLon = Math.Atan2(Math.Sin(brng) * Math.Sin(distance / radius) * Math.Cos(lat2), Math.Cos(distance / radius) - Math.Sin(lat2) * Math.Sin(lat2));
+        double dLon = Math.Atan2(Math.Sin(brng) * Math.Sin(distance / radius) * Math.Cos(lat1), Math.Cos(distance / radius) - Math.Sin(lat1) * Math.Sin(lat2));
 
         //Calculating the new longitude
         double lon2 = lon1 + dLon;

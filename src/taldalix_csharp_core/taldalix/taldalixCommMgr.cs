@@ -61,7 +61,9 @@ namespace melneMex
             mavnetCommMgrToken = new CancellationTokenSource();
             MyServerAddress = mavnetConfig.GetInstance().GetConfigString("SERVER_ADDRESS", "https://dev.server.example");
 
-            InternetConnectivityTimer = new System.Timers.Timer(); // start the timer for host connectivity
+            InternetConnectivityTimer = new System.Timers.Timer(10000); // start the timer for host connectivity
+            InternetConnectivityTimer.Elapsed += CheckConnections;
+            InternetConnectivityTimer.Start();
 
             if (IsCellularActive)
             {
