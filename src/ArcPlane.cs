@@ -903,7 +903,7 @@ namespace melneMex
             cfg.UpdateConfig("FENCE_ALT_MAX", (int)ArduParams["FENCE_ALT_MAX"].value);
             cfg.UpdateConfig("FENCE_RADIUS", (int)ArduParams["FENCE_RADIUS"].value);
             cfg.UpdateConfig("RTL_ALT", (int)ArduParams["RTL_ALT"].value);
-            cfg.UpdateConfig("FS_THE_ENABLE", (int)ArduParams["FS_THR_ENABLE"].value);
+            cfg.UpdateConfig("FS_THR_ENABLE", (int)ArduParams["FS_THR_ENABLE"].value);
             cfg.UpdateConfig("WPNAV_SPEED", (int)ArduParams["WPNAV_SPEED"].value);
             cfg.UpdateConfig("FS_EKF_ACTION", (int)ArduParams["FS_EKF_ACTION"].value);
         }

@@ -17,7 +17,6 @@ namespace melneMex
 
         private static WorkflowManager _instance = null;
         private static readonly object _padlock = new object();
-        private readonly ServiceProvider serviceProvider;
         private NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
         public IWorkflowHost host { get; private set; }
@@ -27,7 +26,7 @@ namespace melneMex
             IServiceCollection services = new ServiceCollection();
             services.AddLogging(logging => logging.AddConsole().SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning));
             services.AddWorkflow(options => options.UseSqlite($"Data Source={DbFile}", true));
-            serviceProvider = services.BuildServiceProvider();
+            var serviceProvider = services.BuildServiceProvider();
 
             host = serviceProvider.GetRequiredService<IWorkflowHost>();
             host.RegisterWorkflow<ImgUploadWorkflow, ImgUploadObject>();

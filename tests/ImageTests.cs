@@ -1,8 +1,8 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using MavnetServer;
 using melneMex;
-using NLog.Targets;
 using WorkflowCore.Persistence.Sqlite;
 using Xunit;
 
@@ -87,26 +87,16 @@ namespace melneMex.Tests
             File.Copy(Path.Combine(Images, "P0430048.JPG"), Path.Combine(dir, "P0430048.JPG"), true);
             File.Copy(Path.Combine(Images, "labels", "P0430048.txt"), Path.Combine(dir, "P0430048.txt"), true); // beside, not in labels/
 
-            var memory = new MemoryTarget("imagetests") { Layout = "${message}" };
-            var config = NLog.LogManager.Configuration ?? new NLog.Config.LoggingConfiguration();
-            config.AddRuleForAllLevels(memory);
-            NLog.LogManager.Configuration = config;
-            var console = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(console);
-            try
-            {
-                Program.UploadProcessedImageDirectory(new FileInfo("melneMex.conf"), new FileInfo("mavnet.conf"), new FileInfo("video.conf"), dir, "Mavnet");
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-                config.RemoveTarget("imagetests");
-                NLog.LogManager.Configuration = config;
-            }
+            // the command itself, in its own process: its exit cleanup shuts the program's singletons down
+            var run = new ProcessStartInfo("dotnet") { WorkingDirectory = TestEnvironment.Folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "melneMex.dll"), "upload_procimage_dir", "--image-dir", dir }) run.ArgumentList.Add(arg);
+            using var process = Process.Start(run);
+            var stderr = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(60000));
 
-            Assert.Contains("Labels directory is missing!", memory.Logs);
-            Assert.DoesNotContain("Computed Position", console.ToString());
+            Assert.Contains("Labels directory is missing!", output + stderr.Result);
+            Assert.DoesNotContain("Computed Position", output);
         }
 
         [Fact]

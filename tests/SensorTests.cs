@@ -8,11 +8,14 @@ namespace melneMex.Tests;
 // onboard sensors: SensorManager builds those named in OnboardSensors, sends their state, routes commands to them
 public class SensorTests
 {
+    static string onboardBefore;
+
     // the sensor manager as the program builds it, with OnboardSensors set to the given list
     static SensorManager Sensors(string onboard)
     {
         TestEnvironment.LoadConfiguration();
         Mavnet.GetInstance(Interface_types.UDP);
+        onboardBefore = mavnetConfig.GetInstance().appConfig["OnboardSensors"];
         mavnetConfig.GetInstance().appConfig["OnboardSensors"] = onboard;
         SensorManager.Shutdown();
         return SensorManager.GetInstance();
@@ -21,7 +24,7 @@ public class SensorTests
     static void Done()
     {
         SensorManager.Shutdown();
-        mavnetConfig.GetInstance().appConfig["OnboardSensors"] = "";
+        mavnetConfig.GetInstance().appConfig["OnboardSensors"] = onboardBefore;
     }
 
     static List<MavnetMessage> Parse(byte[] bytes)

@@ -17,7 +17,7 @@ public class VehicleTests : IDisposable
     readonly UdpClient fmu = new(new IPEndPoint(IPAddress.Loopback, 0));
     readonly List<MavnetMessage> toFmu = new();
     readonly Mavnet mavnet;
-    readonly AlvoLia alvolia;
+    readonly AlvoLia alvolia, saved_alvolia;
 
     public VehicleTests()
     {
@@ -31,6 +31,7 @@ public class VehicleTests : IDisposable
         config["FMU_SERIAL"] = saved;
 
         mavnet = Mavnet.GetInstance(Interface_types.UDP);
+        saved_alvolia = mavnet.alvolia;
         alvolia = mavnet.alvolia = new AlvoLia(mavnet);
 
         var parser = new MavnetParser();
@@ -40,7 +41,11 @@ public class VehicleTests : IDisposable
         Thread.Sleep(300);
     }
 
-    public void Dispose() => fmu.Dispose();
+    public void Dispose()
+    {
+        mavnet.alvolia = saved_alvolia;
+        fmu.Dispose();
+    }
 
     void FromFmu(MAVLINK_MSG_ID id, object payload)
     {

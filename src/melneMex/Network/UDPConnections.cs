@@ -61,7 +61,7 @@ public abstract class UDPSocket
 
     private static bool IsLocalAddress(IPAddress address)
     {
-        return IPAddress.IsLoopback(address) || NetworkInterface.GetAllNetworkInterfaces()
+        return NetworkInterface.GetAllNetworkInterfaces()
             .Any(n => n.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(address)));
     }
 
