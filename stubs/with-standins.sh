@@ -9,6 +9,8 @@ stubs=$(cd "$(dirname "$0")" && pwd)
 run=${MELNEMEX_RUN:-/tmp/melneMex-run}
 mkdir -p "$run"
 export PATH="$stubs/bin:$PATH" MELNEMEX_STUB_LOG="$run/stubs.log" MMCLI_STATE="$run/mmcli-state.json"
+# the detector's share is the program's setting PRIVERIO_DockerShare
+export MELNEMEX_DOCKER_SHARE=$(python3 -c 'import json; print(json.load(open("appsettings.json")).get("PRIVERIO_DockerShare", "/mnt/container"))')
 [ -d "$stubs/node_modules" ] || npm ci --prefix "$stubs" --silent
 # the program calls these two by absolute path
 ln -sf "$stubs/bin/mmcli" /usr/bin/mmcli

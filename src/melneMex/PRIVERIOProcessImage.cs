@@ -118,6 +118,7 @@ namespace melneMex
                         if (File.Exists(ouptut_labels))
                         {
 						    log.Debug("ML created labels file: {0}. Starting to upload results...",ouptut_labels);
+                            new PRIVERIO_Results(new FileInfo(ouptut_labels)).UploadResults(Position);
                         } else
                         {
 						    log.Debug("ML did NOT CREATE labels file: {0}",ouptut_labels);
