@@ -84,7 +84,7 @@ const modeNumber = name => Number(Object.keys(VEH.modes).find(k => VEH.modes[k] 
 
 // parameters every vehicle answers (names melneMex's ArcSystem/ArcCopter/ArcPlane/ArcRover ask for)
 const COMMON_PARAMS = {
-  SYSID_THISMAV: [1, 'INT16'], SYSID_MYGCS: [255, 'INT16'], SYSID_ENFORCE: [0, 'INT8'], BRD_SERIAL_NUM: [1234, 'INT32'],
+  SYSID_THISMAV: [1, 'INT16'], SYSID_MYGCS: [255, 'INT16'], SYSID_ENFORCE: [0, 'INT8'], BRD_SERIAL_NUM: [1234, 'INT32'], RALLY_TOTAL: [0, 'INT8'],
   ARMING_CHECK: [1, 'INT32'], FS_GCS_ENABLE: [0, 'INT8'], FS_EKF_ACTION: [1, 'INT8'],
   BATT_FS_LOW_ACT: [0, 'INT8'], BATT_LOW_VOLT: [10.5, 'REAL32'], BATT_NUM_CELLS: [4, 'INT8'],
   FENCE_ENABLE: [0, 'INT8'], FENCE_TYPE: [7, 'INT8'], FENCE_ALT_MAX: [100, 'REAL32'], FENCE_RADIUS: [300, 'REAL32'],

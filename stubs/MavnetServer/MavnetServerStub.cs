@@ -8,6 +8,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using MavnetCore.Mavlink;
 
 namespace MavnetServer
 {
@@ -143,6 +144,9 @@ namespace MavnetServer
                 return (200, Json(new { Status = "OK", Queued = body.Length.ToString() }));
             }
 
+            if (path.StartsWith("/stub/command/"))
+                return Command(Uri.UnescapeDataString(path.Substring("/stub/command/".Length)), ParseObject(body));
+
             string auth = req.Headers["Authorization"] ?? "";
             if (!auth.StartsWith("Bearer ") || auth.Substring(7).Trim() == "")
                 return (401, Json(new { Status = "Error", Message = "Not Authorized" }));
@@ -157,6 +161,28 @@ namespace MavnetServer
                 case "/api/AssetFlush": return AssetFlush(body);
                 default: return (404, Json(new { Status = "Error", Message = "Unknown endpoint" }));
             }
+        }
+
+        /// <summary>
+        /// Queues a MAVNET_COMMAND for the asset, as the fleet server sends one: body {"command":"TAKEOFF","param1":10,...,
+        /// "target_component":0}; its command_sequence follows the one in the asset's last state message.
+        /// </summary>
+        public (int, string) Command(string serial, JsonObject o)
+        {
+            if (!Enum.TryParse<MAVLink.MAVNET_CMD>(GetString(o, "command"), true, out var command))
+                return (400, Json(new { Status = "Error", Message = "command: one of " + string.Join(",", Enum.GetNames<MAVLink.MAVNET_CMD>()) }));
+            var state = Frames.LastOrDefault(f => f.Serial == serial && MAVLink.GetMessageInfo(f.MsgId)?.name.StartsWith("MAVNET_STATE_") == true);
+            if (state == null) return (409, Json(new { Status = "Error", Message = "no state from the asset yet" }));
+            var info = MAVLink.GetMessageInfo(state.MsgId);
+            var payload = Convert.FromHexString(state.PayloadHex);
+            Array.Resize(ref payload, Math.Max(payload.Length, info.length));
+            var current = (uint)info.type.GetField("command_sequence").GetValue(MAVLink.Deserialize(info, payload));
+            var cmd = new MAVLink.mavlink_mavnet_command_t { command = command, target_system = state.SysId };
+            foreach (var field in cmd.GetType().GetFields().Where(f => f.Name.StartsWith("param") || f.Name == "target_component"))
+                if (o?[field.Name] is JsonValue v) field.SetValue(cmd, Convert.ChangeType(v.GetValue<double>(), field.FieldType));
+            cmd.command_sequence = MavnetCore.ArcCommands.nextCommandSequence(current, cmd);
+            Queue(serial, new MavnetMessage().GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.MAVNET_COMMAND, cmd, 255, 0));
+            return (200, Json(new { Status = "OK", command = command.ToString(), command_sequence = cmd.command_sequence }));
         }
 
         private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
