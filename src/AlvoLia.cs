@@ -457,8 +457,8 @@ namespace melneMex
                             break;
                         case 1:
                         case 255:
-                            this.mavnet.cellular_state_interval = arc_command.param2; // ms, as Mavnet keeps them
-                            this.mavnet.satellite_state_interval = arc_command.param3;
+                            this.mavnet.cellular_state_interval = (int)(arc_command.param2 * 0.001);
+                            this.mavnet.satellite_state_interval = (int)(arc_command.param3 * 0.001);
                             break;
                         default:
                             this.log.Warn("Unknown parameter to SET_INTERVAL Message");

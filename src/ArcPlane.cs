@@ -283,7 +283,7 @@ namespace melneMex
 
             mavnetPosition loc = new mavnetPosition(gp);
             float? immediate_alt = alvolia.goal_engine?.goal.immediate_alt;
-            if (immediate_alt.HasValue)
+            if (!immediate_alt.HasValue)
             {
                 takeoff_ahl = gp.relative_alt * 0.001;
             }

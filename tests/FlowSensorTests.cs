@@ -9,7 +9,7 @@ namespace melneMex.Tests
     public class FlowSensorTests
     {
         [Fact]
-        public void Flow_sensor_as_FlowSensor_builds_it_reads_the_flow()
+        public void FlowSensorAsFlowSensorBuildsItReadsTheFlow()
         {
             // no I2C bus here: the driver runs against its stand-in, whose flow comes from SFM3300_SIM_FLOW_SLM
             Environment.SetEnvironmentVariable("SFM3300_SIM_FLOW_SLM", "3.25");
@@ -23,7 +23,7 @@ namespace melneMex.Tests
         }
 
         [Fact]
-        public void Reading_with_a_bad_crc_is_rejected()
+        public void ReadingWithABadCrcIsRejected()
         {
             var device = new SimulatedSFM3300(new I2cConnectionSettings(1, 64)) { FlowSlm = -12.5f };
             var sensor = new SFM3300(64, 1, device);

@@ -20,7 +20,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void Heartbeat_decodes_and_encodes_like_reference()
+    public void HeartbeatDecodesAndEncodesLikeReference()
     {
         var frame = Frame("heartbeat.hex");
         var msg = Assert.Single(Parse(frame));
@@ -40,7 +40,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void GlobalPositionInt_decodes_and_encodes_like_reference()
+    public void GlobalPositionIntDecodesAndEncodesLikeReference()
     {
         var frame = Frame("global_position_int.hex");
         var pos = Assert.IsType<mavlink_global_position_int_t>(Assert.Single(Parse(frame)).payload);
@@ -53,7 +53,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void Split_frames_with_noise_raise_one_packet_each()
+    public void SplitFramesWithNoiseRaiseOnePacketEach()
     {
         var stream = new byte[] { 0x00, 0xFD, 0x42, 0xFE }
             .Concat(Frame("heartbeat.hex")).Concat(new byte[] { 0x13, 0xFD, 0x01 }).Concat(Frame("global_position_int.hex")).ToArray();
@@ -65,7 +65,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void Frame_with_a_corrupted_byte_raises_nothing()
+    public void FrameWithACorruptedByteRaisesNothing()
     {
         var frame = Frame("global_position_int.hex");
         frame[15] ^= 0x01;
@@ -73,7 +73,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void Mavnet_copter_state_round_trips()
+    public void MavnetCopterStateRoundTrips()
     {
         var state = new mavlink_mavnet_state_copter_t
         {
@@ -91,7 +91,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void Crc_extra_derived_from_a_definition_matches_the_published_one()
+    public void CrcExtraDerivedFromADefinitionMatchesThePublishedOne()
     {
         // The mavnet dialect's CRC_EXTRA is derived from its definitions; the same derivation gives the
         // published values of standard messages (here with char[], int8 and extension fields).
@@ -100,7 +100,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void Command_sequence_must_follow_the_current_one_except_for_abort()
+    public void CommandSequenceMustFollowTheCurrentOneExceptForAbort()
     {
         var land = new mavlink_mavnet_command_t { command = MAVNET_CMD.LAND, command_sequence = 9 };
         Assert.Equal(8u, MavnetCore.ArcCommands.nextCommandSequence(7, land));
@@ -109,7 +109,7 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void Mission_hash_ignores_the_sequence_fields_set_in_transit()
+    public void MissionHashIgnoresTheSequenceFieldsSetInTransit()
     {
         var items = new List<mavlink_mavnet_command_t> { new() { command = MAVNET_CMD.TAKEOFF, param4 = 30000 }, new() { command = MAVNET_CMD.LAND } };
         var before = MavnetCore.ArcCommands.hashMission("survey", items);

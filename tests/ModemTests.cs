@@ -87,7 +87,7 @@ namespace melneMex.Tests
         }
 
         [Fact]
-        public void Sat_loop_reads_identity_signal_and_pending_messages()
+        public void SatLoopReadsIdentitySignalAndPendingMessages()
         {
             using var modem = new StandInModem("--imei 300234069999990 --signal 3 --mt-message hello --mt-message world");
             var driver = modem.StartDriver();
@@ -106,7 +106,7 @@ namespace melneMex.Tests
         }
 
         [Fact]
-        public void Ring_alert_brings_the_mt_message_and_the_mo_message_goes_out()
+        public void RingAlertBringsTheMtMessageAndTheMoMessageGoesOut()
         {
             using var modem = new StandInModem("--mt-message hello --mt-message world");
             var driver = modem.StartDriver();
@@ -128,7 +128,7 @@ namespace melneMex.Tests
         }
 
         [Fact]
-        public void Failed_session_keeps_the_mo_message_for_a_retry()
+        public void FailedSessionKeepsTheMoMessageForARetry()
         {
             using var modem = new StandInModem("--signal 0");
             var driver = modem.StartDriver();
@@ -142,7 +142,7 @@ namespace melneMex.Tests
         }
 
         [Fact]
-        public void Bad_checksum_is_refused_by_the_modem()
+        public void BadChecksumIsRefusedByTheModem()
         {
             using var modem = new StandInModem("");
             var driver = modem.StartDriver();
@@ -153,7 +153,7 @@ namespace melneMex.Tests
         }
 
         [Fact]
-        public void Modem_answering_error_fails_the_start()
+        public void ModemAnsweringErrorFailsTheStart()
         {
             using var modem = new StandInModem("--error");
             var e = Assert.Throws<SatelliteServiceError>(() => modem.StartDriver());
@@ -161,7 +161,7 @@ namespace melneMex.Tests
         }
 
         [Fact]
-        public void ModemManagerStatus_parses_gstatus_into_rssi_and_temperature()
+        public void ModemManagerStatusParsesGstatusIntoRssiAndTemperature()
         {
             // the code runs /usr/bin/mmcli: the stand-in must be linked there (README)
             string standIn = Path.Combine(Repo(), "stubs", "bin", "mmcli");

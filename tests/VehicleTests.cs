@@ -90,7 +90,7 @@ public class VehicleTests : IDisposable
     }
 
     [Fact]
-    public void Copter_heartbeat_creates_the_copter_and_its_state_carries_the_fmu_position()
+    public void CopterHeartbeatCreatesTheCopterAndItsStateCarriesTheFmuPosition()
     {
         Heartbeat(0);
         Position();
@@ -108,7 +108,7 @@ public class VehicleTests : IDisposable
     }
 
     [Fact]
-    public void Takeoff_command_sets_guided_arms_and_takes_off()
+    public void TakeoffCommandSetsGuidedArmsAndTakesOff()
     {
         Heartbeat(0);   // STABILIZE, disarmed
         Position();
@@ -127,7 +127,7 @@ public class VehicleTests : IDisposable
     }
 
     [Fact]
-    public void Parameter_message_with_one_changed_value_sends_one_param_set_and_keeps_the_fmu_answer()
+    public void ParameterMessageWithOneChangedValueSendsOneParamSetAndKeepsTheFmuAnswer()
     {
         Heartbeat(0);
         var p = alvolia.arc_system.ArduParams;
@@ -154,7 +154,7 @@ public class VehicleTests : IDisposable
     }
 
     [Fact]
-    public void Transferred_mission_is_checked_and_its_two_rally_points_loaded_through_the_mission_protocol()
+    public void TransferredMissionIsCheckedAndItsTwoRallyPointsLoadedThroughTheMissionProtocol()
     {
         Heartbeat(0);
         var items = new List<mavlink_mavnet_command_t>
@@ -197,7 +197,7 @@ public class VehicleTests : IDisposable
     }
 
     [Fact]
-    public void Command_with_a_stale_command_sequence_is_refused()
+    public void CommandWithAStaleCommandSequenceIsRefused()
     {
         Heartbeat(0);
         var current = alvolia.command_sequence;
@@ -214,7 +214,7 @@ public class VehicleTests : IDisposable
     }
 
     [Fact]
-    public void Targeted_land_uploads_a_mission_behind_the_home_item_and_switches_to_auto_when_accepted()
+    public void TargetedLandUploadsAMissionBehindTheHomeItemAndSwitchesToAutoWhenAccepted()
     {
         Heartbeat(4, armed: true);   // flying in GUIDED
         FromFmu(MAVLINK_MSG_ID.GLOBAL_POSITION_INT,
@@ -237,7 +237,7 @@ public class VehicleTests : IDisposable
     }
 
     [Fact]
-    public void Commands_are_ignored_while_a_pilot_flies_in_a_mode_the_goal_engine_does_not_command()
+    public void CommandsAreIgnoredWhileAPilotFliesInAModeTheGoalEngineDoesNotCommand()
     {
         Heartbeat(5, armed: true);   // LOITER
         Position();

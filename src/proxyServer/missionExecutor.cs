@@ -159,7 +159,7 @@ namespace melneMex
             else if (msg.command == MAVLink.MAVNET_CMD.MISSION_RUN)
             {
                 var new_sequence = msg.param1;
-                if (mission_items == null || new_sequence < 0 || new_sequence >= mission_items.Count)
+                if (new_sequence < 0 || new_sequence >= mission_items.Count)
                 {
                     Utils.WriteLog("Invalid sequence number for loaded mission: " + new_sequence.ToString());
                     return;
@@ -201,7 +201,7 @@ namespace melneMex
             }
             else if (msg.command == MAVLink.MAVNET_CMD.MISSION_CONTINUE)
             {
-                if (mission_items == null || mission_items.Count == 0)
+                if (mission_items.Count == 0)
                 {
                     Utils.WriteLog("Continue mission given with no loaded mission: ignored");
                     return;
@@ -371,11 +371,7 @@ namespace melneMex
             else if (cmd == MAVLink.MAVNET_CMD.CAMERA_TRIGGER
                 || cmd == MAVLink.MAVNET_CMD.SET_COMM_MODE)
             {
-                // as a mission item the trigger does not stop the mission, as the command does
-                var resume_at = next_sequence;
                 apply_arc_command(item);
-                active = true;
-                next_sequence = resume_at;
                 return;
             }
             else
