@@ -541,11 +541,11 @@ namespace melneMex
                 {
                     if (msg.param1 == 1)
                     {
-                        SensorManager.GetInstance().ProcessCommand(SensorCommands.SensorStateOn, msg.target_component);
+                        SensorManager.GetInstance().ProcessCommand(SensorCommands.SensorStateOn, null, msg.target_component);
                     }
                     else
                     {
-                        SensorManager.GetInstance().ProcessCommand(SensorCommands.SensorStateOff, msg.target_component);
+                        SensorManager.GetInstance().ProcessCommand(SensorCommands.SensorStateOff, null, msg.target_component);
                     }
                 }
                 else if (msg.command == MAVNET_CMD.SET_PRIVERIO_STATE)
