@@ -17,20 +17,9 @@ const {
 
 const { MavType, MavAutopilot, MavModeFlag, MavState } = minimal;
 const { MavCmd, MavResult, MavMissionResult, MavMissionType, MavFrame, MavParamType } = common;
-const REGISTRY = { ...minimal.REGISTRY, ...common.REGISTRY, ...standard.REGISTRY, ...ardupilotmega.REGISTRY };
+const { REGISTRY, parseArgs, record } = require('./common');
 
 // ---------------------------------------------------------------- arguments
-function parseArgs(argv) {
-  const out = {};
-  for (let i = 0; i < argv.length; i++) {
-    if (!argv[i].startsWith('--')) continue;
-    const key = argv[i].slice(2);
-    const next = argv[i + 1];
-    if (next === undefined || next.startsWith('--')) out[key] = true;
-    else { out[key] = next; i++; }
-  }
-  return out;
-}
 const args = parseArgs(process.argv.slice(2));
 const PORT = parseInt(args.port, 10);
 const HOST = args.host || '127.0.0.1';
@@ -135,17 +124,8 @@ function send(msg) {
 }
 function make(Clazz, fields) { return Object.assign(new Clazz(), fields); }
 
-const jsonSafe = (k, v) => (typeof v === 'bigint' ? v.toString() : v);
-function record(packet, rinfo) {
-  const Clazz = REGISTRY[packet.header.msgid];
-  const data = Clazz ? packet.protocol.data(packet.payload, Clazz) : null;
-  const fields = {};
-  if (Clazz) for (const f of Clazz.FIELDS) fields[f.source] = data[f.name];
-  const name = Clazz ? Clazz.MSG_NAME : `UNKNOWN_${packet.header.msgid}`;
-  const entry = { time: new Date().toISOString(), from: `${rinfo.address}:${rinfo.port}`,
-    sysid: packet.header.sysid, compid: packet.header.compid, msgid: packet.header.msgid, name, fields };
-  if (logStream) logStream.write(JSON.stringify(entry, jsonSafe) + '\n');
-  console.log(`${entry.time} RX ${name} ${entry.sysid}/${entry.compid} ${JSON.stringify(fields, jsonSafe).slice(0, 200)}`);
+function receive(packet, rinfo) {
+  const { name, data } = record(packet, `${rinfo.address}:${rinfo.port}`, logStream);
   return { name, data, sysid: packet.header.sysid, compid: packet.header.compid };
 }
 function event(text) { console.log(`${new Date().toISOString()} EV ${text}`); }
@@ -157,7 +137,7 @@ sock.on('message', (buf, rinfo) => {
   if (!reader) {
     reader = new MavLinkPacketSplitter();
     reader.pipe(new MavLinkPacketParser()).on('data', packet => {
-      try { handle(record(packet, rinfo)); } catch (e) { console.error('handler error:', e); }
+      try { handle(receive(packet, rinfo)); } catch (e) { console.error('handler error:', e); }
     });
     readers.set(key, reader);
   }

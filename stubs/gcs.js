@@ -16,22 +16,11 @@ const {
   minimal, common, ardupilotmega, standard,
 } = require('node-mavlink');
 
-const REGISTRY = { ...minimal.REGISTRY, ...common.REGISTRY, ...standard.REGISTRY, ...ardupilotmega.REGISTRY };
+const { parseArgs, record } = require('./common');
 const GCS_SYSID = 255;
 const GCS_COMPID = minimal.MavComponent.MISSIONPLANNER;
 const CAMERA_COMPID = 100;
 
-function parseArgs(argv) {
-  const out = {};
-  for (let i = 0; i < argv.length; i++) {
-    if (!argv[i].startsWith('--')) continue;
-    const key = argv[i].slice(2);
-    const next = argv[i + 1];
-    if (next === undefined || next.startsWith('--')) out[key] = true;
-    else { out[key] = next; i++; }
-  }
-  return out;
-}
 const args = parseArgs(process.argv.slice(2));
 const listen = String(args.listen || '127.0.0.1:14550');
 const sep = listen.lastIndexOf(':');
@@ -54,7 +43,6 @@ function send(msg) {
   sock.send(buf, peer.port, peer.address);
 }
 const make = (Clazz, fields) => Object.assign(new Clazz(), fields);
-const jsonSafe = (k, v) => (typeof v === 'bigint' ? v.toString() : v);
 const text = bytes => Buffer.from(bytes.filter(b => b !== 0)).toString('latin1');
 
 // ---------------------------------------------------------------- camera request
@@ -70,15 +58,7 @@ function requestCameraInformation() {
 
 // ---------------------------------------------------------------- receive
 function onMessage(packet, rinfo) {
-  const Clazz = REGISTRY[packet.header.msgid];
-  const data = Clazz ? packet.protocol.data(packet.payload, Clazz) : null;
-  const fields = {};
-  if (Clazz) for (const f of Clazz.FIELDS) fields[f.source] = data[f.name];
-  const name = Clazz ? Clazz.MSG_NAME : `UNKNOWN_${packet.header.msgid}`;
-  const entry = { time: new Date().toISOString(), from: `${rinfo.address}:${rinfo.port}`,
-    sysid: packet.header.sysid, compid: packet.header.compid, msgid: packet.header.msgid, name, fields };
-  if (logStream) logStream.write(JSON.stringify(entry, jsonSafe) + '\n');
-  console.log(`${entry.time} RX ${name} ${entry.sysid}/${entry.compid} ${JSON.stringify(fields, jsonSafe).slice(0, 200)}`);
+  const { name, data, entry } = record(packet, `${rinfo.address}:${rinfo.port}`, logStream);
 
   if (name === 'HEARTBEAT' && data.autopilot !== minimal.MavAutopilot.INVALID && vehicleSysid === null) {
     vehicleSysid = entry.sysid;

@@ -24,21 +24,10 @@ const {
 } = require('node-mavlink');
 
 const { MavCmd, MavResult } = common;
-const REGISTRY = { ...minimal.REGISTRY, ...common.REGISTRY, ...standard.REGISTRY, ...ardupilotmega.REGISTRY };
+const { parseArgs, record } = require('./common');
 const SYSID = 1;                                   // GimbalSensor targets system 1 (gimbal_component_id)
 const COMPID = minimal.MavComponent.GIMBAL;        // 154
 
-function parseArgs(argv) {
-  const out = {};
-  for (let i = 0; i < argv.length; i++) {
-    if (!argv[i].startsWith('--')) continue;
-    const key = argv[i].slice(2);
-    const next = argv[i + 1];
-    if (next === undefined || next.startsWith('--')) out[key] = true;
-    else { out[key] = next; i++; }
-  }
-  return out;
-}
 function hostPort(s) {
   const i = String(s).lastIndexOf(':');
   return { host: String(s).slice(0, i), port: parseInt(String(s).slice(i + 1), 10) };
@@ -89,7 +78,6 @@ function sendTo(msg, to) {
   sock.send(buf, to.port, to.host);
 }
 const make = (Clazz, fields) => Object.assign(new Clazz(), fields);
-const jsonSafe = (k, v) => (typeof v === 'bigint' ? v.toString() : v);
 
 const readers = new Map();
 function onDatagram(buf, rinfo) {
@@ -291,15 +279,7 @@ function onCommand(d, from, replyTo) {
 }
 
 function onMessage(packet, replyTo) {
-  const Clazz = REGISTRY[packet.header.msgid];
-  const data = Clazz ? packet.protocol.data(packet.payload, Clazz) : null;
-  const fields = {};
-  if (Clazz) for (const f of Clazz.FIELDS) fields[f.source] = data[f.name];
-  const name = Clazz ? Clazz.MSG_NAME : `UNKNOWN_${packet.header.msgid}`;
-  const entry = { time: new Date().toISOString(), from: `${replyTo.host}:${replyTo.port}`,
-    sysid: packet.header.sysid, compid: packet.header.compid, msgid: packet.header.msgid, name, fields };
-  if (logStream) logStream.write(JSON.stringify(entry, jsonSafe) + '\n');
-  console.log(`${entry.time} RX ${name} ${entry.sysid}/${entry.compid} ${JSON.stringify(fields, jsonSafe).slice(0, 200)}`);
+  const { name, data, entry } = record(packet, `${replyTo.host}:${replyTo.port}`, logStream);
   if (!data) return;
   const from = { sysid: packet.header.sysid, compid: packet.header.compid };
   if (name === 'COMMAND_LONG') onCommand(data, from, replyTo);
