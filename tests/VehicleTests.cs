@@ -153,6 +153,23 @@ public class VehicleTests : IDisposable
         Assert.Equal((long)rtl_alt, mavnetConfig.GetInstance().GetConfigInteger("RTL_ALT"));
     }
 
+    void Transfer(string name, List<mavlink_mavnet_command_t> items)
+    {
+        var hash = MD5.HashData(Encoding.UTF8.GetBytes(MavnetCore.ArcCommands.missionToString(name, items)));
+        FromServer(MAVLINK_MSG_ID.MAVNET_MISSION_TRANSFER, new mavlink_mavnet_mission_transfer_t
+        {
+            target_system = (byte)mavnet.MySysID, command_sequence = alvolia.command_sequence, transfer_direction = 0,
+            mission_parts = (ushort)items.Count, mission_id = hash, mission_name = Encoding.ASCII.GetBytes(name.PadRight(16, '\0')),
+        });
+        for (int i = 0; i < items.Count; i++)
+        {
+            items[i].target_system = (byte)mavnet.MySysID;
+            items[i].mission_sequence = (ushort)(i + 1);
+            items[i].command_sequence = BitConverter.ToUInt32(hash, 0);
+            FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, items[i]);
+        }
+    }
+
     [Fact]
     public void TransferredMissionIsCheckedAndItsTwoRallyPointsLoadedThroughTheMissionProtocol()
     {
@@ -162,20 +179,7 @@ public class VehicleTests : IDisposable
             new() { command = MAVNET_CMD.SET_RALLY_POINT, param5 = 473980000, param6 = 85460000, param7 = 30000 },
             new() { command = MAVNET_CMD.SET_RALLY_POINT, param5 = 473990000, param6 = 85470000, param7 = 40000 },
         };
-        var hash = MD5.HashData(Encoding.UTF8.GetBytes(MavnetCore.ArcCommands.missionToString("rally2", items)));
-
-        FromServer(MAVLINK_MSG_ID.MAVNET_MISSION_TRANSFER, new mavlink_mavnet_mission_transfer_t
-        {
-            target_system = (byte)mavnet.MySysID, command_sequence = alvolia.command_sequence, transfer_direction = 0,
-            mission_parts = 2, mission_id = hash, mission_name = Encoding.ASCII.GetBytes("rally2".PadRight(16, '\0')),
-        });
-        for (int i = 0; i < items.Count; i++)
-        {
-            items[i].target_system = (byte)mavnet.MySysID;
-            items[i].mission_sequence = (ushort)(i + 1);
-            items[i].command_sequence = BitConverter.ToUInt32(hash, 0);
-            FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, items[i]);
-        }
+        Transfer("rally2", items);
 
         var count = Await<mavlink_mission_count_t>(c => c.mission_type == MAV_MISSION_TYPE.RALLY);
         Assert.Equal(2, count.count);
@@ -194,6 +198,41 @@ public class VehicleTests : IDisposable
         Assert.Equal(APMMissionState.CLEAR, alvolia.apm_mission_manager.current_state);
         Assert.Equal("rally2", alvolia.mission_manager.active_mission.name);
         Assert.Contains(Sent<mavlink_param_set_t>(), s => s.param_id == "RALLY_TOTAL" && s.param_value == 2);
+    }
+
+    [Fact]
+    public void RunningMissionIsLoadedIntoTheFmuOnceWhileTheGoalEngineCycles()
+    {
+        Heartbeat(4, armed: true);   // flying in GUIDED
+        FromFmu(MAVLINK_MSG_ID.HOME_POSITION, new mavlink_home_position_t { latitude = 473977420, longitude = 85455940, altitude = 488000 });
+        void Cycle(uint mode)
+        {
+            Heartbeat(mode, armed: true);
+            FromFmu(MAVLINK_MSG_ID.GLOBAL_POSITION_INT,
+                new mavlink_global_position_int_t { lat = 473977420, lon = 85455940, alt = 503000, relative_alt = 15000 });
+        }
+        Cycle(4);
+        Transfer("square", new List<mavlink_mavnet_command_t>
+        {
+            new() { command = MAVNET_CMD.SET_HOME_POINT, param5 = 473977420, param6 = 85455940 },
+            new() { command = MAVNET_CMD.GO_TO, param5 = 473990000, param6 = 85460000, param7 = 15000 },
+        });
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, Command(MAVNET_CMD.MISSION_RUN, alvolia.command_sequence + 1));
+
+        Assert.Equal(2, Await<mavlink_mission_count_t>(c => c.mission_type == MAV_MISSION_TYPE.MISSION).count);
+        for (ushort seq = 0; seq < 2; seq++)
+        {
+            Cycle(4);
+            FromFmu(MAVLINK_MSG_ID.MISSION_REQUEST_INT, new mavlink_mission_request_int_t { target_system = (byte)mavnet.melneMexGCSId, seq = seq });
+        }
+        Assert.Equal(473990000, Await<mavlink_mission_item_int_t>(m => m.seq == 1).x);
+        FromFmu(MAVLINK_MSG_ID.MISSION_ACK, new mavlink_mission_ack_t { target_system = (byte)mavnet.melneMexGCSId });
+        Await<mavlink_set_mode_t>(m => m.custom_mode == 3);  // AUTO
+        for (int i = 0; i < 5; i++) Cycle(3);
+
+        Thread.Sleep(300);
+        Assert.Single(Sent<mavlink_mission_count_t>(c => c.mission_type == MAV_MISSION_TYPE.MISSION));
     }
 
     [Fact]

@@ -54,6 +54,19 @@ namespace melneMex
             }
         }
 
+        public bool IsLoaded(int mavnetSequence)
+        {
+            _itemsLock.EnterReadLock();
+            try
+            {
+                return _items.ContainsKey(mavnetSequence);
+            }
+            finally
+            {
+                _itemsLock.ExitReadLock();
+            }
+        }
+
         public void SetStateByMavNetKey(int mavnetSequence, int mavlinkSequence, bool isComplete = false)
         {
             _itemsLock.EnterWriteLock();

@@ -962,6 +962,13 @@ namespace melneMex
                             return;
                         }
 
+                        //the FCU has this item from an earlier push and flies on to it by itself
+                        if (Mavnet.GetInstance().alvolia.apm_mission_manager.mapper.IsLoaded(ex.sequence))
+                        {
+                            _destination_sent = true;
+                            return;
+                        }
+
                         //ok cool lets see if we need to push a mission to mavlink, which means we want to clear anything GCS might have sent.
                         if (GCSPassthru || !send_mavnet_items_to_mavlink(Mavnet.GetInstance().alvolia.mission_executor))
                         {
