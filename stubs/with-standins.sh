@@ -12,10 +12,11 @@ export PATH="$stubs/bin:$PATH" MELNEMEX_STUB_LOG="$run/stubs.log" MMCLI_STATE="$
 # the detector's share is the program's setting PRIVERIO_DockerShare
 export MELNEMEX_DOCKER_SHARE=$(python3 -c 'import json; print(json.load(open("appsettings.json")).get("PRIVERIO_DockerShare", "/mnt/container"))')
 [ -d "$stubs/node_modules" ] || npm ci --prefix "$stubs" --silent
-# the program calls these two by absolute path
+# the program calls these by absolute path
 ln -sf "$stubs/bin/mmcli" /usr/bin/mmcli
 ln -sf "$stubs/bin/nvidia-docker" /usr/bin/nvidia-docker
 mkdir -p /usr/local/bin && ln -sf "$stubs/bin/gst-client" /usr/local/bin/gst-client
+mkdir -p /usr/local/echopilot/scripts && ln -sf "$stubs/bin/detect-eo.sh" "$stubs/bin/detect-thermal.sh" /usr/local/echopilot/scripts/
 
 fmu_port=$(sed -n 's/^FMU_SERIAL=\([0-9]*\).*/\1/p' melneMex.conf)
 los=$(sed -n 's/^TELEM_LOS=[^,]*,\(.*\)/\1/p' melneMex.conf)

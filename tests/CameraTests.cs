@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using MavnetCore.Mavlink;
 using Xunit;
@@ -22,12 +21,13 @@ public class CameraTests : IDisposable
     public CameraTests()
     {
         TestEnvironment.LoadConfiguration();
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot(), "stubs", "bin") + ":" + savedPath);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(TestEnvironment.RepoRoot(), "stubs", "bin") + ":" + savedPath);
         Environment.SetEnvironmentVariable("MELNEMEX_STUB_LOG", stubLog);
         File.Delete(stubLog);
-        Set("TELEM_LOS", ",127.0.0.1:" + ((IPEndPoint)gcs.Client.LocalEndPoint).Port);
-        Set("EO_CAMERA", "");
-        Set("THERMAL_CAMERA", "boson640");
+        Set("TELEM_LOS", "lo,127.0.0.1:" + ((IPEndPoint)gcs.Client.LocalEndPoint).Port);
+        // the cameras are found by the device's detect scripts: an IMX477 and a Boson 640
+        TestEnvironment.LinkStandIn("detect-eo.sh", "/usr/local/echopilot/scripts/detect-eo.sh");
+        TestEnvironment.LinkStandIn("detect-thermal.sh", "/usr/local/echopilot/scripts/detect-thermal.sh");
         Program.Start_TELEM_Interface();
         camera = new MavlinkCameraV2(IPAddress.Loopback, 1);
     }
@@ -41,9 +41,6 @@ public class CameraTests : IDisposable
         Environment.SetEnvironmentVariable("MELNEMEX_STUB_LOG", savedStubLog);
         gcs.Dispose();
     }
-
-    // this file's folder is tests/ (the test assembly may be built elsewhere, e.g. with --artifacts-path)
-    static string RepoRoot([CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file));
 
     void Set(string key, string value)
     {
@@ -96,6 +93,7 @@ public class CameraTests : IDisposable
         Assert.Equal(MAVLink.MAV_RESULT.ACCEPTED, ack.result);
         var info = Receive<MAVLink.mavlink_camera_information_t>(MAVLink.MAVLINK_MSG_ID.CAMERA_INFORMATION);
         Assert.Equal("FermionBoson", Encoding.ASCII.GetString(info.model_name).TrimEnd('\0'));
+        Assert.Equal("http://127.0.0.1:8080/camera_fermion_boson.xml", Encoding.ASCII.GetString(info.cam_definition_uri).TrimEnd('\0'));
         Assert.True(info.flags.HasFlag(MAVLink.CAMERA_CAP_FLAGS.HAS_VIDEO_STREAM));
     }
 

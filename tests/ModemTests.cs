@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using SatelliteManager;
@@ -15,11 +14,6 @@ namespace melneMex.Tests
     /// </summary>
     public class ModemTests
     {
-        static string Repo([CallerFilePath] string thisFile = "")
-        {
-            return Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
-        }
-
         /// <summary>Starts the modem stand-in; its stdout (the commands it got) goes to Output.</summary>
         sealed class StandInModem : IDisposable
         {
@@ -29,7 +23,7 @@ namespace melneMex.Tests
 
             public StandInModem(string args)
             {
-                process = Process.Start(new ProcessStartInfo("python3", $"{Repo()}/stubs/modem.py --link {Link} {args}")
+                process = Process.Start(new ProcessStartInfo("python3", $"{TestEnvironment.RepoRoot()}/stubs/modem.py --link {Link} {args}")
                 {
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
@@ -164,16 +158,7 @@ namespace melneMex.Tests
         public void ModemManagerStatusParsesGstatusIntoRssiAndTemperature()
         {
             // the code runs /usr/bin/mmcli: the stand-in must be linked there (README)
-            string standIn = Path.Combine(Repo(), "stubs", "bin", "mmcli");
-            var mmcli = new FileInfo("/usr/bin/mmcli");
-            if (mmcli.LinkTarget?.EndsWith("stubs/bin/mmcli") == true)
-            {
-                mmcli.Delete();   // the stand-in of another checkout
-            }
-            if (!File.Exists(mmcli.FullName))
-            {
-                File.CreateSymbolicLink(mmcli.FullName, standIn);
-            }
+            string standIn = TestEnvironment.LinkStandIn("mmcli", "/usr/bin/mmcli");
             Assert.Equal(standIn, new FileInfo("/usr/bin/mmcli").ResolveLinkTarget(true)?.FullName);
 
             string state = Path.Combine(Path.GetTempPath(), $"mmcli-state-{Guid.NewGuid():N}.json");

@@ -24,4 +24,24 @@ public static class TestEnvironment
         Program.LoadConfiguration(new FileInfo("melneMex.conf"), new FileInfo("mavnet.conf"), new FileInfo("video.conf"));
 
     public static string DataFile(string relative) => Path.Combine(AppContext.BaseDirectory, "data", relative);
+
+    // this file's folder is tests/ (the test assembly may be built elsewhere, e.g. with --artifacts-path)
+    public static string RepoRoot([CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file));
+
+    // the program runs some tools by absolute path: the stand-in in stubs/bin is linked there, as with-standins.sh does
+    public static string LinkStandIn(string name, string path)
+    {
+        string standIn = Path.Combine(RepoRoot(), "stubs", "bin", name);
+        var link = new FileInfo(path);
+        if (link.LinkTarget?.EndsWith("stubs/bin/" + name) == true)
+        {
+            link.Delete();   // the stand-in of another checkout
+        }
+        if (!File.Exists(path))
+        {
+            Directory.CreateDirectory(link.DirectoryName);
+            File.CreateSymbolicLink(path, standIn);
+        }
+        return standIn;
+    }
 }

@@ -39,9 +39,8 @@ public class MavlinkCameraV2
     private void InitCameras()
     {
         var config = mavnetConfig.GetInstance().appConfig;
-        // the cameras named in the settings (EO_CAMERA, THERMAL_CAMERA), else the ones the detect scripts find
-        detectedEO = (config["EO_CAMERA"] ?? ShellHelper.Bash("/usr/local/echopilot/scripts/detect-eo.sh")).Trim();
-        detectedThermal = (config["THERMAL_CAMERA"] ?? ShellHelper.Bash("/usr/local/echopilot/scripts/detect-thermal.sh")).Trim();
+        detectedEO = ShellHelper.Bash("/usr/local/echopilot/scripts/detect-eo.sh").Trim();
+        detectedThermal = ShellHelper.Bash("/usr/local/echopilot/scripts/detect-thermal.sh").Trim();
         log.Info("Detected EO Camera: {0}", detectedEO);
         log.Info("Detected Thermal Camera: {0}", detectedThermal);
 
