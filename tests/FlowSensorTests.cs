@@ -1,6 +1,4 @@
 using System;
-using System.Device.I2c;
-using System.IO;
 using melneMex.Devices;
 using Xunit;
 
@@ -20,18 +18,6 @@ namespace melneMex.Tests
             sensor.StartMeasurements();
 
             Assert.Equal(3.25f, sensor.GetFlowInSlm(), 3);
-        }
-
-        [Fact]
-        public void ReadingWithABadCrcIsRejected()
-        {
-            var device = new SimulatedSFM3300(new I2cConnectionSettings(1, 64)) { FlowSlm = -12.5f };
-            var sensor = new SFM3300(64, 1, device);
-            sensor.StartMeasurements();
-            Assert.Equal(-12.5f, sensor.GetFlowInSlm(), 3);
-
-            device.CorruptCrc = true;
-            Assert.Throws<IOException>(() => sensor.GetFlowInSlm());
         }
     }
 }

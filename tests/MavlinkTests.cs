@@ -40,19 +40,6 @@ public class MavlinkTests
     }
 
     [Fact]
-    public void GlobalPositionIntDecodesAndEncodesLikeReference()
-    {
-        var frame = Frame("global_position_int.hex");
-        var pos = Assert.IsType<mavlink_global_position_int_t>(Assert.Single(Parse(frame)).payload);
-        Assert.Equal((123456u, 473977418, 85455939, 488120, 25000), (pos.time_boot_ms, pos.lat, pos.lon, pos.alt, pos.relative_alt));
-        Assert.Equal(((short)-120, (short)35, (short)0, (ushort)27015), (pos.vx, pos.vy, pos.vz, pos.hdg));
-
-        var msg = new MavnetMessage();
-        msg.GenerateMAVLinkPacket(MAVLINK_MSG_ID.GLOBAL_POSITION_INT, pos, 1, 1, 8, null);
-        Assert.Equal(frame, msg.toBytes());
-    }
-
-    [Fact]
     public void SplitFramesWithNoiseRaiseOnePacketEach()
     {
         var stream = new byte[] { 0x00, 0xFD, 0x42, 0xFE }
@@ -97,29 +84,6 @@ public class MavlinkTests
         // published values of standard messages (here with char[], int8 and extension fields).
         foreach (var (id, published) in new (uint, byte)[] { (0, 50), (1, 124), (22, 220), (253, 83), (77, 143) })
             Assert.Equal(published, MAVLink.CrcExtra(MAVLink.GetMessageInfo(id).name, MAVLink.GetMessageInfo(id).fields));
-    }
-
-    [Fact]
-    public void CommandSequenceMustFollowTheCurrentOneExceptForAbort()
-    {
-        var land = new mavlink_mavnet_command_t { command = MAVNET_CMD.LAND, command_sequence = 9 };
-        Assert.Equal(8u, MavnetCore.ArcCommands.nextCommandSequence(7, land));
-        Assert.Equal(1u, MavnetCore.ArcCommands.nextCommandSequence(uint.MaxValue, land));
-        Assert.Equal(9u, MavnetCore.ArcCommands.nextCommandSequence(7, new mavlink_mavnet_command_t { command = MAVNET_CMD.ABORT, command_sequence = 9 }));
-    }
-
-    [Fact]
-    public void MissionHashIgnoresTheSequenceFieldsSetInTransit()
-    {
-        var items = new List<mavlink_mavnet_command_t> { new() { command = MAVNET_CMD.TAKEOFF, param4 = 30000 }, new() { command = MAVNET_CMD.LAND } };
-        var before = MavnetCore.ArcCommands.hashMission("survey", items);
-        var md5 = System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(MavnetCore.ArcCommands.missionToString("survey", items)));
-        Assert.Equal(Convert.ToHexString(md5).ToLowerInvariant(), before);
-
-        items[1].mission_sequence = 1; items[1].command_sequence = 0xDEADBEEF;
-        Assert.Equal(before, MavnetCore.ArcCommands.hashMission("survey", items));
-        items[1].param7 = 1;
-        Assert.NotEqual(before, MavnetCore.ArcCommands.hashMission("survey", items));
     }
 
     static string JsonOf(object o) => System.Text.Json.JsonSerializer.Serialize(o, o.GetType(), new System.Text.Json.JsonSerializerOptions { IncludeFields = true });

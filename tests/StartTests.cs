@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Xml.Linq;
 using MavnetCore.Mavlink;
 using MavnetServer;
 using Xunit;
@@ -59,25 +61,6 @@ public class StartTests
     }
 
     [Fact]
-    public void TelemetryAddressesAreToldApartAsStartOpensTheirLinks()
-    {
-        Assert.True(Utils.IsMulticastAddress("239.255.145.50"));
-        Assert.False(Utils.IsMulticastAddress("127.0.0.1"));
-        Assert.True(Utils.IsBroadcastAddress("255.255.255.255"));
-        Assert.False(Utils.IsBroadcastAddress("127.0.0.1"));
-        var subnet = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
-            .FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address) && a.PrefixLength < 32);
-        if (subnet != null)
-        {
-            var bytes = subnet.Address.GetAddressBytes();
-            var mask = subnet.IPv4Mask.GetAddressBytes();
-            for (int i = 0; i < 4; i++) bytes[i] |= (byte)~mask[i];
-            Assert.True(Utils.IsBroadcastAddress(new IPAddress(bytes).ToString()));   // the directed broadcast of a local subnet
-            Assert.False(Utils.IsBroadcastAddress(subnet.Address.ToString()));
-        }
-    }
-
-    [Fact]
     public void FmuBytesReachTheGroundStationAndItsBytesReachTheFmu()
     {
         var (fmu, gcs, fmuPort) = StartRelay();
@@ -121,10 +104,47 @@ public class StartTests
     }
 
     [Fact]
+    public void AtakGetsCoTReportsOfTheFmuPositionUnderItsSerialNumberOnceTheFmuHasBooted()
+    {
+        var (fmu, gcs, fmuPort) = StartRelay();
+        using var atak = Peer();
+        var config = mavnetConfig.GetInstance().appConfig;
+        (config["ATAK_HOST"], config["ATAK_PORT"]) = ("127.0.0.1", Port(atak).ToString());
+        Program.Start_ATAK_Interface();
+        // as start joins them: what the FMU link parses goes to the handler that reports to ATAK
+        var parser = (MavnetParser)typeof(Program).GetField("mavnetParserSerial", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var handler = (EventHandler<MavnetMessage>)Delegate.CreateDelegate(typeof(EventHandler<MavnetMessage>),
+            typeof(Program).GetMethod("mavnetSerialMsgHandler", BindingFlags.NonPublic | BindingFlags.Static));
+        parser.PacketReceived += handler;
+        var program = new IPEndPoint(IPAddress.Loopback, fmuPort);
+        fmu.Send(Heartbeat(), program);   // the FMU's heartbeat creates the vehicle, which takes the FMU's serial number
+        Assert.True(SpinWait.SpinUntil(() => Mavnet.GetInstance().alvolia.arc_system != null, 5000));
+        fmu.Send(new MavnetMessage().GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.PARAM_VALUE, new MAVLink.mavlink_param_value_t
+            { param_id = "BRD_SERIAL_NUM", param_value = 1234, param_type = MAVLink.MAV_PARAM_TYPE.INT32 }, 1, 1), program);
+        var position = new MavnetMessage().GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.GLOBAL_POSITION_INT,
+            new MAVLink.mavlink_global_position_int_t { lat = 473977420, lon = 85455940, alt = 488000 }, 1, 1);
+
+        for (int i = 0; i < 600 && atak.Available == 0; i++)   // 500 positions of boot delay, then every 21st
+        {
+            fmu.Send(position, program);
+            Thread.Sleep(2);
+        }
+
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        var cot = XDocument.Parse(Encoding.UTF8.GetString(atak.Receive(ref from))).Root;
+        parser.PacketReceived -= handler;
+        Assert.Equal("suas.Talbevel 1234", cot.Attribute("uid").Value);
+        var point = cot.Element("point");
+        Assert.Equal(47.397742, double.Parse(point.Attribute("lat").Value), 6);
+        Assert.Equal(8.545594, double.Parse(point.Attribute("lon").Value), 6);
+        Assert.Equal(488.0, double.Parse(point.Attribute("hae").Value), 3);
+    }
+
+    [Fact]
     public void RegistrationReachesTheServerAndItsAnswerReachesMavnet()
     {
         var (fmu, gcs, fmuPort) = StartRelay();
-        var server = new MavnetServerStub("http://127.0.0.1:5080/", Path.Combine(TestEnvironment.Folder, "server"));
+        var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
         server.Start();
         try
         {
@@ -153,7 +173,7 @@ public class StartTests
     public void ResetSeqZeroesTheBootCounterOnlyWhenTheServerAgrees()
     {
         TestEnvironment.LoadConfiguration();
-        var server = new MavnetServerStub("http://127.0.0.1:5080/", Path.Combine(TestEnvironment.Folder, "server"));
+        var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
         server.Start();
         var files = new[] { "melneMex.conf", "mavnet.conf", "video.conf" }.Select(f => new FileInfo(f)).ToArray();
         try

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +19,13 @@ public static class TestEnvironment
         Directory.CreateDirectory(Folder);
         foreach (var name in new[] { "appsettings.json", "melneMex.conf", "mavnet.conf", "video.conf", "NLog.config" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(Folder, name), true);
+        // the tests' server stand-in listens on a free port, not on the one of the README's launcher
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Folder, "appsettings.json")));
+        settings["SERVER_ADDRESS"] = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        File.WriteAllText(Path.Combine(Folder, "appsettings.json"), settings.ToJsonString());
         Directory.SetCurrentDirectory(Folder);
     }
 

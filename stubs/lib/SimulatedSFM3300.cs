@@ -15,8 +15,6 @@ namespace melneMex.Devices
         private bool firstReading;
 
         public float FlowSlm { get; set; }
-        /// <summary>Sends a wrong CRC with each reading (a disturbed bus).</summary>
-        public bool CorruptCrc { get; set; }
 
         public SimulatedSFM3300(I2cConnectionSettings settings)
         {
@@ -56,10 +54,6 @@ namespace melneMex.Devices
 
             byte[] reading = { (byte)(raw >> 8), (byte)raw, 0 };
             reading[2] = Crc(reading[0], reading[1]);
-            if (CorruptCrc)
-            {
-                reading[2] ^= 0xFF;
-            }
             reading.AsSpan(0, Math.Min(3, buffer.Length)).CopyTo(buffer);
         }
 

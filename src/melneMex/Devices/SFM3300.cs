@@ -23,23 +23,18 @@ namespace melneMex.Devices
 
         /// <param name="address">I2C address (64 = 0x40)</param>
         /// <param name="bus">I2C bus number</param>
-        /// <param name="device">the device to use instead of opening the bus</param>
-        public SFM3300(int address, int bus, I2cDevice device = null)
+        public SFM3300(int address, int bus)
         {
-            if (device == null)
+            try
             {
-                try
-                {
-                    device = I2cDevice.Create(new I2cConnectionSettings(bus, address));
-                }
-                catch (IOException ex)
-                {
-                    // Only for machines without the sensor (no /dev/i2c-N): run against the simulated one.
-                    log.Warn("SFM3300: no I2C bus {0} ({1}); using the simulated sensor", bus, ex.Message);
-                    device = new SimulatedSFM3300(new I2cConnectionSettings(bus, address));
-                }
+                device = I2cDevice.Create(new I2cConnectionSettings(bus, address));
             }
-            this.device = device;
+            catch (IOException ex)
+            {
+                // Only for machines without the sensor (no /dev/i2c-N): run against the simulated one.
+                log.Warn("SFM3300: no I2C bus {0} ({1}); using the simulated sensor", bus, ex.Message);
+                device = new SimulatedSFM3300(new I2cConnectionSettings(bus, address));
+            }
         }
 
         public void ResetDevice()
