@@ -5,39 +5,47 @@ using Xunit;
 
 namespace melneMex.Tests;
 
-// upload_image_dir: the detector's labels become annotations at the MavNet server
+// upload_image_dir: the PRIVERIO workflow runs the detector on the image; its detections become annotations at the MavNet server
 public class AnnotationTests
 {
     [Fact]
-    public void TwoDetectionsEndAsTwoAnnotationsAtTheServer()
+    public void DetectorResultsOfAnImageEndAsAnnotationsNearItAndItsProcessedImageAtTheServer()
     {
         TestEnvironment.LoadConfiguration();
+        var config = mavnetConfig.GetInstance().appConfig;
+        TestEnvironment.LinkStandIn("nvidia-docker", "/usr/bin/nvidia-docker");
+        Environment.SetEnvironmentVariable("MELNEMEX_DOCKER_SHARE", config["PRIVERIO_DockerShare"]);   // as with-standins.sh
         Mavnet.GetInstance(Interface_types.UDP);
-        var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
+        var server = new MavnetServerStub(config["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
         server.Start();
         try
         {
-            var images = TestEnvironment.DataFile("images");
-            Assert.True(new ReadImageExif().ReadGeoTag(Path.Combine(images, "P0430048.JPG"), out mavnetImagePosition position));
-            var labels = new FileInfo(Path.Combine(images, "labels", "P0430048.txt"));
+            string image = Path.Combine(TestEnvironment.DataFile("images"), "P0430048.JPG");
+            Assert.True(new ReadImageExif().ReadGeoTag(image, out mavnetImagePosition position));
+            // as UploadImageDirectory builds it
+            var data = new PRIVERIOImage { ImageFile = image, AnnotationPrefix = "DIRTST_", Upload = false, Position = null, Exit = false };
 
-            new PRIVERIO_Results(labels).UploadResults(position);   // as PRIVERIOProcessImage hands them on
+            WorkflowManager.GetInstance().host.StartWorkflow("PRIVERIOWorkflow_Id", 1, data).Wait();
 
-            var expected = new PRIVERIO_Results(labels).items.Select(i => i.GetAnnotation(position)).ToList();
-            Assert.True(SpinWait.SpinUntil(() => server.Annotations.Count >= 2, 15000));
+            string name = position.GetAnnotationName("DIRTST_");
+            Assert.True(SpinWait.SpinUntil(() => server.PutFiles.Any(p => p.Fields.GetValueOrDefault("AnnotationName") == name), 30000));
+            var put = server.PutFiles.Single(p => p.Fields["AnnotationName"] == name);
+            Assert.Equal("P0430048.JPG", put.FileName);
+            Assert.Equal(position.Latitude, double.Parse(put.Fields["Lat"], CultureInfo.InvariantCulture), 4);
+
+            Assert.True(SpinWait.SpinUntil(() => server.Annotations.Any() && !mavnetAnnotationManager.GetInstance().Records.Any(), 15000));   // removed once accepted
             var received = server.Annotations.Select(JsonConvert.DeserializeObject<Dictionary<string, string>>).ToList();
-            Assert.Equal(2, received.Count);
-            foreach (var annotation in expected)
+            foreach (var annotation in received)
             {
-                var match = received.Single(r => r["Name"] == annotation.Name);
-                Assert.Equal(annotation.Position.Latitude, double.Parse(match["Lat"], CultureInfo.InvariantCulture), 6);
-                Assert.Equal(annotation.Position.Longitude, double.Parse(match["Lon"], CultureInfo.InvariantCulture), 6);
+                Assert.StartsWith(config["CommGroup"] + "-P0430048-", annotation["Name"]);
+                var at = new mavnetPosition(double.Parse(annotation["Lat"], CultureInfo.InvariantCulture), double.Parse(annotation["Lon"], CultureInfo.InvariantCulture), 0);
+                Assert.InRange(at.GetDistanceTo(position), 0, 50);
             }
-            Assert.True(SpinWait.SpinUntil(() => !mavnetAnnotationManager.GetInstance().Records.Any(), 5000));   // removed once accepted
         }
         finally
         {
             server.Stop();
+            WorkflowManager.Shutdown();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.CommandLine;
 using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
@@ -138,6 +139,31 @@ public class StartTests
         Assert.Equal(47.397742, double.Parse(point.Attribute("lat").Value), 6);
         Assert.Equal(8.545594, double.Parse(point.Attribute("lon").Value), 6);
         Assert.Equal(488.0, double.Parse(point.Attribute("hae").Value), 3);
+    }
+
+    [Fact]
+    public void IfacesNamesTheInterfacesThatAreUpWithTheirAddresses()
+    {
+        var rootCmd = (RootCommand)typeof(Program).GetMethod("GetCmdLineHandler", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, rootCmd.InvokeAsync(new[] { "ifaces" }).Result);   // as Main invokes it
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        var lines = output.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        var named = lines.Where(l => l.StartsWith("Name: ")).Select(l => l.Substring(6)).ToList();
+        var loopback = NetworkInterface.GetAllNetworkInterfaces().Single(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+        Assert.Contains(loopback.Name, named);
+        Assert.Contains("127.0.0.1", lines.SkipWhile(l => l != "Name: " + loopback.Name).Skip(1).TakeWhile(l => !l.StartsWith("Name: ")).Single(l => l.Contains("Unicast Addresses")));
+        foreach (var down in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus != OperationalStatus.Up))
+            Assert.DoesNotContain(down.Name, named);
     }
 
     [Fact]
