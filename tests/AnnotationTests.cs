@@ -1,5 +1,4 @@
 using System.Globalization;
-using MavnetServer;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -16,18 +15,18 @@ public class AnnotationTests
         TestEnvironment.LinkStandIn("nvidia-docker", "/usr/bin/nvidia-docker");
         Environment.SetEnvironmentVariable("MELNEMEX_DOCKER_SHARE", config["PRIVERIO_DockerShare"]);   // as with-standins.sh
         Mavnet.GetInstance(Interface_types.UDP);
-        var server = new MavnetServerStub(config["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
-        server.Start();
+        var server = TestEnvironment.StartServer();
         try
         {
             string image = Path.Combine(TestEnvironment.DataFile("images"), "P0430048.JPG");
             Assert.True(new ReadImageExif().ReadGeoTag(image, out mavnetImagePosition position));
+            string prefix = "DIRTST_";
             // as UploadImageDirectory builds it
-            var data = new PRIVERIOImage { ImageFile = image, AnnotationPrefix = "DIRTST_", Upload = false, Position = null, Exit = false };
+            var data = new PRIVERIOImage { ImageFile = image, AnnotationPrefix = prefix, Upload = false, Position = null, Exit = false };
 
             WorkflowManager.GetInstance().host.StartWorkflow("PRIVERIOWorkflow_Id", 1, data).Wait();
 
-            string name = position.GetAnnotationName("DIRTST_");
+            string name = position.GetAnnotationName(prefix);
             Assert.True(SpinWait.SpinUntil(() => server.PutFiles.Any(p => p.Fields.GetValueOrDefault("AnnotationName") == name), 30000));
             var put = server.PutFiles.Single(p => p.Fields["AnnotationName"] == name);
             Assert.Equal("P0430048.JPG", put.FileName);

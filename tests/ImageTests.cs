@@ -16,13 +16,6 @@ namespace melneMex.Tests
     {
         static readonly string Images = TestEnvironment.DataFile("images");
 
-        static MavnetServerStub StartServer()
-        {
-            var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
-            server.Start();
-            return server;
-        }
-
         static ImgUploadObject UploadOf(string image) => new ImgUploadObject
         {
             Name = "CAMTST_" + Guid.NewGuid().ToString("N"), Mission = "cam test", Notes = "cam test", AnnotationColor = Color.Blue,
@@ -41,7 +34,7 @@ namespace melneMex.Tests
         {
             string image = Path.Combine(Images, "P0430049.JPG");
             var data = UploadOf(image);
-            var server = StartServer();
+            var server = TestEnvironment.StartServer();
             try
             {
                 WorkflowManager.GetInstance().host.StartWorkflow("ImgUploadWorkflow_Id", 1, data).Wait();
@@ -103,7 +96,7 @@ namespace melneMex.Tests
         public void WorkflowLeftQueuedByOneHostIsFinishedByTheNext()
         {
             var data = UploadOf(Path.Combine(Images, "P0430048.JPG"));
-            var server = StartServer();
+            var server = TestEnvironment.StartServer();
             try
             {
                 // the first run stops before it gets to the workflow it has just queued

@@ -1,12 +1,11 @@
+using System.CommandLine;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.CommandLine;
 using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
 using MavnetCore.Mavlink;
-using MavnetServer;
 using Xunit;
 
 namespace melneMex.Tests;
@@ -170,8 +169,7 @@ public class StartTests
     public void RegistrationReachesTheServerAndItsAnswerReachesMavnet()
     {
         var (fmu, gcs, fmuPort) = StartRelay();
-        var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
-        server.Start();
+        var server = TestEnvironment.StartServer();
         try
         {
             fmu.Send(Heartbeat(), new IPEndPoint(IPAddress.Loopback, fmuPort));   // the FMU's heartbeat creates the vehicle
@@ -199,8 +197,7 @@ public class StartTests
     public void ResetSeqZeroesTheBootCounterOnlyWhenTheServerAgrees()
     {
         TestEnvironment.LoadConfiguration();
-        var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(TestEnvironment.Folder, "server"));
-        server.Start();
+        var server = TestEnvironment.StartServer();
         var files = new[] { "melneMex.conf", "mavnet.conf", "video.conf" }.Select(f => new FileInfo(f)).ToArray();
         try
         {

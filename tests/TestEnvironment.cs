@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
+using MavnetServer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,6 +33,14 @@ public static class TestEnvironment
     // the program's own loading of its settings, with the default .conf files
     public static void LoadConfiguration() =>
         Program.LoadConfiguration(new FileInfo("melneMex.conf"), new FileInfo("mavnet.conf"), new FileInfo("video.conf"));
+
+    // the MavNet server stand-in at the settings' SERVER_ADDRESS
+    public static MavnetServerStub StartServer()
+    {
+        var server = new MavnetServerStub(mavnetConfig.GetInstance().appConfig["SERVER_ADDRESS"] + "/", Path.Combine(Folder, "server"));
+        server.Start();
+        return server;
+    }
 
     public static string DataFile(string relative) => Path.Combine(AppContext.BaseDirectory, "data", relative);
 
