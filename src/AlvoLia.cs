@@ -91,11 +91,11 @@ namespace melneMex
                             this.log.Error("Create_arc_system_from_heartbeat returned a NULL arc_system!");
                         }
                     }
-                }
 
-                if (this.arc_system == null)
-                {
-                    return;
+                    if (this.arc_system == null)
+                    {
+                        return;
+                    }
                 }
 
                 // Process APM messages

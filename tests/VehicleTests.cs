@@ -287,4 +287,53 @@ public class VehicleTests : IDisposable
         Assert.False(alvolia.goal_engine.goal.pause);
         Assert.Empty(Sent<mavlink_set_mode_t>());
     }
+
+    [Fact]
+    public void MissionRunOrContinueBeforeAnyMissionIsIgnored()
+    {
+        Heartbeat(0);
+
+        alvolia.mission_executor.apply_arc_command(Command(MAVNET_CMD.MISSION_RUN, 0));
+        alvolia.mission_executor.apply_arc_command(Command(MAVNET_CMD.MISSION_CONTINUE, 0));
+
+        Assert.False(alvolia.mission_executor.active);
+    }
+
+    [Fact]
+    public void CameraTriggerItemOfARunningMissionLetsTheMissionGoOn()
+    {
+        Heartbeat(4, armed: true);   // flying in GUIDED
+        FromFmu(MAVLINK_MSG_ID.HOME_POSITION, new mavlink_home_position_t { latitude = 473977420, longitude = 85455940, altitude = 488000 });
+        FromFmu(MAVLINK_MSG_ID.ATTITUDE, new mavlink_attitude_t());
+        FromFmu(MAVLINK_MSG_ID.GLOBAL_POSITION_INT,
+            new mavlink_global_position_int_t { lat = 473977420, lon = 85455940, alt = 503000, relative_alt = 15000 });
+        Transfer("photo", new List<mavlink_mavnet_command_t>
+        {
+            new() { command = MAVNET_CMD.SET_HOME_POINT, param5 = 473977420, param6 = 85455940 },
+            new() { command = MAVNET_CMD.CAMERA_TRIGGER },
+            new() { command = MAVNET_CMD.GO_TO, param5 = 473990000, param6 = 85460000, param7 = 15000 },
+        });
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, Command(MAVNET_CMD.MISSION_RUN, alvolia.command_sequence + 1));
+
+        Assert.Equal(2, Await<mavlink_mission_count_t>(c => c.mission_type == MAV_MISSION_TYPE.MISSION).count);
+        Assert.Equal(2, alvolia.mission_executor.sequence);
+    }
+
+    [Fact]
+    public void GoToOutsideTheCircleOfACircleAndPolygonFenceIsRefused()
+    {
+        Heartbeat(4, armed: true);   // flying in GUIDED
+        FromFmu(MAVLINK_MSG_ID.HOME_POSITION, new mavlink_home_position_t { latitude = 473977420, longitude = 85455940, altitude = 488000 });
+        Position();
+        alvolia.arc_system.ArduParams["FENCE_ENABLE"].value = 1;
+        alvolia.arc_system.ArduParams["FENCE_TYPE"].value = 6;   // circle and polygon, FENCE_RADIUS 1000 m
+        var go_to = Command(MAVNET_CMD.GO_TO, alvolia.command_sequence + 1);
+        (go_to.param5, go_to.param6, go_to.param7) = (474977420, 85455940, 15000);   // 11 km north
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, go_to);
+
+        Assert.Null(alvolia.goal_engine.goal.destination);
+        Await<mavlink_set_mode_t>(m => m.custom_mode == 17);  // BRAKE
+    }
 }

@@ -121,8 +121,9 @@ namespace melneMex
         /**
          * @brief      Tells the executor to run the given command
          * @param      msg  command
+         * @param      from_mission  msg is the running mission's item, not a command given from outside
          */
-        public void apply_arc_command(MAVLink.mavlink_mavnet_command_t msg)
+        public void apply_arc_command(MAVLink.mavlink_mavnet_command_t msg, bool from_mission = false)
         {
             /*
              * A "new" command (piloting commands, etc). Stops any mission
@@ -159,7 +160,7 @@ namespace melneMex
             else if (msg.command == MAVLink.MAVNET_CMD.MISSION_RUN)
             {
                 var new_sequence = msg.param1;
-                if (new_sequence < 0 || new_sequence >= mission_items.Count)
+                if (mission_items == null || new_sequence < 0 || new_sequence >= mission_items.Count)
                 {
                     Utils.WriteLog("Invalid sequence number for loaded mission: " + new_sequence.ToString());
                     return;
@@ -201,7 +202,7 @@ namespace melneMex
             }
             else if (msg.command == MAVLink.MAVNET_CMD.MISSION_CONTINUE)
             {
-                if (mission_items.Count == 0)
+                if (mission_items == null || mission_items.Count == 0)
                 {
                     Utils.WriteLog("Continue mission given with no loaded mission: ignored");
                     return;
@@ -254,8 +255,11 @@ namespace melneMex
                     SensorManager.GetInstance().ProcessCommand(SensorCommands.TakePicture, imgPos, 0);
                 }
 
-                active = false;
-                next_sequence = sequence;
+                if (!from_mission)
+                {
+                    active = false;
+                    next_sequence = sequence;
+                }
             }
             else if (msg.command == MAVLink.MAVNET_CMD.SET_GRIPPER)
             {
@@ -352,7 +356,7 @@ namespace melneMex
         private void process_mission_item(MAVLink.mavlink_mavnet_command_t item)
         {
             var cmd = item.command;
-            Utils.WriteLog("Processing mission item " + cmd.GetType().Name.ToString());
+            Utils.WriteLog("Processing mission item " + cmd.ToString());
 
             if (cmd == MAVLink.MAVNET_CMD.SET_RALLY_POINT
                 || cmd == MAVLink.MAVNET_CMD.SET_HOME_POINT)
@@ -371,7 +375,7 @@ namespace melneMex
             else if (cmd == MAVLink.MAVNET_CMD.CAMERA_TRIGGER
                 || cmd == MAVLink.MAVNET_CMD.SET_COMM_MODE)
             {
-                apply_arc_command(item);
+                apply_arc_command(item, true);
                 return;
             }
             else

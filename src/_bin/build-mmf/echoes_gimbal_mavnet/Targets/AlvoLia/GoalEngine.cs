@@ -165,14 +165,6 @@ namespace melneMex
 
         public void run_cycle()
         {
-            if (_message.Length > 0 && !_message.Equals(_last_message))
-            {
-                Utils.WriteLog(_message, true);
-                _last_message = _message;
-            }
-
-            _message = "";
-
             if (!System.Threading.Monitor.TryEnter(GoalEngine_runcycle_padlock))
             {
                 log.Debug("run_cycle called but already running...");
@@ -181,6 +173,14 @@ namespace melneMex
 
             try
             {
+                if (_message.Length > 0 && !_message.Equals(_last_message))
+                {
+                    Utils.WriteLog(_message, true);
+                    _last_message = _message;
+                }
+
+                _message = "";
+
                 if (is_in_manual_override)
                 {
                     _message = "Goal: Manual Override";
@@ -760,7 +760,7 @@ namespace melneMex
                 log.Error("would_geofence_breach called with null position");
                 return true;
             }
-            byte[] fence_with_radius = new byte[] { 2, 3 };
+            byte[] fence_with_radius = new byte[] { 2, 3, 6, 7 };
             if (arc_system.fence_enable && fence_with_radius.Contains(arc_system.fence_type) && home != null)
             {
                 var r = arc_system.fence_radius;
