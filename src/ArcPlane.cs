@@ -172,6 +172,11 @@ namespace melneMex
                 // Look for the first GPS position
                 mavlink_gps_raw_int_t gps = get_message(typeof(mavlink_gps_raw_int_t)) as mavlink_gps_raw_int_t;
 
+                if (gps == null)
+                {
+                    return;
+                }
+
                 lat = (float)(gps.lat * 1e-7);
                 lon = (float)(gps.lon * 1e-7);
             }
@@ -305,7 +310,7 @@ namespace melneMex
                 param4 = 0f,
                 x = 0,
                 y = 0,
-                z = (float)immediate_alt.Value,  //meters
+                z = (float)(immediate_alt ?? takeoff_ahl),  //meters
                 mission_type = MAV_MISSION_TYPE.MISSION
             };
             mis.Add(mavlink_mission_item_int_t);
@@ -325,7 +330,7 @@ namespace melneMex
                 param4 = 0f,
                 x = loc.LatitudeScaled(),
                 y = loc.LongitudeScaled(),
-                z = (float)immediate_alt.Value,  //meters
+                z = (float)(immediate_alt ?? takeoff_ahl),  //meters
                 mission_type = MAV_MISSION_TYPE.MISSION
             };
             mis.Add(mavlink_mission_item_int1_t);
@@ -415,7 +420,7 @@ namespace melneMex
             double loiter_alt = gp.relative_alt / 1000.0;
             double trans_alt = ArduParams["VTOL_TRANSITION_ALT"].value / 100.0;
             double heading = 1;
-            double target_alt = hp.altitude / 1000.0;
+            double target_alt = hp != null ? hp.altitude / 1000.0 : First_GPS.alt;
 
             log.Info("QPlane Targeted Land: LoiterAlt:{0} TransAlt:{1} GroundAlt:{2} HomeAlt:{3}", loiter_alt, trans_alt, p.GroundASL, hp?.altitude / 1000.0);
 
@@ -516,9 +521,9 @@ namespace melneMex
             alvolia.apm_mission_manager.Send_mission_clear();
             alvolia.apm_mission_manager.current_state = APMMissionState.CLEAR;
 
-            double loiter_alt = gp.relative_alt / 1000.0;
+            double loiter_alt = (gp?.relative_alt ?? 0) / 1000.0;
             double trans_alt = ArduParams["VTOL_TRANSITION_ALT"].value / 100.0;  //meters
-            double target_alt = hp.altitude / 1000.0;
+            double target_alt = hp != null ? hp.altitude / 1000.0 : First_GPS.alt;
 
             log.Info("QPlane Targeted Land: LoiterAlt:{0} TransAlt:{1} GroundAlt:{2} HomeAlt:{3}", loiter_alt, trans_alt, p.GroundASL, hp?.altitude / 1000.0);
 
@@ -589,7 +594,7 @@ namespace melneMex
                     command_sequence = alvolia.command_sequence,
                     state_sequence = mavnet.ReadIncrementSequence(),
                     subscription = (byte)alvolia.goal_engine?.follow_target_system_id,
-                    time_usec = sys_time != null ? sys_time.time_unix_usec : Utils.epoch_sec(),
+                    time_usec = sys_time != null ? sys_time.time_unix_usec : Utils.epoch_usec(),
                     pause = (byte)(goal.pause ? 1 : 0),
                     fly = (byte)(goal.fly ? 1 : 0),
                     speed = (byte)((float)ArduParams["WPNAV_SPEED"].value / 100.0f),

@@ -61,9 +61,9 @@ public class VehicleTests : IDisposable
         alvolia.process_packet(m, "mavnet");
     }
 
-    void Heartbeat(uint mode, bool armed = false) => FromFmu(MAVLINK_MSG_ID.HEARTBEAT, new mavlink_heartbeat_t
+    void Heartbeat(uint mode, bool armed = false, MAV_TYPE type = MAV_TYPE.QUADROTOR) => FromFmu(MAVLINK_MSG_ID.HEARTBEAT, new mavlink_heartbeat_t
     {
-        type = MAV_TYPE.QUADROTOR, autopilot = MAV_AUTOPILOT.ARDUPILOTMEGA, custom_mode = mode, mavlink_version = 3,
+        type = type, autopilot = MAV_AUTOPILOT.ARDUPILOTMEGA, custom_mode = mode, mavlink_version = 3,
         base_mode = MAV_MODE_FLAG.CUSTOM_MODE_ENABLED | (armed ? MAV_MODE_FLAG.SAFETY_ARMED : 0),
     });
 
@@ -97,6 +97,7 @@ public class VehicleTests : IDisposable
 
         Assert.IsType<ArcCopter>(alvolia.arc_system);
         Await<mavlink_param_request_read_t>(p => p.param_id == "WPNAV_SPEED" && p.target_system == FMU);
+        var now = Utils.epoch_usec();
         var state = alvolia.get_state_message();
         Assert.Equal((uint)MAVLINK_MSG_ID.MAVNET_STATE_COPTER, state.message_id);
         MavnetMessage posted = null;
@@ -105,6 +106,97 @@ public class VehicleTests : IDisposable
         parser.ParseBytes(state.toBytes());
         var copter = Assert.IsType<mavlink_mavnet_state_copter_t>(posted.payload);
         Assert.Equal((473977420, 85455940, 488000), (copter.latitude, copter.longitude, copter.altitude_amsl));
+        Assert.InRange(copter.time_usec, now, Utils.epoch_usec());
+    }
+
+    [Fact]
+    public void EachVehicleSystemKeepsItsOwnFirstGpsFix()
+    {
+        Heartbeat(0);
+        for (int i = 0; i < 2; i++)
+            FromFmu(MAVLINK_MSG_ID.GPS_RAW_INT, new mavlink_gps_raw_int_t { lat = 473977420, lon = 85455940, alt = 488000, fix_type = 3 });
+
+        var other = new MavnetMessage();   // a second vehicle's FMU
+        other.GenerateMAVLinkPacket(MAVLINK_MSG_ID.HEARTBEAT, new mavlink_heartbeat_t
+            { type = MAV_TYPE.QUADROTOR, autopilot = MAV_AUTOPILOT.ARDUPILOTMEGA, mavlink_version = 3 }, 2, 1);
+        new AlvoLia(mavnet).process_packet(other, "apm");
+
+        var copter = Assert.IsType<mavlink_mavnet_state_copter_t>(alvolia.get_state_message().payload);
+        Assert.InRange(copter.home_latitude, 473977419, 473977420);  // the first fix, as home until the FMU sends one
+    }
+
+    [Fact]
+    public void RoverKeepsItsWaypointSpeedInCmPerSecondAndStampsItsStateInMicroseconds()
+    {
+        Heartbeat(0, type: MAV_TYPE.GROUND_ROVER);
+        FromFmu(MAVLINK_MSG_ID.PARAM_VALUE, new mavlink_param_value_t { param_id = "WP_SPEED", param_value = 2, param_type = MAV_PARAM_TYPE.REAL32 });
+        Assert.Equal(200, mavnetConfig.GetInstance().GetConfigInteger("WPNAV_SPEED"));
+
+        var now = Utils.epoch_usec();
+        var rover = Assert.IsType<mavlink_mavnet_state_rover_t>(alvolia.get_state_message().payload);
+        Assert.InRange(rover.time_usec, now, Utils.epoch_usec());
+    }
+
+    [Fact]
+    public void RequestedMessageIntervalIsSentInMicroseconds()
+    {
+        Heartbeat(0);
+        alvolia.arc_system.request_message_interval(MAVLINK_MSG_ID.ATTITUDE);  // 2 Hz
+        Assert.Equal(500000f, Await<mavlink_command_long_t>(c => c.command == MAV_CMD.SET_MESSAGE_INTERVAL && c.param1 == (int)MAVLINK_MSG_ID.ATTITUDE).param2);
+    }
+
+    [Fact]
+    public void PlaneWithoutAFixSendsNoHoldWaypointAndStampsItsStateInMicroseconds()
+    {
+        Heartbeat(15, armed: true, MAV_TYPE.FIXED_WING);   // GUIDED
+        FromFmu(MAVLINK_MSG_ID.GLOBAL_POSITION_INT, new mavlink_global_position_int_t { relative_alt = 20000 });
+
+        alvolia.arc_system.set_hold_mode();
+        Assert.Empty(Sent<mavlink_mission_item_t>());
+
+        var now = Utils.epoch_usec();
+        var plane = Assert.IsType<mavlink_mavnet_state_plane_t>(alvolia.get_state_message().payload);
+        Assert.InRange(plane.time_usec, now, Utils.epoch_usec());
+    }
+
+    [Fact]
+    public void PlaneTargetedLandBeforeAnyHomePositionLoadsTheLandingMission()
+    {
+        Heartbeat(15, armed: true, MAV_TYPE.FIXED_WING);   // flying in GUIDED
+        FromFmu(MAVLINK_MSG_ID.GLOBAL_POSITION_INT,
+            new mavlink_global_position_int_t { lat = 473977420, lon = 85455940, alt = 508000, relative_alt = 20000 });
+        var land = Command(MAVNET_CMD.LAND, alvolia.command_sequence + 1);
+        (land.param5, land.param6) = (473980000, 85460000);
+
+        FromServer(MAVLINK_MSG_ID.MAVNET_COMMAND, land);
+
+        Assert.Equal(4, Await<mavlink_mission_count_t>(c => c.mission_type == MAV_MISSION_TYPE.MISSION).count);
+    }
+
+    [Fact]
+    public void HotModemOnTheFlightComputerSendsACriticalTemperatureMessage()
+    {
+        TestEnvironment.LinkStandIn("mmcli", "/usr/bin/mmcli");
+        string state = Path.Combine(Path.GetTempPath(), $"mmcli-state-{Guid.NewGuid():N}.json");
+        File.WriteAllText(state, "{\"temperature\": 80}");
+        Environment.SetEnvironmentVariable("MMCLI_STATE", state);
+        var config = mavnetConfig.GetInstance().appConfig;
+        var platform = config["FlightPlatform"];
+        config["FlightPlatform"] = "cornelia";   // a flight computer that reads its modem's temperature
+        var server = TestEnvironment.StartServer();
+        try
+        {
+            Heartbeat(0);
+            var text = Convert.ToHexString(Encoding.ASCII.GetBytes("Critical Cellular Modem Temp 80"));
+            Assert.True(SpinWait.SpinUntil(() => server.Frames.Any(f => f.MsgId == (uint)MAVLINK_MSG_ID.MAVNET_MESSAGE && f.PayloadHex.Contains(text)), 20000));
+        }
+        finally
+        {
+            server.Stop();
+            config["FlightPlatform"] = platform;
+            Environment.SetEnvironmentVariable("MMCLI_STATE", null);
+            File.Delete(state);
+        }
     }
 
     [Fact]

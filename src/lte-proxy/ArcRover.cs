@@ -83,7 +83,7 @@ namespace melneMex
             {
                 ArduParams["WPNAV_SPEED"].UpdateParam(param, 100, false);
                 if (UpdateConfig)
-                    configInstance.UpdateConfig("WPNAV_SPEED", param.param_value);
+                    configInstance.UpdateConfig("WPNAV_SPEED", (int)ArduParams["WPNAV_SPEED"].value);
 
                 if (alvolia.goal_engine != null)
                     alvolia.goal_engine.goal.speed = Convert.ToInt32(Math.Round(param.param_value * 10));
@@ -184,7 +184,7 @@ namespace melneMex
                     subscription = (byte)(alvolia.goal_engine?.follow_target_system_id).Value,
                     interval_cell = mavnet.cellular_state_interval * 1000,
                     interval_sat = mavnet.satellite_state_interval * 1000,
-                    time_usec = system_time == null ? Utils.epoch_sec() : system_time.time_unix_usec,
+                    time_usec = system_time == null ? Utils.epoch_usec() : system_time.time_unix_usec,
                     pause = state.pause ? (byte)1 : (byte)0,
                     speed = (byte)state.speed,
                     param_hash = MavnetParams.ArcParameters.hashParameter(arcParamDictToParamDict(ArduParams)),

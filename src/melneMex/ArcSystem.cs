@@ -770,7 +770,7 @@ new MAVLink.mavlink_command_long_t()
                     command = MAVLink.MAV_CMD.SET_MESSAGE_INTERVAL,
                     confirmation = 0,
                     param1 = (int)msg_id,
-                    param2 = IntervalInHz,//param2
+                    param2 = 1000000 / IntervalInHz,//param2  interval in microseconds
                     param3 = 0,//param3
                     param4 = 0,//param4
                     param5 = 0,//param5
@@ -1182,6 +1182,7 @@ new MAVLink.mavlink_command_long_t()
                         temperature[1] = (short)(celTemp * 10);
                     else if (gpuValid)
                         temperature[1] = (short)(gpuTemp * 10);
+                    haveThermalNotifications = cpuValid || gpuValid || celValid;
                 }
 
                 if (haveThermalNotifications)//have temp monitors, lets check currrent temps and send out messages
@@ -1486,7 +1487,7 @@ new MAVLink.mavlink_command_long_t()
 
         private bool isApmConnected;
 
-        protected static mavnetPosition First_GPS;
+        protected mavnetPosition First_GPS;
         public Tuple<uint, DateTime> lastMode;
 
         public Dictionary<string, object> arcParamDictToParamDict(Dictionary<string, ParamValues> arcParams)
