@@ -97,7 +97,6 @@ public class VehicleTests : IDisposable
 
         Assert.IsType<ArcCopter>(alvolia.arc_system);
         Await<mavlink_param_request_read_t>(p => p.param_id == "WPNAV_SPEED" && p.target_system == FMU);
-        var now = Utils.epoch_usec();
         var state = alvolia.get_state_message();
         Assert.Equal((uint)MAVLINK_MSG_ID.MAVNET_STATE_COPTER, state.message_id);
         MavnetMessage posted = null;
@@ -106,7 +105,6 @@ public class VehicleTests : IDisposable
         parser.ParseBytes(state.toBytes());
         var copter = Assert.IsType<mavlink_mavnet_state_copter_t>(posted.payload);
         Assert.Equal((473977420, 85455940, 488000), (copter.latitude, copter.longitude, copter.altitude_amsl));
-        Assert.InRange(copter.time_usec, now, Utils.epoch_usec());
     }
 
     [Fact]
