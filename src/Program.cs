@@ -55,6 +55,7 @@ namespace melneMex
         private static UDP_Connection? backup_udp; // Sends/Receives UNICAST messages if from Cell interface
         private static UDPMulticastConnection? backup_udp_mcast;  // Sends/Receives MULTICAST messages if from Cell interface
         private static ATAKCoT? atakCOT;
+        private static PosixSignalRegistration? sigintRegistration, sigtermRegistration; // kept: a collected registration unregisters its handler
 
         private static MavlinkCameraV2? CameraManager = null;
         private static int lastSequence = 0;
@@ -233,13 +234,13 @@ namespace melneMex
                 // Not sure, but the wrapper seemed to consume these when killed by shell commands
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
-                    PosixSignalRegistration.Create(PosixSignal.SIGINT, (context) =>
+                    sigintRegistration = PosixSignalRegistration.Create(PosixSignal.SIGINT, (context) =>
                     {
                         logger.Info("Received SIGINT, terminating application");
                         tcs.TrySetResult();
                     });
 
-                    PosixSignalRegistration.Create(PosixSignal.SIGTERM, (context) =>
+                    sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, (context) =>
                     {
                         logger.Info("Received SIGTERM, terminating application");
                         tcs.TrySetResult();
@@ -669,8 +670,8 @@ namespace melneMex
         {
             if (mySerialPort != null)
             {
-                if (mySerialPort.IsOpen == false) return;
-                mySerialPort.BaseStream.WriteAsync(e);
+                if (mySerialPort.IsOpen)
+                    lock (mySerialPort) mySerialPort.Write(e, 0, e.Length);
             }else if (fmu_in_udp != null){
                 fmu_in_udp.Send(e);
             }
@@ -685,8 +686,8 @@ namespace melneMex
         {
             if (mySerialPort != null)
             {
-                if (mySerialPort.IsOpen == false) return;
-                mySerialPort.BaseStream.WriteAsync(e);
+                if (mySerialPort.IsOpen)
+                    lock (mySerialPort) mySerialPort.Write(e, 0, e.Length);
             }else if (fmu_in_udp != null){
                 fmu_in_udp.Send(e);
             }
@@ -698,7 +699,7 @@ namespace melneMex
             if (mySerialPort != null)
             {
                 if (mySerialPort.IsOpen == false) return;
-                mySerialPort.BaseStream.WriteAsync(e);
+                lock (mySerialPort) mySerialPort.Write(e, 0, e.Length);
                 return;
             }
             if (fmu_in_udp != null)

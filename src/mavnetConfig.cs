@@ -71,7 +71,7 @@ namespace melneMex
                             continue;
                         if (line[0].Equals('#'))
                             continue;
-                        string[] vv = line.Split("=");
+                        string[] vv = line.Split("=", 2);
                         if (vv.Length == 2)
                             appConfig[vv[0].TrimEnd()] = vv[1].TrimEnd() ;
                     }
@@ -146,7 +146,7 @@ namespace melneMex
             catch (Exception ex) when (
                 ex is FormatException ||
                 ex is ArgumentNullException ||
-                ex is FormatException ||
+                ex is InvalidOperationException ||
                 ex is OverflowException)
             {
                 if (SaveOnFail)

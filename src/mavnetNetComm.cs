@@ -103,6 +103,7 @@ namespace melneMex
                 // Send any outstanding responses, or get a new message (using the GetNextMsg timeout to throttle).
                 if (back_msg != null || commMgr.GetNextMsg(out payload, mavnetCommMgr.Destinations.Cellular))
                 {
+                    back_msg ??= payload; // kept until the server takes it
                     try
                     {
                         // Send the response;
@@ -134,10 +135,10 @@ namespace melneMex
                                     Mavnet.GetInstance().UploadStringCallback(retval);
                                 };
                             }
-                            catch (System.Net.WebException wex)
+                            catch (HttpRequestException wex)
                             {
                                 isServerConnected = false;
-                                if (wex.Response != null && ((System.Net.HttpWebResponse)(wex.Response)).StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                                if (wex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                                 {
                                     log.Warn(device_serial_number + " Device Not Authorized!");
                                     // Back off and get MAVNet shut out, if this is legitimately not authorized.

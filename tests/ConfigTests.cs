@@ -25,4 +25,24 @@ public class ConfigTests
         Assert.Equal(7000, config.GetConfigInteger("CellStateInterval"));
         config.UpdateConfig("CellStateInterval", 5000);
     }
+
+    [Fact]
+    public void ValuesHoldingEqualsSignsAreReadAndAnUnreadableBooleanGivesTheDefault()
+    {
+        var conf = Path.Combine(TestEnvironment.Folder, "values.conf");
+        File.WriteAllText(conf, "DEVICE_TOKEN=bG9jYWwtZGV2aWNl==\nGCS_PASSTHRU=yes\n");
+        TestEnvironment.LoadConfiguration();
+        var config = mavnetConfig.GetInstance();
+        var token = config.appConfig["DEVICE_TOKEN"];
+        config.AppendConfigFile(conf);
+        try
+        {
+            Assert.Equal("bG9jYWwtZGV2aWNl==", config.appConfig["DEVICE_TOKEN"]);
+            Assert.True(config.GetConfigBool("GCS_PASSTHRU", true));
+        }
+        finally
+        {
+            (config.appConfig["DEVICE_TOKEN"], config.appConfig["GCS_PASSTHRU"]) = (token, "False");
+        }
+    }
 }

@@ -36,10 +36,11 @@ namespace melneMex.Tests
                 }
             }
 
-            public IridiumModemDriver StartDriver()
+            public IridiumModemDriver StartDriver() => StartDriver(new IridiumModemDriver());
+
+            public IridiumModemDriver StartDriver(IridiumModemDriver driver)
             {
                 // as Program.TestSatellite and mavnetSatComm set it up
-                var driver = new IridiumModemDriver();
                 driver.SetSerialPort(Link);
                 driver.SetBaudRate(19200);
                 driver.SetParity(BuildHelpers.SetParityHelper("N"));
@@ -150,8 +151,31 @@ namespace melneMex.Tests
         public void ModemAnsweringErrorFailsTheStart()
         {
             using var modem = new StandInModem("--error");
-            var e = Assert.Throws<SatelliteServiceError>(() => modem.StartDriver());
+            var driver = new IridiumModemDriver();
+            var e = Assert.Throws<SatelliteServiceError>(() => modem.StartDriver(driver));
             Assert.Contains("ERROR", e.Message);
+            Assert.False(driver._modem.IsOpen);
+            Assert.Throws<SatelliteServiceError>(() => driver.Start());   // a retry gets as far as the modem again
+        }
+
+        [Fact]
+        public void SatelliteSwitchedOnByACommModeCommandGetsItsModem()
+        {
+            using var modem = new StandInModem("--signal 3");
+            TestEnvironment.LoadConfiguration();
+            mavnetConfig.GetInstance().appConfig["SatellitePort"] = modem.Link;
+            Mavnet.GetInstance(Interface_types.UDP);   // the satellite link hands what it receives to Mavnet
+            var commMgr = mavnetCommMgr.GetInstance();
+            try
+            {
+                commMgr.SetCommModes(true, true, true);   // as SET_COMM_MODE with all three on
+                Assert.NotEqual(-1, commMgr.GetRSSI(mavnetCommMgr.Destinations.Satellite));
+            }
+            finally
+            {
+                commMgr.SetCommModes(true, true, false);
+                mavnetSatComm.Shutdown();
+            }
         }
 
         [Fact]
@@ -168,8 +192,8 @@ namespace melneMex.Tests
             {
                 var mm = ModemManagerStatus.GetInstance();
                 Assert.Equal(52, mm.GetModemManagerTemp());
-                // RSRP -100 in [-140, -44] -> 100/96 * 41
-                Assert.Equal(43, mm.GetRSSI());
+                // RSRP -100 in [-140, -44] -> 100/96 * 40
+                Assert.Equal(42, mm.GetRSSI());
                 Assert.Equal("Attached", mm.GetItem("PS state"));
             }
             finally

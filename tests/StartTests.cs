@@ -218,4 +218,82 @@ public class StartTests
             server.Stop();
         }
     }
+
+    [Fact]
+    public void GcsPacketsAreHandledWhenTheFmuSerialPortDidNotOpen()
+    {
+        var (fmu, gcs, fmuPort) = StartRelay();
+        var heartbeat = Heartbeat();
+        fmu.Send(heartbeat, new IPEndPoint(IPAddress.Loopback, fmuPort));
+        var relay = ReceiveThe(gcs, heartbeat);
+        var serialPort = typeof(Program).GetField("mySerialPort", BindingFlags.NonPublic | BindingFlags.Static);
+        var parser = (MavnetParser)typeof(Program).GetField("mavnetParserNetwork", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var handled = new List<MavnetMessage>();
+        EventHandler<MavnetMessage> handler = (_, m) => { lock (handled) handled.Add(m); };
+        parser.PacketReceived += handler;
+        try
+        {
+            mavnetConfig.GetInstance().appConfig["FMU_SERIAL"] = "/dev/melneMex-no-such-port";
+            Program.Start_FMU_Interface();   // the serial port fails to open
+            gcs.Send(Heartbeat(255), relay);
+            Assert.True(SpinWait.SpinUntil(() => { lock (handled) return handled.Any(m => m.system_id == 255); }, 5000));
+        }
+        finally
+        {
+            parser.PacketReceived -= handler;
+            serialPort.SetValue(null, null);
+        }
+    }
+
+    [Fact]
+    public void FailedCoTSendsReleaseTheirSockets()
+    {
+        TestEnvironment.LoadConfiguration();
+        using var atak = Peer();
+        var config = mavnetConfig.GetInstance().appConfig;
+        config["SPARECOT_HOST"] = "127.0.0.1";   // its SPARECOT_PORT missing: the send to it fails
+        try
+        {
+            var cot = new ATAKCoT(new IPEndPoint(IPAddress.Loopback, Port(atak)));
+            int before = Directory.GetFiles("/proc/self/fd").Length;
+            for (int i = 0; i < 50; i++)
+                cot.generateCoT("47.397742", "8.545594", "488", "1234");
+            Assert.True(Directory.GetFiles("/proc/self/fd").Length < before + 25);
+        }
+        finally
+        {
+            config["SPARECOT_HOST"] = null;
+        }
+    }
+
+    [Fact]
+    public void AnAssetPostTheServerRefusesIsSentAgainAndAnUnauthorizedDeviceIsWarned()
+    {
+        StartRelay();
+        var server = TestEnvironment.StartServer();
+        var mavnet = Mavnet.GetInstance();
+        var headers = mavnet.webclient.DefaultRequestHeaders;
+        var warnings = new NLog.Targets.MemoryTarget("warnings") { Layout = "${message}" };
+        NLog.LogManager.Configuration.AddRuleForAllLevels(warnings);
+        NLog.LogManager.ReconfigExistingLoggers();
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => mavnetCommMgr.GetInstance().isConnectedtoInternet, 15000));
+            headers.Remove("Authorization");   // the server answers 401
+            mavnet.SendArcMessage(MAVLink.MAV_SEVERITY.INFO, "sent again");
+            // two refused posts: the message was in one of them
+            Assert.True(SpinWait.SpinUntil(() => server.Requests.Count(r => r.Path == "/api/AssetPost" && r.Status == 401) >= 2, 25000));
+            headers.Add("Authorization", "Bearer " + mavnet.MyDeviceToken);
+            Assert.True(SpinWait.SpinUntil(() => server.AssetPosts.Any(p => Encoding.ASCII.GetString(p.Payload).Contains("sent again")), 30000));
+            Assert.Contains(warnings.Logs, l => l.EndsWith("Device Not Authorized!"));
+        }
+        finally
+        {
+            server.Stop();
+            if (!headers.Contains("Authorization"))
+                headers.Add("Authorization", "Bearer " + mavnet.MyDeviceToken);
+            NLog.LogManager.Configuration.RemoveTarget(warnings.Name);
+            NLog.LogManager.ReconfigExistingLoggers();
+        }
+    }
 }

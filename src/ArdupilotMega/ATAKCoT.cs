@@ -89,7 +89,7 @@ internal class ATAKCoT
 
     public void sendCoT(string message)
     {
-        UdpClient sendClient = new UdpClient();
+        using UdpClient sendClient = new UdpClient();
         byte[] sendBytes = Encoding.UTF8.GetBytes(message);
 
         var ipAddress = IPAddress.Parse(targetEndpoint.Address.ToString());

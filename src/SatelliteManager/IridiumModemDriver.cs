@@ -78,12 +78,20 @@ namespace SatelliteManager
         {
             SetPower(true);
             _modem.Open();
-            _modem.DiscardInBuffer();
+            try
+            {
+                _modem.DiscardInBuffer();
 
-            Command("AT");
-            Command("ATE0");
-            Command("AT&K0");
-            Command("AT+SBDMTA=1");
+                Command("AT");
+                Command("ATE0");
+                Command("AT&K0");
+                Command("AT+SBDMTA=1");
+            }
+            catch
+            {
+                _modem.Close();
+                throw;
+            }
             log.Info("Iridium modem started on {0}", _modem.PortName);
         }
 

@@ -134,7 +134,7 @@ namespace melneMex
                 }
 
                 using var response = await this.videoCheckClient
-                    .GetAsync(Mavnet.MyVideoServerAddress);
+                    .GetAsync("");
 
                 response.EnsureSuccessStatusCode();
 
@@ -319,7 +319,8 @@ namespace melneMex
             }
             finally
             {
-                StateMessageTimer.Start();
+                if (!standby)
+                    StateMessageTimer.Start();
             }
         }
         private void MyAPMMavlink_PacketReceived(object sender, MavnetMessage e)
@@ -340,7 +341,10 @@ namespace melneMex
             _instance.isFCConnected = false;
             _instance.ConfigCheckTimer.Stop();
             _instance.MavnetHeartbeatTimer.Stop();
+            _instance.StateMessageTimer.Stop();
+            _instance.ConnectivityTimer?.Dispose();
             _instance.webclient?.Dispose();
+            _instance.videoCheckClient?.Dispose();
             if (_instance.alvolia != null)
             {
                 if (_instance.alvolia.arc_system != null)
@@ -450,7 +454,7 @@ namespace melneMex
         {
             MAVLink.mavlink_mavnet_message_t message = new MAVLink.mavlink_mavnet_message_t();
             message.severity = severity;
-            message.text = MyCallSign;
+            message.text = text;
             message.time_usec = Utils.epoch_usec(); // us since 1970
             MavnetMessage msg = new MavnetMessage();
             msg.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.MAVNET_MESSAGE, message, (byte)MySysID);

@@ -130,6 +130,12 @@ namespace melneMex
             IsLOSActive = losShouldBeActive;
             IsCellularActive = cellShouldBeActive;
             IsSatelliteActive = satShouldBeActive;
+            if (IsSatelliteActive && satComm == null)
+            {
+                // the constructor creates the satellite driver only when satellite starts active
+                satComm = OperatingSystem.IgnoreErrors(() => mavnetSatComm.GetInstance());
+                IsSatelliteActive = satComm != null;
+            }
 
             if (IsCellularActive)
             {
@@ -214,6 +220,11 @@ namespace melneMex
             }
 
             if (transport == Destinations.Satellite && !IsSatelliteActive)
+            {
+                return false;
+            }
+
+            if (transport == Destinations.LOS && !IsLOSActive)
             {
                 return false;
             }
@@ -484,7 +495,8 @@ namespace melneMex
             }
             finally
             {
-                InternetConnectivityTimer.Enabled = true;
+                if (!mavnetCommMgrToken.IsCancellationRequested)
+                    InternetConnectivityTimer.Enabled = true;
             }
 
         }

@@ -141,9 +141,12 @@ namespace melneMex
          */
         public string GetItem(string key)
         {
-            if(currentStatus.TryGetValue(key, out string retVal))
+            lock (_padlock)
             {
-                return retVal;
+                if(currentStatus.TryGetValue(key, out string retVal))
+                {
+                    return retVal;
+                }
             }
             return null;
         }
@@ -232,7 +235,7 @@ namespace melneMex
                     {
                         return 0;
                     }
-                    return Convert.ToInt16((100.0 / (rssiRange[1] - rssiRange[0])) * ((rsrp - rssiRange[0]) + 1));
+                    return Convert.ToInt16((100.0 / (rssiRange[1] - rssiRange[0])) * (rsrp - rssiRange[0]));
                 }
                 return -2;
             }
