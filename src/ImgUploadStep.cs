@@ -116,8 +116,12 @@ namespace melneMex
                             formData.Add(new StringContent(Notes), "Notes");
 
                         }
-                        formData.Add(new StringContent(Name), "AnnotationName");
-                        var annotationRGBA = new StringContent(AnnotationColor.R.ToString("X") + AnnotationColor.G.ToString("X") + AnnotationColor.B.ToString("X") + "FF");
+                        if (!string.IsNullOrEmpty(Name))
+                        {
+                            formData.Add(new StringContent(Name), "AnnotationName");
+                        }
+                        var annotationRGBA = new StringContent(AnnotationColor.R.ToString("X2") + AnnotationColor.G.ToString("X2") + AnnotationColor.B.ToString("X2") + "FF");
+                        formData.Add(annotationRGBA, "AnnotationColor");
                         formData.Add(new StringContent(mavnetConfig.GetInstance().appConfig["CommGroup"]), "AnnotationCommGroup");
                         formData.Add(new StringContent(GlobalVisibility ? "Global" : "Local"), "AnnotationVisibility");
 
@@ -153,14 +157,22 @@ namespace melneMex
                         }
                     }
 
-                    resultObject = JsonConvert.DeserializeObject<Dictionary<string, string>>(result);
-                    if (resultObject["Status"].Equals("OK"))
+                    try
                     {
-                        return true;
-                    }
+                        resultObject = JsonConvert.DeserializeObject<Dictionary<string, string>>(result);
+                        if (resultObject["Status"].Equals("OK"))
+                        {
+                            return true;
+                        }
 
-                    else
+                        else
+                        {
+                            return false;
+                        }
+                    }
+                    catch (Exception e)
                     {
+                        log.Error(" Unhandled {0}. {1}", e.GetType(), e.Message);
                         return false;
                     }
             }

@@ -1543,57 +1543,54 @@ namespace melneMex
                         if (skipImages-- > 0) continue;
                     }
 
-                    if (Path.GetFileNameWithoutExtension(file).Equals("P0430048"))
+                    logger.Info("Processing image {0}", file);
+
+                    FileInfo image = new FileInfo(file);
+                    FileInfo txtFile = new FileInfo(
+                        $"{labelsDir}{Path.DirectorySeparatorChar}{Path.GetFileNameWithoutExtension(file)}.txt");
+                    if (!txtFile.Exists)
                     {
-                        logger.Info("Processing image {0}", file);
+                        logger.Warn("Missing result file for {0}", file);
+                        continue;
+                    }
+                    
+                    PRIVERIO_Results results = new PRIVERIO_Results(txtFile);
+                    if (results.items.Count == 0)
+                    {
+                        logger.Warn("No YOLO detects for file for {0}", file);
+                        continue;
+                    }
 
-                        FileInfo image = new FileInfo(file);
-                        FileInfo txtFile = new FileInfo(
-                            $"{labelsDir}{Path.DirectorySeparatorChar}{Path.GetFileNameWithoutExtension(file)}.txt");
-                        if (!txtFile.Exists)
+                    if (!exif.ReadGeoTag(image.FullName, out mavnetImagePosition position))
+                    {
+                        logger.Warn("Error reading EXIF data from file for {0}", file);
+                        continue;
+                    }
+
+                    int i = 0;
+                    foreach (PRIVERIO_InfrastructureItem item in results.items)
+                    {
+                        Console.WriteLine("Item " + i++);
+                        Console.WriteLine("===========================================");
+                        Console.WriteLine($"{"Item Info: " + item}");
+
+                        mavnetInfrastructureAnnotation? ann = item.GetAnnotation(position);
+
+                        if (ann != null)
                         {
-                            logger.Warn("Missing result file for {0}", file);
-                            continue;
+                            Console.WriteLine("Computed Position: " + ann.Position);
                         }
-                        
-                        PRIVERIO_Results results = new PRIVERIO_Results(txtFile);
-                        if (results.items.Count == 0)
+                        else
                         {
-                            logger.Warn("No YOLO detects for file for {0}", file);
-                            continue;
+                            logger.Warn("Failed to calculate Pole Position");
                         }
+                    }
 
-                        if (!exif.ReadGeoTag(image.FullName, out mavnetImagePosition position))
-                        {
-                            logger.Warn("Error reading EXIF data from file for {0}", file);
-                            continue;
-                        }
-
-                        int i = 0;
-                        foreach (PRIVERIO_InfrastructureItem item in results.items)
-                        {
-                            Console.WriteLine("Item " + i++);
-                            Console.WriteLine("===========================================");
-                            Console.WriteLine($"{"Item Info: " + item}");
-
-                            mavnetInfrastructureAnnotation? ann = item.GetAnnotation(position);
-
-                            if (ann != null)
-                            {
-                                Console.WriteLine("Computed Position: " + ann.Position);
-                            }
-                            else
-                            {
-                                logger.Warn("Failed to calculate Pole Position");
-                            }
-                        }
-
-                        Thread.Yield();
-                        ImagesProcessed++;
-                        if (limitRuntime)
-                        {
-                            if (--maxImages < 1) break;
-                        }
+                    Thread.Yield();
+                    ImagesProcessed++;
+                    if (limitRuntime)
+                    {
+                        if (--maxImages < 1) break;
                     }
                 }
 

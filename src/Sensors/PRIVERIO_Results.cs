@@ -48,7 +48,7 @@ namespace melneMex
                     //4 0.4875 0.20972222222222223 0.06828703703703704 0.16666666666666666
                     //class x_center y_center width height confidence
                     string[] result = s.Split(" ");
-                    string name = $"{group}-{results_file.Name.Split(".")[0]}-{index}";
+                    string name = $"{group}-{Path.GetFileNameWithoutExtension(results_file.Name)}-{index}";
 
                     PRIVERIO_InfrastructureItem i = new PRIVERIO_InfrastructureItem()
                     {
@@ -61,7 +61,7 @@ namespace melneMex
                         Name = name 
                     };
 
-                    if (i.Center_Y < skipDetects)
+                    if (i.Center_Y * 1080 < skipDetects)
                     {
                         Logging.WriteWarn($"PRIVERIO_Results: Skipping detection near top of image.. ({i.Center_X},{i.Center_Y})");
                         continue;

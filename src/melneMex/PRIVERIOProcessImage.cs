@@ -42,7 +42,7 @@ namespace melneMex
             var image_filename = Path.Combine(PRIVERIOWorkflow.docker_image_directory, fileinfo.Name);
             var output_filename = Path.Combine(PRIVERIOWorkflow.docker_output_directory, fileinfo.Name);
             var ouptut_labels = Path.Combine(PRIVERIOWorkflow.docker_shared_directory,
-                          "output/labels", fileinfo.Name.Split(".")[0] + ".txt");
+                          "output/labels", Path.GetFileNameWithoutExtension(fileinfo.Name) + ".txt");
 
             var processed_filename = Path.Combine(PRIVERIOWorkflow.processed_img_directory, fileinfo.Name);
 
@@ -195,6 +195,7 @@ namespace melneMex
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                     process.WaitForExit();
+                    error = process.ExitCode != 0;
                 }
                 if (error == true)
                 {
