@@ -114,6 +114,7 @@ namespace melneMex
             log.Info("Shutdown called.");
             DisableMLPayload();
             StopSensor();
+            Initialized = false;
         }
 
         public override bool IsShutdown()

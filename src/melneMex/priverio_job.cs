@@ -105,10 +105,12 @@ namespace melneMex
 
         public PRIVERIOJob? Dequeue()
         {
-            _dblock.EnterReadLock();
+            _dblock.EnterWriteLock();
             try
             {
                 var job = PRIVERIOJobs.First();
+                PRIVERIOJobs.Remove(job);
+                SaveChanges();
                 return job;
 
             }
@@ -122,7 +124,7 @@ namespace melneMex
             }
             finally
             {
-                _dblock.ExitReadLock();
+                _dblock.ExitWriteLock();
             }
         }
 

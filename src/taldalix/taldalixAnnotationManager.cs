@@ -66,6 +66,7 @@ namespace melneMex
                     {
 
                         _instance.annotationTimer.Stop();
+                        _instance.annotationTimer.Dispose();
                         _instance.Dispose();
                         _instance = null;
                     }
