@@ -1543,54 +1543,56 @@ namespace melneMex
                         if (skipImages-- > 0) continue;
                     }
 
-                    logger.Info("Processing image {0}", file);
-
-                    FileInfo image = new FileInfo(file);
-                    FileInfo txtFile = new FileInfo(
-                        $"{labelsDir}{Path.DirectorySeparatorChar}{Path.GetFileNameWithoutExtension(file)}.txt");
-                    if (!txtFile.Exists)
                     {
-                        logger.Warn("Missing result file for {0}", file);
-                        continue;
-                    }
-                    
-                    PRIVERIO_Results results = new PRIVERIO_Results(txtFile);
-                    if (results.items.Count == 0)
-                    {
-                        logger.Warn("No YOLO detects for file for {0}", file);
-                        continue;
-                    }
+                        logger.Info("Processing image {0}", file);
 
-                    if (!exif.ReadGeoTag(image.FullName, out mavnetImagePosition position))
-                    {
-                        logger.Warn("Error reading EXIF data from file for {0}", file);
-                        continue;
-                    }
-
-                    int i = 0;
-                    foreach (PRIVERIO_InfrastructureItem item in results.items)
-                    {
-                        Console.WriteLine("Item " + i++);
-                        Console.WriteLine("===========================================");
-                        Console.WriteLine($"{"Item Info: " + item}");
-
-                        mavnetInfrastructureAnnotation? ann = item.GetAnnotation(position);
-
-                        if (ann != null)
+                        FileInfo image = new FileInfo(file);
+                        FileInfo txtFile = new FileInfo(
+                            $"{labelsDir}{Path.DirectorySeparatorChar}{Path.GetFileNameWithoutExtension(file)}.txt");
+                        if (!txtFile.Exists)
                         {
-                            Console.WriteLine("Computed Position: " + ann.Position);
+                            logger.Warn("Missing result file for {0}", file);
+                            continue;
                         }
-                        else
+                        
+                        PRIVERIO_Results results = new PRIVERIO_Results(txtFile);
+                        if (results.items.Count == 0)
                         {
-                            logger.Warn("Failed to calculate Pole Position");
+                            logger.Warn("No YOLO detects for file for {0}", file);
+                            continue;
                         }
-                    }
 
-                    Thread.Yield();
-                    ImagesProcessed++;
-                    if (limitRuntime)
-                    {
-                        if (--maxImages < 1) break;
+                        if (!exif.ReadGeoTag(image.FullName, out mavnetImagePosition position))
+                        {
+                            logger.Warn("Error reading EXIF data from file for {0}", file);
+                            continue;
+                        }
+
+                        int i = 0;
+                        foreach (PRIVERIO_InfrastructureItem item in results.items)
+                        {
+                            Console.WriteLine("Item " + i++);
+                            Console.WriteLine("===========================================");
+                            Console.WriteLine($"{"Item Info: " + item}");
+
+                            mavnetInfrastructureAnnotation? ann = item.GetAnnotation(position);
+
+                            if (ann != null)
+                            {
+                                Console.WriteLine("Computed Position: " + ann.Position);
+                            }
+                            else
+                            {
+                                logger.Warn("Failed to calculate Pole Position");
+                            }
+                        }
+
+                        Thread.Yield();
+                        ImagesProcessed++;
+                        if (limitRuntime)
+                        {
+                            if (--maxImages < 1) break;
+                        }
                     }
                 }
 
