@@ -78,9 +78,12 @@ namespace melneMex
                 }
                 else { log.Warn("No GPS position in {0}", filename); return false; }
 
-                Object altitude = rcFile.Properties[ExifTag.GPSAltitude].Value;
-                Object altitude_ref = rcFile.Properties[ExifTag.GPSAltitudeRef].Value;
-                tag.Altitude = Convert.ToDouble(altitude) * (Convert.ToByte(altitude_ref) == 1 ? -1 : 1);
+                if (rcFile.Properties.ContainsKey(ExifTag.GPSAltitude))
+                {
+                    Object altitude = rcFile.Properties[ExifTag.GPSAltitude].Value;
+                    Object altitude_ref = rcFile.Properties.ContainsKey(ExifTag.GPSAltitudeRef) ? rcFile.Properties[ExifTag.GPSAltitudeRef].Value : null;
+                    tag.Altitude = Convert.ToDouble(altitude) * (Convert.ToByte(altitude_ref) == 1 ? -1 : 1);
+                }
                 if (rcFile.Properties.ContainsKey(ExifTag.DateTimeOriginal)) tag.UTCTime = ((DateTime)rcFile.Properties[ExifTag.DateTimeOriginal].Value).ToUniversalTime();
 
                 // Speed
@@ -105,8 +108,8 @@ namespace melneMex
 
                     if (rcFile.Properties.ContainsKey(ExifTag.GPSTrack))
                     {
-                        float? headingTag = rcFile.Properties[ExifTag.GPSTrack].Value as System.Nullable<float>;
-                        tag.Roll = headingTag.Value;
+                        Object headingTag = rcFile.Properties[ExifTag.GPSTrack].Value;
+                        tag.Roll = Convert.ToSingle(headingTag);
                     }
                     else
                     {
@@ -336,7 +339,7 @@ namespace melneMex
 
                         destBearing = exif.ExifPackage.GpsPackage.DestBearing;
                     }
-                    else
+                    else if (exif.ExifPackage.GpsPackage.ImgDirection == null)
                     {
                         log.Info("ReadGeoTag, missing course/bearing");
                         tag.Course = Double.NaN;

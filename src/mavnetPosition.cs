@@ -64,7 +64,7 @@ namespace melneMex
             this.Longitude = msg.lon / mavnetPosition.LatLonIntegerScale;
             this.Altitude = msg.relative_alt / mavnetPosition.AltIntegerScale;
             this.Course = msg.hdg / 100.0;
-            this.Speed = Math.Sqrt(Math.Pow(msg.vx, 2) + Math.Pow(msg.vy, 2));
+            this.Speed = Math.Sqrt(Math.Pow(msg.vx, 2) + Math.Pow(msg.vy, 2)) / 100.0; // cm/s to m/s
         }
 
         // This Constructor is used to request an offset from home position
@@ -99,7 +99,8 @@ namespace melneMex
         {
             return new mavnetPosition(
                 aCoord.Latitude.ToDouble(),
-                aCoord.Longitude.ToDouble()
+                aCoord.Longitude.ToDouble(),
+                altitude
             );
         }
 
@@ -181,9 +182,8 @@ namespace melneMex
             if (this.Longitude < 0) Negative = true;
             double tmp = Math.Abs(this.Longitude);
 
-            var strings = tmp.ToString().Split(".", 2);
-            double degrees = Double.Parse(strings[0]);
-            double minutes = Double.Parse("0." + strings[1]) * 60.0;
+            double degrees = Math.Floor(tmp);
+            double minutes = (tmp - degrees) * 60.0;
             double seconds = (tmp - degrees - (minutes / 60.0)) * 3600.0;
 
             Fractional.Fractional deg = new Fractional.Fractional((decimal)degrees, false);
@@ -202,9 +202,8 @@ namespace melneMex
             if (this.Latitude < 0) Negative = true;
             double tmp = Math.Abs(this.Latitude);
 
-            var strings = tmp.ToString().Split(".", 2);
-            double degrees = Double.Parse(strings[0]);
-            double minutes = Double.Parse("0." + strings[1]) * 60.0;
+            double degrees = Math.Floor(tmp);
+            double minutes = (tmp - degrees) * 60.0;
             double seconds = (tmp - degrees - (minutes / 60.0)) * 3600.0;
 
             Fractional.Fractional deg = new Fractional.Fractional((decimal)degrees, false);
@@ -219,9 +218,9 @@ namespace melneMex
 
         public TiffRational[] UTCTimeEXIF()
         {
-            var h = UTCTime.ToLocalTime().Hour;
-            var m = UTCTime.ToLocalTime().Minute;
-            var s = UTCTime.ToLocalTime().Second;
+            var h = UTCTime.ToUniversalTime().Hour;
+            var m = UTCTime.ToUniversalTime().Minute;
+            var s = UTCTime.ToUniversalTime().Second;
             Fractional.Fractional Hour = new Fractional.Fractional((decimal)h);
             Fractional.Fractional Min = new Fractional.Fractional((decimal)m);
             Fractional.Fractional Sec = new Fractional.Fractional((decimal)s);
@@ -234,7 +233,7 @@ namespace melneMex
 
         public TiffRational AltitudeEXIF()
         {
-            Fractional.Fractional Alt = new Fractional.Fractional((decimal)this.Altitude);
+            Fractional.Fractional Alt = new Fractional.Fractional((decimal)Math.Abs(this.Altitude)); // below zero: GPSAltitudeRef 1
             return new TiffRational((uint)Alt.Numerator, (uint)Alt.Denominator);
         }
 
@@ -295,7 +294,7 @@ namespace melneMex
         {
             decimal degrees;
             if (!Double.IsNaN(this.Course)) degrees = (decimal)this.Course; // 0 - 360 degrees (possibly double.NaN
-            else if (!Double.IsNaN((double)this.Yaw)) degrees = (decimal)this.Yaw; // -180 - 180 if not.
+            else if (!Double.IsNaN((double)this.Yaw)) degrees = (decimal)((this.Yaw + 360) % 360); // -180 - 180 if not.
             else return null!;
 
             Fractional.Fractional Course = new Fractional.Fractional((decimal)degrees);
@@ -305,14 +304,14 @@ namespace melneMex
         public TiffRational PitchEXIF()
         {
             if (Double.IsNaN((double)this.Pitch)) return null!;
-            Fractional.Fractional Pitch = new Fractional.Fractional((decimal)this.Pitch);
+            Fractional.Fractional Pitch = new Fractional.Fractional((decimal)((this.Pitch + 360) % 360));
             return new TiffRational((uint)Pitch.Numerator, (uint)Pitch.Denominator);
         }
 
         public TiffRational RollEXIF()
         {
             if (Double.IsNaN((double)this.Roll)) return null!;
-            Fractional.Fractional Roll = new Fractional.Fractional((decimal)this.Roll);
+            Fractional.Fractional Roll = new Fractional.Fractional((decimal)((this.Roll + 360) % 360));
             return new TiffRational((uint)Roll.Numerator, (uint)Roll.Denominator);
         }
 

@@ -73,6 +73,47 @@ namespace melneMex.Tests
         }
 
         [Fact]
+        public void GeoTagIsReadWithoutAltitudeAndKeepsTheImageDirectionWithoutBearing()
+        {
+            // P0430049.JPG with its GPSAltitude entry (tag 6, one RATIONAL) turned into an unknown tag: a position without altitude
+            byte[] jpeg = File.ReadAllBytes(Path.Combine(Images, "P0430049.JPG"));
+            jpeg[jpeg.AsSpan().IndexOf(new byte[] { 0, 6, 0, 5, 0, 0, 0, 1 }) + 1] = 0x7F;
+            string noAltitude = Path.Combine(TestEnvironment.Folder, "noaltitude.jpg");
+            File.WriteAllBytes(noAltitude, jpeg);
+            Assert.True(new ReadImageExif().ReadGeoTag(noAltitude, out mavnetImagePosition position));
+            Assert.Equal(36.1012, position.Latitude, 4);
+
+            // P0430048.JPG has GPSImgDirection 0 and no GPSDestBearing
+            Assert.True(new ReadImageExif().ReadGeoTag_GroupDocs(Path.Combine(Images, "P0430048.JPG"), out mavnetImagePosition tagged));
+            Assert.Equal(0.0, tagged.Course);
+        }
+
+        [Fact]
+        public void PositionIsWrittenAsExifRationals()
+        {
+            // whole degrees, 2.5 m below home at 5 m/s, course unknown, yawed, pitched and rolled to the left/down, on a machine west of UTC
+            var position = new mavnetImagePosition(new MavnetCore.Mavlink.MAVLink.mavlink_global_position_int_t { lat = 360000000, lon = -840000000, relative_alt = -2500, vx = 300, vy = 400 })
+            { Course = double.NaN, Yaw = -45, Pitch = -90, Roll = -10, UTCTime = new DateTime(2024, 4, 30, 1, 5, 10, DateTimeKind.Utc) };
+            string Exif(params GroupDocs.Metadata.Formats.Image.TiffRational[] values) => string.Join(" ", values.Select(v => v.ToString()));
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal("36/1 0/1 0/1", Exif(position.LatitudeEXIF(out bool south)));
+                Assert.Equal("84/1 0/1 0/1", Exif(position.LongitudeEXIF(out bool west)));
+                Assert.True(west && !south);
+                Assert.Equal("5/2 5/1 315/1 270/1 350/1", Exif(position.AltitudeEXIF(), position.SpeedEXIF(), position.CourseEXIF(), position.PitchEXIF(), position.RollEXIF()));
+                Assert.Equal("1/1 5/1 10/1", Exif(position.UTCTimeEXIF()));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void ImageDirectoryWithoutLabelsIsRefused()
         {
             string dir = Path.Combine(TestEnvironment.Folder, "nolabels");
