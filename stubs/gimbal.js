@@ -128,9 +128,10 @@ function pointAtRoi() {
 }
 
 // ---------------------------------------------------------------- reports (byte layouts of GimbalSensor's structs, Pack=1)
-function sysReport() {                       // struct SysReport, the 51 bytes the class copies
-  const b = Buffer.alloc(51);
-  b.writeFloatLE(g.roll, 0); b.writeFloatLE(g.pitch, 4); b.writeFloatLE(g.fov, 8);
+function sysReport() {                       // struct SysReport, the 56 bytes the class copies
+  const b = Buffer.alloc(56);
+  const angle = d => ((Math.round(d * 2 ** 32 / 360) % 2 ** 32) + 2 ** 32) % 2 ** 32;   // 1 deg = 2^32/360
+  b.writeUInt32LE(angle(g.roll), 0); b.writeUInt32LE(angle(g.pitch), 4); b.writeInt32LE(Math.round(g.fov * 65536), 8);
   b.writeUInt8(0, 12);                       // trackerStatus
   b.writeUInt8(g.recording, 13);
   b.writeUInt8(g.sensor, 14);
@@ -138,15 +139,15 @@ function sysReport() {                       // struct SysReport, the 51 bytes t
   b.writeUInt8(g.systemMode, 16);
   b.writeUInt8(g.laser, 17);
   b.writeInt16LE(0, 18); b.writeInt16LE(0, 20);                       // tracker ROI x/y
-  b.writeFloatLE(0, 22);                                              // single_yaw_cmd
+  b.writeInt32LE(0, 22);                                              // single_yaw_cmd
   b.writeUInt8(Date.now() < g.snapshotUntil ? 1 : 0, 26);
-  b.writeFloatLE(54.875, 27);                                         // cpu_temp
-  b.writeFloatLE(3.0, 31);                                            // camera_ver
+  b.writeUInt32LE(54875, 27);                                         // cpu_temp, deg C * 1000
+  b.writeUInt32LE(3, 31);                                             // camera_ver
   b.writeInt32LE(0x030201, 35);                                       // trip2_ver
   b.writeUInt16LE(0, 39);                                             // bit_status: all tests passed
   b.writeUInt8(0, 41);                                                // status_flags
-  b.writeUInt8(1, 42);                                                // camera_type
-  b.writeFloatLE(g.rollRate, 43); b.writeFloatLE(g.pitchRate, 47);
+  b.write('NV0001', 42, 6, 'ascii');                                  // gimbal_serialNum
+  b.writeInt32LE(Math.round(g.rollRate), 48); b.writeInt32LE(Math.round(g.pitchRate), 52);   // deg/s
   return b;
 }
 function losReport() {                       // struct LosReport, 52 bytes
@@ -165,15 +166,15 @@ function losReport() {                       // struct LosReport, 52 bytes
   b.writeFloatLE(el, 44); b.writeFloatLE(az, 48);
   return b;
 }
-function gndCrsReport() {                    // struct GndCrsReport, 16 bytes
-  const b = Buffer.alloc(16);
+function gndCrsReport() {                    // struct GndCrsReport, 24 bytes
+  const b = Buffer.alloc(24);
   const { az, el } = los();
   let p = groundCrossing(el, az);
   if (g.systemMode === 12 && g.roi) {        // point-to-coordinate: the crossing is the ROI itself
     const range = g.aircraft ? Math.hypot(distance(g.aircraft, g.roi), g.aircraft.amsl - g.roi.alt) : 0;
     p = { lat: g.roi.lat, lon: g.roi.lon, alt: g.roi.alt, range };
   }
-  if (p) { b.writeFloatLE(p.lat, 0); b.writeFloatLE(p.lon, 4); b.writeFloatLE(p.alt, 8); b.writeFloatLE(p.range, 12); }
+  if (p) { b.writeDoubleLE(p.lat, 0); b.writeDoubleLE(p.lon, 8); b.writeFloatLE(p.alt, 16); b.writeFloatLE(p.range, 20); }
   return b;
 }
 function losRateReport() {                   // struct LosRateReport, 36 bytes

@@ -143,4 +143,58 @@ public class SensorTests
         }
         finally { Done(); }
     }
+
+    [Fact]
+    public void AFirebirdSwitchNotYetInitializedLeavesTheServoAsItIs()
+    {
+        TestEnvironment.LoadConfiguration();
+        Mavnet.GetInstance(Interface_types.UDP);
+        var sw = new FirebirdSwitchSensor(25);
+
+        sw.ProcessCommand(SensorCommands.SensorStateOn);
+        Assert.False(sw.State);
+        sw.SetSwitchState(true);
+        sw.ProcessCommand(SensorCommands.SensorStateOff);
+        Assert.True(sw.State);
+    }
+
+    [Fact]
+    public void TheGimbalsSystemAndGroundCrossingReportsAreReadAsTheGimbalLaysThemOut()
+    {
+        var mgr = Sensors("GIMBAL");
+        try
+        {
+            var gimbal = (GimbalSensor)mgr.GetSensorByCompId(25);
+            byte[] Packet(Action<BinaryWriter> report)   // 10-byte MAVLink 2 header and message_type, then the report
+            {
+                var bytes = new MemoryStream();
+                using var w = new BinaryWriter(bytes);
+                w.Write(new byte[12]);
+                report(w);
+                w.Write(new byte[64]);
+                return bytes.ToArray();
+            }
+
+            var sys = new GimbalSensor.SysReport();
+            gimbal.MavlinkParseSysReport(Packet(w =>
+            {
+                w.Write((uint)(10 * 11930464.71)); w.Write((uint)(-30 * 11930464.71 + 4294967296.0)); w.Write(40 * 65536);
+                w.Write(new byte[6]); w.Write((short)0); w.Write((short)0); w.Write(0); w.Write((byte)0);
+                w.Write(54875u); w.Write(3u); w.Write(0); w.Write((ushort)0); w.Write((byte)0);
+                w.Write("NV0001"u8.ToArray()); w.Write(12); w.Write(-7);
+            }), ref sys);
+            Assert.Equal((uint)(10 * 11930464.71), sys.roll);
+            Assert.Equal(40 * 65536, sys.fov);
+            Assert.Equal(54875u, sys.cpu_temp);
+            Assert.Equal(12, sys.roll_rate);
+            Assert.Equal(-7, sys.pitch_rate);
+
+            var crossing = new GimbalSensor.GndCrsReport();
+            gimbal.MavlinkParseGndCrsReport(Packet(w => { w.Write(47.25); w.Write(8.5); w.Write(412.5f); w.Write(120f); }), ref crossing);
+            Assert.Equal(47.25, crossing.gndCrsLat);
+            Assert.Equal(8.5, crossing.gndCrsLon);
+            Assert.Equal(412.5f, crossing.gndCrsAlt);
+        }
+        finally { Done(); }
+    }
 }

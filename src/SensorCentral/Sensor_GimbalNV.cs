@@ -869,7 +869,7 @@ namespace melneMex
         };
 
         // from camera docs:
-        // struct sgb_sys_report   // 51 bytes
+        // struct sgb_sys_report   // 56 bytes
         // {
         // uint32_t              relRoll;          // 1 deg = 2^32/360 = 11930464.71 bits
         // uint32_t              relPitch;         // 1 deg = 2^32/360 = 11930464.71 bits
@@ -894,12 +894,12 @@ namespace melneMex
         // int32_t               roll_rate;        // 4
         // int32_t               pitch_rate;       // 4
         // };
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack=1, Size = 59)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack=1, Size = 64)]
         public struct SysReport
         {
- 	        public float roll;                 //	uint32_t              relRoll;          // 1 deg = 2^32/360 = 11930464.71 bits            
-	        public float pitch;                //	uint32_t              relPitch;         // 1 deg = 2^32/360 = 11930464.71 bits
-	        public float fov;                  //	int32_t               fov;              // only need for TAKE SNAPSHOT (NOT for Set FOV and Zoom In/Out commands)
+ 	        public uint roll;                  //	uint32_t              relRoll;          // 1 deg = 2^32/360 = 11930464.71 bits            
+	        public uint pitch;                 //	uint32_t              relPitch;         // 1 deg = 2^32/360 = 11930464.71 bits
+	        public int fov;                    //	int32_t               fov;              // only need for TAKE SNAPSHOT (NOT for Set FOV and Zoom In/Out commands)
 
             public byte trackerStatus;          //  sgb_transport_mode    trackerStatus;
             public byte recordingStatus;        //  recording_status      recordingStatus;
@@ -911,20 +911,20 @@ namespace melneMex
             public short trackerROI_x;	    	//	short                 trackerRoiX;
 	        public short trackerROI_y;          //	short                 trackerRoiY;
 
-	        public float single_yaw_cmd;        //	int32_t               singleYawCmd;
+	        public int single_yaw_cmd;          //	int32_t               singleYawCmd;
             public byte snapshot_busy;			//  uint8_t               snapshotBusy;   [TRUE if TAKE_SNAPSHOT capture is in progress]
 
-	        public float cpu_temp;              //  uint32_t              CPUt;   		//units = deg C * 1000, i.e. 54875 = 54.9 deg.	
-	        public float camera_ver;		    //	uint32_t              camera_ver;
+	        public uint cpu_temp;               //  uint32_t              CPUt;   		//units = deg C * 1000, i.e. 54875 = 54.9 deg.	
+	        public uint camera_ver;		    //	uint32_t              camera_ver;
 	        public int trip2_ver;		        //	int32_t               trip2_ver;
 	        public ushort bit_status;		    //	uint16_t              bit_status;
 	        public byte status_flags;		    //	uint8_t               status_flags;   //0x01, CROP on/off
         
-            //	uint8_t               gimbal_serialNum[CAM_SERIALNUM_SIZ];
-            public byte camera_type;			//  [loaded from struct, but not sent back to us]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
+            public byte[] gimbal_serialNum;     //	uint8_t               gimbal_serialNum[CAM_SERIALNUM_SIZ];
 
-	        public float roll_rate;	            //	int32_t               roll_rate;
-	        public float pitch_rate;	        //	int32_t               pitch_rate;
+	        public int roll_rate;	            //	int32_t               roll_rate;
+	        public int pitch_rate;	            //	int32_t               pitch_rate;
             public float cam_temp;              // new camera version, has a temp sensor.
 
             public float roll_derot_angle;      // NavVu - derotation angle (degrees) [roll_rate is derotation rate (deg/sec)]
@@ -951,11 +951,11 @@ namespace melneMex
             public uint timeSinceBoot;     // uint32  timeSinceBoot;  // 113 bytes total    // (Not reported)  in msec
             public ulong utcTimeStmap;     // uint64  utcTimeStmap */                       // (Not reported)  [usec]
         };
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1, Size = 16)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1, Size = 24)]
         public struct GndCrsReport
         {
-            public float gndCrsLat;         //	double                gndCrsLat;       //  8 bytes
-            public float gndCrsLon;         //	double                gndCrsLon;       //  8 bytes
+            public double gndCrsLat;        //	double                gndCrsLat;       //  8 bytes
+            public double gndCrsLon;        //	double                gndCrsLon;       //  8 bytes
             public float gndCrsAlt;         //	float                 gndCrsAlt;       //  4 bytes   the BEST altitude we have according to our sources...
             public float gndCrsSlantRange;  //	float                 slantRange;      //  4 bytes   the slant range computed from laser
         };
@@ -1008,13 +1008,13 @@ namespace melneMex
                 {
                     case (ushort)MavReportType.SystemReport:
                         object objReport_Sys = (SysReport)Activator.CreateInstance(typeof(SysReport)); // looks ugly, but boxes to object for passing by reference in the function...
-                        ByteArrayToStructure(pkt, ref objReport_Sys, rsrv_msg_offset + 2, 51);
+                        ByteArrayToStructure(pkt, ref objReport_Sys, rsrv_msg_offset + 2, 56);
                         SysReport sysPkt = (SysReport)objReport_Sys; 
 
                         break;
                     case (ushort)MavReportType.GndCrsReport:
                         object objReport_GndCrs = (GndCrsReport)Activator.CreateInstance(typeof(GndCrsReport)); // looks ugly, but boxes to object for passing by reference in the function...
-                        ByteArrayToStructure(pkt, ref objReport_GndCrs, rsrv_msg_offset + 2, 16);
+                        ByteArrayToStructure(pkt, ref objReport_GndCrs, rsrv_msg_offset + 2, 24);
                         GndCrsReport gndCrsPkt = (GndCrsReport)objReport_GndCrs;
 
                         // we don't do anything with this report
@@ -1059,7 +1059,7 @@ namespace melneMex
 
             IntPtr buffer = Marshal.AllocHGlobal(rawsize);
 
-            for (int i = 0; i < rawsize; i += sizeof(Int64))
+            for (int i = 0; i + sizeof(Int64) <= rawsize; i += sizeof(Int64))
             {
                 Marshal.WriteInt64(buffer, i, 0);
             }
@@ -1069,16 +1069,22 @@ namespace melneMex
                 Marshal.WriteByte(buffer, i, 0);
             }
 
-            Marshal.Copy(bytearray, startoffset, buffer, payloadlength);
+            try
+            {
+                Marshal.Copy(bytearray, startoffset, buffer, payloadlength);
 
-            obj = Marshal.PtrToStructure(buffer, obj.GetType());
-            Marshal.FreeHGlobal(buffer);
+                obj = Marshal.PtrToStructure(buffer, obj.GetType());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
         }
         internal void MavlinkParseSysReport(byte[] packet, ref SysReport report)
         {
             int headerlength = 10; // https://mavlink.io/en/guide/serialization.html
             object objReportSys = Activator.CreateInstance(typeof(SysReport));  // looks ugly, but boxes to object for passing by reference in the function...
-            ByteArrayToStructure(packet, ref objReportSys, headerlength + 2, 51);
+            ByteArrayToStructure(packet, ref objReportSys, headerlength + 2, 56);
             report = (SysReport)objReportSys;
         }
         internal void MavlinkParseLosReport(byte[] packet, ref LosReport report)
@@ -1092,7 +1098,7 @@ namespace melneMex
         {
             int headerlength = 10; // https://mavlink.io/en/guide/serialization.html
             object objReportGndCrs = Activator.CreateInstance(typeof(GndCrsReport)); // looks ugly, but boxes to object for passing by reference in the function...
-            ByteArrayToStructure(packet, ref objReportGndCrs, headerlength + 2, 16);
+            ByteArrayToStructure(packet, ref objReportGndCrs, headerlength + 2, 24);
             report = (GndCrsReport)objReportGndCrs;
         }
 

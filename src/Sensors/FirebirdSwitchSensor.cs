@@ -63,6 +63,7 @@ namespace melneMex
                     if (!Initialized)
                     {
                         log.Warn("SensorStateOn ignored, payload not initialized.");
+                        break;
                     }
 
                     SetSwitchState(true);
@@ -71,6 +72,7 @@ namespace melneMex
                     if (!Initialized)
                     {
                         log.Warn("SensorStateOff ignored, payload not initialized.");
+                        break;
                     }
                     SetSwitchState(false);
                     break;

@@ -115,9 +115,9 @@ namespace melneMex
             {
                 if (mode != MAVLink.SENSOR_CAMERAGIMBAL_MODE_FLAG.SENSOR_CAMERAGIMBAL_MODE_MANUAL)
                 {
-                    this.Pitch = rpt.pitch;
-                    this.Pan = rpt.roll;
-                    this.FOV = rpt.fov;                
+                    this.Pitch = (int)rpt.pitch * 360.0f / 4294967296.0f;   // 1 deg = 2^32/360 bits
+                    this.Pan = (int)rpt.roll * 360.0f / 4294967296.0f;
+                    this.FOV = rpt.fov / 65536.0f;                           // degree * 65536
                 }
             }
            
