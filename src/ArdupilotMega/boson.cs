@@ -137,6 +137,7 @@ namespace melneMex
             {
                 return ShellHelper.Bash(string.Format("gst-client element_set thermalSrc thermalEncoder video_bitrate {0}", bitrateKbps*1000));
             });
+            this.currentBitrate = bitrateKbps;
 
             //////// update config because how we restart the thermal cam is not robust
             OperatingSystem.IgnoreErrors(() => updateThermalBitrate("/usr/local/echopilot/melneMex/video.conf", bitrateKbps)); // the video service's file, absent off the device

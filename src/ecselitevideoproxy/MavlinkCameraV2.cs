@@ -25,6 +25,7 @@ public class MavlinkCameraV2
     public MavlinkCameraV2(IPAddress remote_ip, int fMUSystemID)
     {
         log.Info("Starting MavlinkCameraV2...");
+        FMUSystemID = fMUSystemID;
 
         MAVCameraV2HeartBeatTimer = new Timer();
         MAVCameraV2HeartBeatTimer.Interval = 700;
@@ -33,7 +34,6 @@ public class MavlinkCameraV2
         MAVCameraV2HeartBeatTimer.AutoReset = true;
         remoteIP = remote_ip;
         InitCameras();
-        FMUSystemID = fMUSystemID;
     }
 
     private void InitCameras()
@@ -91,7 +91,7 @@ public class MavlinkCameraV2
         var mav_con = new MavnetCore.Mavlink.MAVLink.mavlink_heartbeat_t()
         {
             custom_mode = 0, type = MavnetCore.Mavlink.MAVLink.MAV_TYPE.CAMERA,
-            autopilot = MavnetCore.Mavlink.MAVLink.MAV_AUTOPILOT.ARDUPILOTMEGA, base_mode = 0,
+            autopilot = MavnetCore.Mavlink.MAVLink.MAV_AUTOPILOT.INVALID, base_mode = 0,
             system_status = MavnetCore.Mavlink.MAVLink.MAV_STATE.UNINIT, mavlink_version = 0
         };
         var sysID = Convert.ToByte(FMUSystemID);
@@ -418,12 +418,11 @@ public class MavlinkCameraV2
                         MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
                     if (EOCamera != null)
                     {
-                        Task.Run(() => sendCameraSettings(100, (float)EOCamera.currentZoom));
                         log.Info("Commanded to Zoom type {0}, value {1}, camera id {2}", mavCmd.param1, mavCmd.param2,
                             mavCmd.param3);
                         try
                         {
-                            Task.Run(() => { EOCamera?.Zoom(Convert.ToInt32(mavCmd.param2)); });
+                            Task.Run(() => { EOCamera?.Zoom(Convert.ToInt32(mavCmd.param2)); sendCameraSettings(100, (float)EOCamera.currentZoom); });
                             Task.Run(() => { ThermalCamera?.Zoom(Convert.ToInt32(mavCmd.param2)); });
                         }
                         catch (Exception e)
@@ -456,27 +455,32 @@ public class MavlinkCameraV2
             byte[] modelName = { };
 
             string cameraDefinitionUri = "";
+            string definitionHost = GetIPAddressByInterface(mainExtIface);
 
             switch (detectedThermal.ToUpper())
             {
                 case "BOSON640" or "BOSON320":
                     hasThermal = true;
                     modelName = Encoding.ASCII.GetBytes("FermionBoson");
-                    cameraDefinitionUri = "http://" + GetIPAddressByInterface(mainExtIface) +
+                    cameraDefinitionUri = "http://" + definitionHost +
                                           ":8080/camera_fermion_boson.xml";
                     break;
                 case "ECHOTHERM320":
                     hasThermal = true;
                     modelName = Encoding.ASCII.GetBytes("FermionEchoTherm");
-                    cameraDefinitionUri = "http://" + GetIPAddressByInterface(mainExtIface) +
+                    cameraDefinitionUri = "http://" + definitionHost +
                                           ":8080/camera_fermion_echotherm.xml";
                     break;
                 default:
                     hasThermal = false;
                     modelName = Encoding.ASCII.GetBytes("Fermion");
-                    cameraDefinitionUri = "http://" + GetIPAddressByInterface(mainExtIface) +
+                    cameraDefinitionUri = "http://" + definitionHost +
                                           ":8080/camera_fermion_no_thermal.xml";
                     break;
+            }
+            if (definitionHost == null)
+            {
+                cameraDefinitionUri = ""; // no address to serve the definition file from: basic camera functions only
             }
 
             log.Info("Using camera definition file hosted at {0}", cameraDefinitionUri);
@@ -826,7 +830,8 @@ public class MavlinkCameraV2
 
         if (networkInterface == null)
         {
-            return "Interface '" + interfaceName + "' not found or is down.";
+            LogManager.GetCurrentClassLogger().Warn("Interface '" + interfaceName + "' not found or is down.");
+            return null;
         }
 
         // Get the first IPv4 address of the interface
@@ -837,7 +842,8 @@ public class MavlinkCameraV2
 
         if (ipAddress == null)
         {
-            return "No IPv4 address found on interface '" + interfaceName + "'.";
+            LogManager.GetCurrentClassLogger().Warn("No IPv4 address found on interface '" + interfaceName + "'.");
+            return null;
         }
 
         return ipAddress.ToString();

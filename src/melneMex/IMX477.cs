@@ -112,6 +112,7 @@ namespace melneMex
         {
             LogManager.GetCurrentClassLogger().Info("Sending new bitrate to camera of {0}", bitrateKbps.ToString());   
             OperatingSystem.IgnoreErrors(() => ShellHelper.Bash(String.Format("echo \"bitrate {0}\" > /tmp/pistreamer", bitrateKbps.ToString())));
+            currentBitrate = bitrateKbps;
 
             OperatingSystem.IgnoreErrors(() => updateEOBitrate("/usr/local/echopilot/melneMex/video.conf", bitrateKbps)); // the video service's file, absent off the device
         }

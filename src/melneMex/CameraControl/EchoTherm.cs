@@ -27,6 +27,7 @@ class EchoTherm : ICamera
     public void ChangeColorPalette(uint palette)
     {
         OperatingSystem.IgnoreErrors(() => ShellHelper.Bash($"echotherm --colorPalette {palette}"), null);
+        currentPallete = palette;
     }
 
     public void ChangeEndpoint(IPAddress iPAddress, int port)
@@ -145,7 +146,8 @@ class EchoTherm : ICamera
     {
         NLog.LogManager.GetCurrentClassLogger().Info("Sending new bitrate to Thermal camera of {0}", bitrateKbps.ToString());
         OperatingSystem.IgnoreErrors(() => ShellHelper.Bash( $"gst-client element_set thermalSrc thermalEncoder video_bitrate {bitrateKbps * 1000}" ), null);
-        OperatingSystem.IgnoreErrors(() => updateThermalBitrate("/usr/local/lanraren/melneMex/video.conf", bitrateKbps)); // the video service's file, absent off the device
+        currentBitrate = bitrateKbps;
+        OperatingSystem.IgnoreErrors(() => updateThermalBitrate("/usr/local/echopilot/melneMex/video.conf", bitrateKbps)); // the video service's file, absent off the device
     }
 
     static void updateThermalBitrate(string filePath, uint newBitrate)

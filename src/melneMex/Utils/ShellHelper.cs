@@ -15,7 +15,7 @@ public static class ShellHelper
         }
         var escapedArgs = cmd.Replace("\"", "\\\"");
 
-        var process = new Process()
+        using var process = new Process()
         {
             StartInfo = new ProcessStartInfo
             {
@@ -28,7 +28,8 @@ public static class ShellHelper
         };
 
         process.Start();
-        string result = process.StandardOutput.ReadToEnd();
+        using var output = process.StandardOutput;
+        string result = output.ReadToEnd();
         process.WaitForExit();
 
         return result;
@@ -39,7 +40,7 @@ public static class ShellHelper
         try
         {
             // Create a new process
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -53,7 +54,8 @@ public static class ShellHelper
             process.StartInfo.ArgumentList.Add(serviceName ?? "");
 
             process.Start();
-            string output = process.StandardOutput.ReadToEnd().Trim();
+            using var reader = process.StandardOutput;
+            string output = reader.ReadToEnd().Trim();
             process.WaitForExit();
 
             // Check if the service is active
