@@ -191,7 +191,8 @@ namespace melneMex.Tests
             try
             {
                 var mm = ModemManagerStatus.GetInstance();
-                Assert.Equal(52, mm.GetModemManagerTemp());
+                // a reading less than 10 s old (another test's vehicle polls the modem) is kept: wait for this state's
+                Assert.True(SpinWait.SpinUntil(() => mm.GetModemManagerTemp() == 52, 15000));
                 // RSRP -100 in [-140, -44] -> 100/96 * 40
                 Assert.Equal(42, mm.GetRSSI());
                 Assert.Equal("Attached", mm.GetItem("PS state"));
