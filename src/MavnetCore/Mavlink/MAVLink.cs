@@ -1,4 +1,4 @@
-// Stands in for the maker's MAVLink library (MavnetCore.Mavlink, also reached as TaldalixCore.Mavlink),
+// Stands in for the maker's MAVLink library (MavnetCore.Mavlink),
 // written from its callers in src/. Standard messages follow the public common.xml / ardupilotmega.xml
 // definitions; the "mavnet" dialect is defined here (MAVLink.Messages.cs).
 //
