@@ -47,13 +47,13 @@ namespace MavnetCore.Mavlink
         /// own counter. <paramref name="extra"/> is accepted for the callers that pass it and is not used.
         /// </summary>
         public byte[] GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID msgid, object data, byte sysid = 255, byte compid = 0,
-            int dest_sys = -1, object extra = null)
+            int seq = -1, object extra = null)
         {
             message_id = (uint)msgid;
             payload = data;
             system_id = sysid;
             component_id = compid;
-            sequence = dest_sys >= 0 ? (byte)dest_sys : (byte)Interlocked.Increment(ref next_sequence);
+            sequence = seq >= 0 ? (byte)seq : (byte)Interlocked.Increment(ref next_sequence);
             frame = Encode();
             return frame;
         }

@@ -425,7 +425,7 @@ namespace melneMex
                     data: param,
                     sysid: (byte)this.mavnet.MySysID,
                     compid: 0,
-                    dest_sys: -1
+                    seq: -1
                 );
                 mavnetCommMgr.GetInstance().SendToMavnet(new mavnetMessage(commMsgTypes.arcsystem_ParamUpdate) { binMsg = msgbytes });
             }
