@@ -206,7 +206,7 @@ namespace melneMex
                             if ( driver._status.IsMoMessageInBuffer || driver._gssMessagesWaiting > 0 )  // for satellite messages this is sent when an incoming ring occurs, so we don't want to sent a bysy packet too
                             {
                                 log.Debug("Skipping a msg because IsMoMessageInBuffer true.");
-                                driver.SendMessage((byte[])null);
+                                driver.SendMessage(null);
                             }
                             else
                             {
