@@ -108,16 +108,13 @@ namespace melneMex
 
         public bool IsConnected()
         {
-            bool connected = false;
-
             try
             {
                 if(driver == null)
                 {
                     return false;
                 }
-                connected = this.driver.IsConnected();
-                return (connected);
+                return this.driver.IsConnected();
             }
             catch
             {
