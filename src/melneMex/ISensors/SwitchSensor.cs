@@ -95,7 +95,7 @@ class SwitchSensor : ISensor
                 component_id = (byte)ComponentId,
                 payload = p,
                 system_id = mgr.GetSysID(),
-                message_id = 43032u,
+                message_id = (uint)MAVLINK_MSG_ID.MAVNET_SENSOR_SWITCH,
             };
             
             return msg;

@@ -81,7 +81,7 @@ public class VideoCameraSensor : ISensor
                 component_id = (byte)ComponentId,
                 payload = p,
                 system_id = mgr.GetSysID(),
-                message_id = 43032u,
+                message_id = (uint)MAVLINK_MSG_ID.MAVNET_SENSOR_SWITCH,
             };
             
             return msg;
