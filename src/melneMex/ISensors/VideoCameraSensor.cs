@@ -11,7 +11,7 @@ public class VideoCameraSensor : ISensor
     private NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
     public bool IsCameraActive { get; private set; }
-    private String StatusKey = new("VideoCameraSensorStatus");
+    private String StatusKey = "VideoCameraSensorStatus";
     private bool _videostate = false;
 
     public VideoCameraSensor(int componentId, int camera_index = 0) : base(componentId, SensorType.Camera)
