@@ -191,11 +191,11 @@ namespace melneMex
                     break;
                 case SensorCommands.ZoomIn:
                     lastManualPosition.adjust_gimbal_position(0, 0, 1);
-                    DoCameraCmd(NvCommands.Set_FOV, (float)lastManualPosition.FOV);
+                    DoCameraCmd(NvCommands.Set_FOV, lastManualPosition.FOV);
                     break;
                 case SensorCommands.ZoomOut:
                     lastManualPosition.adjust_gimbal_position(0, 0, -1);
-                    DoCameraCmd(NvCommands.Set_FOV, (float)lastManualPosition.FOV);
+                    DoCameraCmd(NvCommands.Set_FOV, lastManualPosition.FOV);
                     break;
                 case SensorCommands.InternetCommOff:
                     _internetConnected = false; 
@@ -593,7 +593,7 @@ namespace melneMex
 
             SendDigiCamCtrlMsg(0, 4, newPosition.Pitch, newPosition.Pan);   
 
-            DoCameraCmd(NvCommands.Set_FOV, (float)newPosition.FOV);
+            DoCameraCmd(NvCommands.Set_FOV, newPosition.FOV);
         }
 
         public void set_stream_mode()
@@ -662,7 +662,7 @@ namespace melneMex
             lastManualPosition.adjust_gimbal_position(RollCmd, PitchCmd, ZoomCmd);
             if (RollCmd == 0 && PitchCmd == 0)
             {
-                DoCameraCmd(NvCommands.Set_FOV, (float)lastManualPosition.FOV);
+                DoCameraCmd(NvCommands.Set_FOV, lastManualPosition.FOV);
             }
             else
             {
