@@ -508,8 +508,7 @@ namespace melneMex
 
                         if (Mavnet.GetInstance().alvolia?.arc_system?.get_message(typeof(MAVLink.mavlink_home_position_t)) is MAVLink.mavlink_home_position_t homePosition)
                         {
-                            var ptcPos = new mavnetPosition(homePosition);
-                            lastTargetPosition = ptcPos;
+                            lastTargetPosition = new mavnetPosition(homePosition);
                             set_ROI(lastTargetPosition);
                         }
 
