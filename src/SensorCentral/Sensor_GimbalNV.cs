@@ -242,7 +242,7 @@ namespace melneMex
         public override void StartSensor()
         {
             set_gimbal_mode(SENSOR_CAMERAGIMBAL_MODE_FLAG.SENSOR_CAMERAGIMBAL_MODE_FORWARD);
-            DoCameraCmd(NvCommands.Set_FOV, 65.0F);
+            DoCameraCmd(NvCommands.Set_FOV, CameraGimbalSensor_Position.FOV_MAX);
             set_gimbal_videomode(SENSOR_CAMERAGIMBAL_VIDEO_FLAG.SENSOR_CAMERAGIMBAL_VIDEO_EO);  //test critical
             MavlinkHeartbeatTimer.Enabled = Initialized;   // the sockets are open: heartbeat, time and FMU state to the gimbal
         }

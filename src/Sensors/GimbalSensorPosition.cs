@@ -8,7 +8,7 @@ namespace melneMex
     {
         public float Pan { get; private set; }
         public float Pitch { get; private set; }
-        public float FOV { get; private set; } = 65.0f;
+        public float FOV { get; private set; } = FOV_MAX;
 
         public const float PanOffset = 15.0f;
         public const float PitchOffset = -15.0f;
