@@ -535,13 +535,13 @@ namespace melneMex
                 switch (new_mode)
                 {
                     case SENSOR_CAMERAGIMBAL_VIDEO_FLAG.SENSOR_CAMERAGIMBAL_VIDEO_EO:
-                        SendDigiCamCtrlMsg(3, 0);
+                        SendDigiCamCtrlMsg((float)NvCommands.Set_Sensor, 0);
                         break;
                     case SENSOR_CAMERAGIMBAL_VIDEO_FLAG.SENSOR_CAMERAGIMBAL_VIDEO_PIP:
                         SendDigiCamCtrlMsg(57, 0, 4, 4);
                         break;
                     case SENSOR_CAMERAGIMBAL_VIDEO_FLAG.SENSOR_CAMERAGIMBAL_VIDEO_THERMAL:
-                        SendDigiCamCtrlMsg(3, 1);
+                        SendDigiCamCtrlMsg((float)NvCommands.Set_Sensor, 1);
                         break;
 
                     default:
