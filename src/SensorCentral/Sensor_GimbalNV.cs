@@ -409,10 +409,10 @@ namespace melneMex
 
 
                     // send these once per interval to the gimbal...
-                    ArcSystem alvolia = Mavnet.GetInstance().alvolia.arc_system;
-                    if (alvolia != null)
+                    ArcSystem arc_system = Mavnet.GetInstance().alvolia.arc_system;
+                    if (arc_system != null)
                     {
-                        var gpsq = alvolia.get_message(typeof(MAVLink.mavlink_gps_raw_int_t)) as MAVLink.mavlink_gps_raw_int_t;
+                        var gpsq = arc_system.get_message(typeof(MAVLink.mavlink_gps_raw_int_t)) as MAVLink.mavlink_gps_raw_int_t;
                         if (gpsq != null)
                         {
                             pkt = sndMessage.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.GPS_RAW_INT, gpsq, 1, 1);
@@ -421,7 +421,7 @@ namespace melneMex
                         }
 
 
-                        var globpk = alvolia.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_global_position_int_t)) as MAVLink.mavlink_global_position_int_t;
+                        var globpk = arc_system.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_global_position_int_t)) as MAVLink.mavlink_global_position_int_t;
                         if (globpk != null)
                         {
                             pkt = sndMessage.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.GLOBAL_POSITION_INT, globpk, 1, 1);
@@ -430,7 +430,7 @@ namespace melneMex
                         }
 
 
-                        var sysStatus = alvolia.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_sys_status_t)) as MAVLink.mavlink_sys_status_t;
+                        var sysStatus = arc_system.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_sys_status_t)) as MAVLink.mavlink_sys_status_t;
                         if (sysStatus != null)
                         {
                             pkt = sndMessage.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.SYS_STATUS, sysStatus, 1, 1);
@@ -438,7 +438,7 @@ namespace melneMex
                             gimbal_out_udp?.Send(pkt);
                         }
 
-                        var attitude = alvolia.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_attitude_t)) as MAVLink.mavlink_attitude_t;
+                        var attitude = arc_system.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_attitude_t)) as MAVLink.mavlink_attitude_t;
                         if (attitude != null)
                         {
                             pkt = sndMessage.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.ATTITUDE, attitude, 1, 1);
@@ -446,7 +446,7 @@ namespace melneMex
                             gimbal_out_udp?.Send(pkt);
                         }
 
-                        var vfrHud = alvolia.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_vfr_hud_t)) as MAVLink.mavlink_vfr_hud_t;
+                        var vfrHud = arc_system.get_message(typeof(MavnetCore.Mavlink.MAVLink.mavlink_vfr_hud_t)) as MAVLink.mavlink_vfr_hud_t;
                         if (vfrHud != null)
                         {
                             pkt = sndMessage.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.VFR_HUD, vfrHud, 1, 0);
