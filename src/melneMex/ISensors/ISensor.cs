@@ -175,7 +175,7 @@ public class SensorManager
                 {
                     try
                     {
-                        if ((item.Value.SupportedCommands()).Contains(cmd))
+                        if (item.Value.SupportedCommands().Contains(cmd))
                         {
                             CommandConsumerCount++;
                             item.Value.ProcessCommand(cmd, data);
@@ -206,7 +206,7 @@ public class SensorManager
         }
         var sensorString = mavnetConfig.GetInstance().GetConfigString("OnboardSensors", "");
         var strArray = sensorString.Split(",");
-        if (strArray[0].ToString() == "")
+        if (strArray[0] == "")
         {
             return;
         }
@@ -408,9 +408,9 @@ public abstract class ISensor
     {
         try
         {
-            var p  = SensorManager.GetInstance().arcParamDictToParamDict(ParamDictionary);
+            var p = SensorManager.GetInstance().arcParamDictToParamDict(ParamDictionary);
             p.Remove("mavpackettype");
-            (p).Add("mavpackettype", ParamPacketType);
+            p.Add("mavpackettype", ParamPacketType);
 
             return hashParameter(p);
         }
