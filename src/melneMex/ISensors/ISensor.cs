@@ -243,8 +243,7 @@ public class SensorManager
             }
             foreach (KeyValuePair<int, ISensor> item in sensors)
             {
-                var sensor = item.Value;
-                sensor.StartSensor();
+                item.Value.StartSensor();
             }
             _initialized = true;
         }
