@@ -105,7 +105,7 @@ public class MavlinkCameraV2
         if (msg.payload is MavnetCore.Mavlink.MAVLink.mavlink_param_ext_set_t)
         {
             var cmd = (MavnetCore.Mavlink.MAVLink.mavlink_param_ext_set_t)msg.payload;
-            if (cmd.target_component == 100)
+            if (cmd.target_component == (byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA)
             {
                 if (cmd.param_id == "CAM_IRMODE")
                 {
@@ -151,7 +151,7 @@ public class MavlinkCameraV2
         if (msg.payload is MavnetCore.Mavlink.MAVLink.mavlink_param_ext_request_read_t)
         {
             var cmd = (MavnetCore.Mavlink.MAVLink.mavlink_param_ext_request_read_t)msg.payload;
-            if (cmd.target_component == 100)
+            if (cmd.target_component == (byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA)
             {
                 if (cmd.param_id == "CAM_SHUTTERMODE")
                 {
@@ -205,7 +205,7 @@ public class MavlinkCameraV2
         {
             var mavCmd = (MavnetCore.Mavlink.MAVLink.mavlink_command_long_t)msg.payload;
 
-            if (mavCmd.target_component == 100)
+            if (mavCmd.target_component == (byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA)
             {
                 if (mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE)
                 {
@@ -239,7 +239,7 @@ public class MavlinkCameraV2
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_CAMERA_CAPTURE_STATUS,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
                         MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
-                    sendCaptureStatus(100);
+                    sendCaptureStatus((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
                          (mavCmd.param1 == 260)) // camera settings
@@ -248,7 +248,7 @@ public class MavlinkCameraV2
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
                         MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
                     if (EOCamera != null)
-                        sendCameraSettings(100, (float)EOCamera.currentZoom);
+                        sendCameraSettings((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA, (float)EOCamera.currentZoom);
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
                          (mavCmd.param1 == 261)) // storage info
@@ -256,7 +256,7 @@ public class MavlinkCameraV2
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
                         MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
-                    sendStorageInfo(100, (byte)mavCmd.param2);
+                    sendStorageInfo((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA, (byte)mavCmd.param2);
                 }
                 else if (mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.STORAGE_FORMAT)
                 {
@@ -280,7 +280,7 @@ public class MavlinkCameraV2
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
                         MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
-                    sendCaptureStatus(100);
+                    sendCaptureStatus((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
                          (mavCmd.param1 == 280))
@@ -422,7 +422,7 @@ public class MavlinkCameraV2
                             mavCmd.param3);
                         try
                         {
-                            Task.Run(() => { EOCamera?.Zoom(Convert.ToInt32(mavCmd.param2)); sendCameraSettings(100, (float)EOCamera.currentZoom); });
+                            Task.Run(() => { EOCamera?.Zoom(Convert.ToInt32(mavCmd.param2)); sendCameraSettings((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA, (float)EOCamera.currentZoom); });
                             Task.Run(() => { ThermalCamera?.Zoom(Convert.ToInt32(mavCmd.param2)); });
                         }
                         catch (Exception e)
@@ -436,7 +436,7 @@ public class MavlinkCameraV2
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_STORAGE_INFORMATION,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
                         MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
-                    sendStorageInfo(100, (byte)mavCmd.param1);
+                    sendStorageInfo((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA, (byte)mavCmd.param1);
                 }
             }
         }
