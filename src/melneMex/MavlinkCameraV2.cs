@@ -212,7 +212,7 @@ public class MavlinkCameraV2
                     log.Info("Recevied Request Message: {0}", mavCmd.param1);
                 }
 
-                if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) && (mavCmd.param1 == 259))
+                if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) && (mavCmd.param1 == (uint)MavnetCore.Mavlink.MAVLink.MAVLINK_MSG_ID.CAMERA_INFORMATION))
                 {
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
@@ -220,7 +220,7 @@ public class MavlinkCameraV2
                     sendCameraInfoMsg(mavCmd.target_component);
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
-                         (mavCmd.param1 == 270)) // stream status
+                         (mavCmd.param1 == (uint)MavnetCore.Mavlink.MAVLink.MAVLINK_MSG_ID.VIDEO_STREAM_STATUS)) // stream status
                 {
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
@@ -242,7 +242,7 @@ public class MavlinkCameraV2
                     sendCaptureStatus((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
-                         (mavCmd.param1 == 260)) // camera settings
+                         (mavCmd.param1 == (uint)MavnetCore.Mavlink.MAVLink.MAVLINK_MSG_ID.CAMERA_SETTINGS)) // camera settings
                 {
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
@@ -251,7 +251,7 @@ public class MavlinkCameraV2
                         sendCameraSettings((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA, (float)EOCamera.currentZoom);
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
-                         (mavCmd.param1 == 261)) // storage info
+                         (mavCmd.param1 == (uint)MavnetCore.Mavlink.MAVLink.MAVLINK_MSG_ID.STORAGE_INFORMATION)) // storage info
                 {
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
@@ -275,7 +275,7 @@ public class MavlinkCameraV2
                     }
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
-                         (mavCmd.param1 == 262))
+                         (mavCmd.param1 == (uint)MavnetCore.Mavlink.MAVLink.MAVLINK_MSG_ID.CAMERA_CAPTURE_STATUS))
                 {
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
@@ -283,7 +283,7 @@ public class MavlinkCameraV2
                     sendCaptureStatus((byte)MavnetCore.Mavlink.MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA);
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
-                         (mavCmd.param1 == 280))
+                         (mavCmd.param1 == (uint)MavnetCore.Mavlink.MAVLink.MAVLINK_MSG_ID.GIMBAL_MANAGER_INFORMATION))
                 {
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.UNSUPPORTED,
@@ -291,7 +291,7 @@ public class MavlinkCameraV2
                     // Gimbal manager info
                 }
                 else if ((mavCmd.command == MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE) &&
-                         (mavCmd.param1 == 269))
+                         (mavCmd.param1 == (uint)MavnetCore.Mavlink.MAVLink.MAVLINK_MSG_ID.VIDEO_STREAM_INFORMATION))
                 {
                     Program.sendCommandAck(MavnetCore.Mavlink.MAVLink.MAV_CMD.REQUEST_MESSAGE,
                         MavnetCore.Mavlink.MAVLink.MAV_RESULT.ACCEPTED,
