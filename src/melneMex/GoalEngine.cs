@@ -552,8 +552,8 @@ namespace melneMex
                 {
                     bool state = msg.param1 != 0;
                     SensorManager smg = SensorManager.GetInstance();
-                    ISensor cesserSensor = smg.GetSensorByType(SensorType.PRIVERIO);
-                    if (cesserSensor is not null) smg.ProcessCommand(state ? SensorCommands.SensorStateOn : SensorCommands.SensorStateOff, null, (byte)cesserSensor.ComponentId);
+                    ISensor priverioSensor = smg.GetSensorByType(SensorType.PRIVERIO);
+                    if (priverioSensor is not null) smg.ProcessCommand(state ? SensorCommands.SensorStateOn : SensorCommands.SensorStateOff, null, (byte)priverioSensor.ComponentId);
                     else log.Warn("Attempting to change state of Priverio sensor but no Priverio sensor available");
                 }
                 else if (msg.command == MAVNET_CMD.MISSION_STOP)
