@@ -579,7 +579,7 @@ namespace melneMex
                 }
                 else if (msg.command == MAVNET_CMD.TARGET_FOLLOW)
                 {
-                    follow_target_system_id = (int)msg.param1;
+                    follow_target_system_id = msg.param1;
                     follow_target_standoff = msg.param2;
                     follow_target_bearing = msg.param3;
 
@@ -883,7 +883,7 @@ namespace melneMex
                 }
             }
 
-            var alt = (int)(current_gps.relative_alt / 1000);
+            var alt = current_gps.relative_alt / 1000;
             if (arc_system.mode.Equals("AUTO"))
             {
                 // We are in AUTO and maybe we are still going to the mission waypoint.  Until we are close, don't manipulate the altitude!
@@ -945,8 +945,8 @@ namespace melneMex
                     {
                         var dlat = goal.destination.lat;
                         var dlon = goal.destination.lon;
-                        var dalt = (float)goal.destination.alt;
-                        arc_system.go_to((float)dlat, (float)dlon, (float)dalt);
+                        var dalt = goal.destination.alt;
+                        arc_system.go_to((float)dlat, (float)dlon, dalt);
                         _destination_sent = true;
                         _destination_sent_time = DateTime.Now;
                         set_target_roi();
@@ -978,9 +978,9 @@ namespace melneMex
 
                                 var dlat = goal.destination.lat;
                                 var dlon = goal.destination.lon;
-                                var dalt = (float)goal.destination.alt;
+                                var dalt = goal.destination.alt;
 
-                                arc_system.go_to((float)dlat, (float)dlon, (float)dalt);
+                                arc_system.go_to((float)dlat, (float)dlon, dalt);
                                 _destination_sent = true;
                             }
                             else
@@ -1069,7 +1069,7 @@ namespace melneMex
                         frame = MAV_FRAME.GLOBAL_RELATIVE_ALT,
 
                         /* If quadrotor we have to use spline for climbs */
-                        command = (MAV_CMD)(arc_system.system_type == MAV_TYPE.QUADROTOR ? MAV_CMD.NAV_SPLINE_WAYPOINT : MAV_CMD.NAV_WAYPOINT),
+                        command = arc_system.system_type == MAV_TYPE.QUADROTOR ? MAV_CMD.NAV_SPLINE_WAYPOINT : MAV_CMD.NAV_WAYPOINT,
                         current = 1, // is the "current" mission item?
                         autocontinue = 1,
                         param1 = 0, // Hold time
@@ -1116,8 +1116,8 @@ namespace melneMex
             {
                 var dlat = goal.destination.lat;
                 var dlon = goal.destination.lon;
-                var dalt = (float)goal.destination.alt;
-                arc_system.go_to((float)dlat, (float)dlon, (float)dalt);
+                var dalt = goal.destination.alt;
+                arc_system.go_to((float)dlat, (float)dlon, dalt);
                 _destination_sent = true;
                 set_target_roi();
                 return;
@@ -1138,7 +1138,7 @@ namespace melneMex
                 var tlon = goal.target_position.lon;
                 var talt = goal.target_position.alt;
 
-                arc_system.set_roi((float)tlat, (float)tlon, (float)talt);
+                arc_system.set_roi((float)tlat, (float)tlon, talt);
             }
             else
             {
