@@ -764,8 +764,7 @@ namespace melneMex
             if (arc_system.fence_enable && fence_with_radius.Contains(arc_system.fence_type) && home != null)
             {
                 var r = arc_system.fence_radius;
-                var lon = home.longitude * (1e-7);
-                var d = (new mavnetPosition(home.latitude * (1e-7), lon, 0)).DistanceTo(new mavnetPosition(dest)) * 1000;
+                var d = (new mavnetPosition(home.latitude * (1e-7), home.longitude * (1e-7), 0)).DistanceTo(new mavnetPosition(dest)) * 1000;
                 if (d > r)
                 {
                     return true;
