@@ -181,9 +181,7 @@ namespace melneMex
                 delay = false;
                 delay_time_remaining = 0;
 
-                var quick_start_percentage = (float)(msg.param4 * 0.001);
-
-                goal_engine.pre_mission(quick_start_percentage);
+                goal_engine.pre_mission((float)(msg.param4 * 0.001));
             }
             else if (msg.command == MAVLink.MAVNET_CMD.MISSION_STOP)
             {
@@ -281,8 +279,7 @@ namespace melneMex
                 bool cellActive = (msg.param2 == 0) ? true : false;
                 bool satActive = (msg.param3 == 0) ? true : false;
                 log.Info("SET_COMM_MODE msg received. LOSActive:{0} CellActive:{1} SatActive:{2}", loSActive, cellActive, satActive);
-                var mavnetMgr = mavnetCommMgr.GetInstance();
-                mavnetMgr.SetCommModes(loSActive, cellActive, satActive);
+                mavnetCommMgr.GetInstance().SetCommModes(loSActive, cellActive, satActive);
             }
 
             // After a command is given see what to do
