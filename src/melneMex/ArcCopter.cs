@@ -374,7 +374,7 @@ namespace melneMex
                     component_id = 0,
                     payload = state,
                     system_id = (byte)mavnet.MySysID,
-                    message_id = 43009u
+                    message_id = (uint)MAVLINK_MSG_ID.MAVNET_STATE_COPTER
                 };
 
                 return mavnetMessage;

@@ -287,7 +287,7 @@ namespace melneMex
                     payload = payload,
                     component_id = 0,
                     system_id = (byte)mavnet.MySysID,
-                    message_id = 43010u
+                    message_id = (uint)MAVLink.MAVLINK_MSG_ID.MAVNET_STATE_ROVER
                 };
                 return msg;
             }
