@@ -186,7 +186,7 @@ namespace melneMex
                 lon = (float)(gp.lon * 1e-7);
             }
 
-            go_to((float)lat, (float)lon, (float)(gp.relative_alt * 1e-3));
+            go_to(lat, lon, (float)(gp.relative_alt * 1e-3));
             alvolia.goal_engine.goal.last_destination = new mavnetPosition(lat, lon, gp.relative_alt * 1e-3);
         }
 
@@ -597,7 +597,7 @@ namespace melneMex
                     time_usec = sys_time != null ? sys_time.time_unix_usec : Utils.epoch_usec(),
                     pause = (byte)(goal.pause ? 1 : 0),
                     fly = (byte)(goal.fly ? 1 : 0),
-                    speed = (byte)((float)ArduParams["WPNAV_SPEED"].value / 100.0f),
+                    speed = (byte)(ArduParams["WPNAV_SPEED"].value / 100.0f),
                     immediate_altitude_ahl = (int)(goal.immediate_alt * 1000.0),
                     interval_cell = mavnet.cellular_state_interval * 1000,
                     interval_sat = mavnet.satellite_state_interval * 1000,
@@ -834,7 +834,7 @@ namespace melneMex
 
             if (!ArduParams["WP_RADIUS"].IsEqual(_body.wp_radius))
             {
-                set_parameter("WP_RADIUS", (float)((float)_body.wp_radius / 100.0f), MAV_PARAM_TYPE.REAL32); // Plane is in meters
+                set_parameter("WP_RADIUS", (float)_body.wp_radius / 100.0f, MAV_PARAM_TYPE.REAL32); // Plane is in meters
                 set_parameter("Q_WP_RADIUS", _body.wp_radius, MAV_PARAM_TYPE.REAL32);  // For plane
             }
 
