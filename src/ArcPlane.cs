@@ -31,7 +31,7 @@ namespace melneMex
             ArduParams["Q_OPTIONS"] = new("Q_OPTIONS", 0, 0, 0, false, 0);
 
             ArduParams["Q_RTL_MODE"] = new("Q_RTL_MODE", 0, 0, 0, false, 0);
-            ArduParams["VTOL_TRANSITION_ALT"] = new("VTOL_TRANSITION_ALT", 5000f, 0, 0, true, 0.000977);
+            ArduParams["VTOL_TRANSITION_ALT"] = new("VTOL_TRANSITION_ALT", 5000f, 0, 0, true, ParamValues.DefaultEpsilon);
             ArduParams["RTL_RADIUS"] = new("RTL_RADIUS", 0, 0, 0, false, 0);
             ArduParams["WP_LOITER_RAD"] = new("WP_LOITER_RAD", 0, 0, 0, false, 0);
 
