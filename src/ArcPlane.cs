@@ -295,7 +295,7 @@ namespace melneMex
             log.Info($"Taking off from {loc.ToString()} VTOL_Transition:{ArduParams["VTOL_TRANSITION_ALT"].value / 100.0f}m GroundASL:{loc.GroundASL}");
 
 
-            mavlink_mission_item_int_t mavlink_mission_item_int_t = new mavlink_mission_item_int_t()
+            mavlink_mission_item_int_t takeoff_item = new mavlink_mission_item_int_t()
             {
                 target_system = (byte)system_id,
                 target_component = 1,
@@ -313,9 +313,9 @@ namespace melneMex
                 z = (float)(immediate_alt ?? takeoff_ahl),  //meters
                 mission_type = MAV_MISSION_TYPE.MISSION
             };
-            mis.Add(mavlink_mission_item_int_t);
+            mis.Add(takeoff_item);
 
-            mavlink_mission_item_int_t mavlink_mission_item_int1_t = new mavlink_mission_item_int_t()
+            mavlink_mission_item_int_t waypoint_item = new mavlink_mission_item_int_t()
             {
                 target_system = (byte)system_id,
                 target_component = 1,
@@ -333,7 +333,7 @@ namespace melneMex
                 z = (float)(immediate_alt ?? takeoff_ahl),  //meters
                 mission_type = MAV_MISSION_TYPE.MISSION
             };
-            mis.Add(mavlink_mission_item_int1_t);
+            mis.Add(waypoint_item);
 
             alvolia.apm_mission_manager.Load_Mission(this, mis, MAV_MISSION_TYPE.MISSION, true);
         }
