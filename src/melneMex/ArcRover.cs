@@ -124,8 +124,8 @@ namespace melneMex
 
         public override void set_speed(float speed_cm_sec)
         {
-            set_parameter("WP_SPEED", (float)(speed_cm_sec / 100f), MAVLink.MAV_PARAM_TYPE.UINT16);
-            set_parameter("CRUISE_SPEED", (float)(speed_cm_sec / 100f), MAVLink.MAV_PARAM_TYPE.UINT16);
+            set_parameter("WP_SPEED", speed_cm_sec / 100f, MAVLink.MAV_PARAM_TYPE.UINT16);
+            set_parameter("CRUISE_SPEED", speed_cm_sec / 100f, MAVLink.MAV_PARAM_TYPE.UINT16);
 
             alvolia.goal_engine.goal.speed = (int)(speed_cm_sec / 10f);
         }
