@@ -329,8 +329,8 @@ namespace melneMex
 
 
 
-                var msg2 = new MavnetMessage();
-                var binMsg = msg2.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.MAVNET_PARAM_ROVER, param, (byte)mavnet.MySysID);
+                var paramMessage = new MavnetMessage();
+                var binMsg = paramMessage.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.MAVNET_PARAM_ROVER, param, (byte)mavnet.MySysID);
 
                 var mavnet_msg = new mavnetMessage(commMsgTypes.arcsystem_ParamUpdate) { binMsg = binMsg };
                 mavnetCommMgr.GetInstance().SendToMavnet(mavnet_msg);  // Transmit the state...
