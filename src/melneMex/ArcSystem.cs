@@ -840,7 +840,7 @@ new MAVLink.mavlink_command_long_t()
             {
                 //add the AHL to the takeoff altitude
                 this.takeoff_ahl = (double)gpi.relative_alt / 1000;
-                target_alt = target_alt + (double)takeoff_ahl;
+                target_alt = target_alt + takeoff_ahl;
                 MavnetMessage msg = new MavnetMessage();
                 var package = msg.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.COMMAND_LONG, new MavnetCore.Mavlink.MAVLink.mavlink_command_long_t()
                 {
