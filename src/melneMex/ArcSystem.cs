@@ -186,8 +186,7 @@ namespace melneMex
                 MAVLink.mavlink_heartbeat_t hb = this.get_message(typeof(MAVLink.mavlink_heartbeat_t)) as MAVLink.mavlink_heartbeat_t;
                 try
                 {
-                    bool _isArmed = (hb.base_mode & MAV_MODE_FLAG.SAFETY_ARMED) != 0;
-                    return _isArmed;
+                    return (hb.base_mode & MAV_MODE_FLAG.SAFETY_ARMED) != 0;
                 }
                 catch
                 {
@@ -438,8 +437,7 @@ namespace melneMex
                     log.Warn("Ignoring rally point with index {0}", rally_point.idx);
                     return;
                 }
-                mavnetPosition p = new mavnetPosition(rally_point.lat, rally_point.lng, rally_point.alt);
-                this.RallyPoint[rally_point.idx] = p;
+                this.RallyPoint[rally_point.idx] = new mavnetPosition(rally_point.lat, rally_point.lng, rally_point.alt);
             }
         }
         /// <summary>
@@ -1356,8 +1354,7 @@ new MAVLink.mavlink_command_long_t()
                         double fs_batt_voltage = fs_battery_voltage / 1000.0;
 
                         Tuple<double[], double[]> profile = this.GetBatteryProfile(this.Battery);
-                        double phonetime = interp(batt_volt_per_cell, profile.Item1, profile.Item2) * 1;
-                        return (sbyte)(phonetime);
+                        return (sbyte)(interp(batt_volt_per_cell, profile.Item1, profile.Item2) * 1);
                     }
 
                     return -1;
