@@ -483,8 +483,7 @@ namespace melneMex
                     var gimbalS = SensorManager.GetInstance().GetSensorByType(SensorType.CameraGimbal) as GimbalSensor;
                     if (gimbalS != null)
                     {
-                        int commandMode = arc_command.param1;
-                        gimbalS.set_gimbal_mode((SENSOR_CAMERAGIMBAL_MODE_FLAG)commandMode);
+                        gimbalS.set_gimbal_mode((SENSOR_CAMERAGIMBAL_MODE_FLAG)arc_command.param1);
                     }
                 }
                 else if (arc_command.command == MAVNET_CMD.SET_CAMERAGIMBAL_VIDEO)
@@ -493,8 +492,7 @@ namespace melneMex
                     var gimbalS = SensorManager.GetInstance().GetSensorByType(SensorType.CameraGimbal) as GimbalSensor;
                     if (gimbalS != null)
                     {
-                        int commandMode = arc_command.param1;
-                        gimbalS.set_gimbal_videomode((SENSOR_CAMERAGIMBAL_VIDEO_FLAG)commandMode);
+                        gimbalS.set_gimbal_videomode((SENSOR_CAMERAGIMBAL_VIDEO_FLAG)arc_command.param1);
                     }
                 }
 
