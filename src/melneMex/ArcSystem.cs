@@ -288,7 +288,7 @@ namespace melneMex
                     mavlink_gps_raw_int_t gps = get_message(typeof(MAVLink.mavlink_gps_raw_int_t)) as mavlink_gps_raw_int_t;
                     if (gps != null)
                     {
-                        if (First_GPS.lat == 0 && (byte)gps.fix_type >= 3)
+                        if (First_GPS.lat == 0 && gps.fix_type >= 3)
                         {
                             First_GPS = new mavnetPosition(gps.lat, gps.lon, gps.alt);
                         }
