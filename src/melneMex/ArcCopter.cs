@@ -245,7 +245,7 @@ namespace melneMex
                     subscription = (byte)alvolia.goal_engine.follow_target_system_id,
 
                     // times
-                    time_usec = (systime == null) ? Utils.epoch_sec() : ((ulong)(systime.time_unix_usec / 1000000)),
+                    time_usec = (systime == null) ? Utils.epoch_sec() : (systime.time_unix_usec / 1000000),
                     pause = (byte)(goal.pause ? 1 : 0),
                     fly = (byte)(goal.fly ? 1 : 0),
                     speed = (byte)goal.speed,
