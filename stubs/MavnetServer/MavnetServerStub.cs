@@ -1,7 +1,7 @@
 // Stand-in for the MavNet fleet server: the HTTP API that melneMex calls
 // (AssetPost, ResetSequenceNumber, PutFile, PutAnnotation, CommCheck, AssetFlush).
 // Callers: src/mavnetNetComm.cs, src/melneMex/Mavnet.cs, src/Program.cs ResetSequenceCounter,
-// src/ImgUploadStep.cs, src/taldalix/taldalixAnnotation.cs.
+// src/ImgUploadStep.cs, src/melneMex/mavnetAnnotation.cs.
 using System.Net;
 using System.Text;
 using System.Text.Encodings.Web;
