@@ -283,7 +283,7 @@ namespace melneMex
             Roll = (float)tr.roll;
             Pitch = (float)tr.pitch;
             Yaw = (float)tr.img_direction;
-            Speed = (double)tr.speed;
+            Speed = tr.speed;
         }
 
         public float Roll { get; set; }
@@ -297,7 +297,7 @@ namespace melneMex
             else if (!Double.IsNaN((double)this.Yaw)) degrees = (decimal)((this.Yaw + 360) % 360); // -180 - 180 if not.
             else return null!;
 
-            Fractional.Fractional Course = new Fractional.Fractional((decimal)degrees);
+            Fractional.Fractional Course = new Fractional.Fractional(degrees);
             return new TiffRational((uint)Course.Numerator, (uint)Course.Denominator);
         }
 
