@@ -46,9 +46,9 @@ namespace melneMex
                     .Output(step => step.Position, data => data.Position) // May be null at end.
                     .Output(step => step.Upload, data => data.Upload)
                     .Output(step => step.Exit, data => data.Exit)
-                .Decide(data => ((ImgUploadObject)data).Exit == true)
+                .Decide(data => data.Exit == true)
                     .Branch(true, loggerBranch)
-                .Decide(data => ((ImgUploadObject)data).Upload == true)
+                .Decide(data => data.Upload == true)
                     .Branch(true, uploadBranch);
         }
 

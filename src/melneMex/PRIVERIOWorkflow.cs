@@ -89,13 +89,13 @@ namespace melneMex
                     .Output(step => step.ImageFile, data => data.ImageFile)
                     .Output(step => step.Position, data => data.Position)
                     .OnError(WorkflowErrorHandling.Terminate, TimeSpan.FromMinutes(1))
-                .Decide(data => ((data as PRIVERIOImage).Exit == true))
+                .Decide(data => (data.Exit == true))
                     /* If we fail validation (via PRIVERIOProcessImage setting (step.Exit=true) or 
                      * lower mavnet layers are unable to register proper validation response
                      * then terminate the workflow.  Image upload will happen after async response 
                      * from lower levels.  */
                     .Branch(true, TerminateWorkflow) 
-                .Decide((data) => ((data as PRIVERIOImage).Upload == true))
+                .Decide((data) => (data.Upload == true))
                     .Branch(true, UploadImage);
         }
 
