@@ -43,9 +43,9 @@ namespace melneMex
                     .Input(step => step.ImageFile, data => data.ImageFile)
                     .Input(step => step.UsePosition, data => data.UsePosition)
                     .Input(step => step.Position, data => data.Position) // May null until step
-                    .Output(step => step.Position, data => data.Position) // May be null at end.
-                    .Output(step => step.Upload, data => data.Upload)
-                    .Output(step => step.Exit, data => data.Exit)
+                    .Output(data => data.Position, step => step.Position) // May be null at end.
+                    .Output(data => data.Upload, step => step.Upload)
+                    .Output(data => data.Exit, step => step.Exit)
                 .Decide(data => data.Exit == true)
                     .Branch(true, loggerBranch)
                 .Decide(data => data.Upload == true)

@@ -84,10 +84,10 @@ namespace melneMex
                     .Input(step => step.Position, data => data.Position)
                     /* Output sets the first value, and represents a file ML might have created
                      * We'll change it if file exists in PRIVERIOProcessImage..*/
-                    .Output(step => step.Upload, data => data.Upload)
-                    .Output(step => step.Exit, data => data.Exit)
-                    .Output(step => step.ImageFile, data => data.ImageFile)
-                    .Output(step => step.Position, data => data.Position)
+                    .Output(data => data.Upload, step => step.Upload)
+                    .Output(data => data.Exit, step => step.Exit)
+                    .Output(data => data.ImageFile, step => step.ImageFile)
+                    .Output(data => data.Position, step => step.Position)
                     .OnError(WorkflowErrorHandling.Terminate, TimeSpan.FromMinutes(1))
                 .Decide(data => (data.Exit == true))
                     /* If we fail validation (via PRIVERIOProcessImage setting (step.Exit=true) or 
