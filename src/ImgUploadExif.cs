@@ -369,8 +369,8 @@ namespace melneMex
                                 }
                             }
 
-                            var properties2 = metadata.FindProperties(delegate (MetadataProperty p) { return p.Name.StartsWith("Camera:"); });
-                            foreach (var prop in properties2)
+                            var cameraProperties = metadata.FindProperties(delegate (MetadataProperty p) { return p.Name.StartsWith("Camera:"); });
+                            foreach (var prop in cameraProperties)
                             {
                                 if (prop.Name == "Camera:AboveGroundAltitude")
                                 {
