@@ -21,13 +21,13 @@ namespace melneMex
         public mavnetPosition()
         { }
 
-        public mavnetPosition(mavnetPosition obj) : base(obj.Latitude, obj.Longitude, obj.Altitude)
+        public mavnetPosition(mavnetPosition other) : base(other.Latitude, other.Longitude, other.Altitude)
         { // Copy constructor
-            base.Course = obj.Course;
-            base.HorizontalAccuracy = obj.HorizontalAccuracy;
-            base.VerticalAccuracy = obj.VerticalAccuracy;
-            base.Speed = obj.Speed;
-            UTCTime = obj.UTCTime;
+            base.Course = other.Course;
+            base.HorizontalAccuracy = other.HorizontalAccuracy;
+            base.VerticalAccuracy = other.VerticalAccuracy;
+            base.Speed = other.Speed;
+            UTCTime = other.UTCTime;
         }
 
         public mavnetPosition(double latitude, double longitude, double altitude = 0.0 /* m */)
