@@ -323,10 +323,7 @@ namespace melneMex
                     CultureInfo ci = new CultureInfo("en-US");
                     if (exif.ExifPackage.DateTime != null)
                     {
-                        DateTime DT;
-
-                        DT = DateTime.ParseExact(exif.ExifPackage.DateTime, @"yyyy:MM:dd HH:mm:ss", ci, DateTimeStyles.AssumeLocal);
-                        tag.UTCTime = DT.ToUniversalTime();
+                        tag.UTCTime = DateTime.ParseExact(exif.ExifPackage.DateTime, @"yyyy:MM:dd HH:mm:ss", ci, DateTimeStyles.AssumeLocal).ToUniversalTime();
                     }
                     else
                     {
