@@ -39,7 +39,7 @@ namespace melneMex
             this.Name = CameraID;
         }
 
-        abstract public mavnetPosition TranslatePixelToPosition(mavnetImagePosition CameraPos, double Width, double Height);
+        abstract public mavnetPosition TranslatePixelToPosition(mavnetImagePosition CameraPos, double u, double v);
 
         public static double ConvertDegreesToRadians(double degrees)
         {
