@@ -18,10 +18,10 @@ namespace melneMex
     {
         private Logger log = LogManager.GetCurrentClassLogger();
 
-        public static String docker_shared_directory = new string("/mnt/container");
-        public static String docker_image_directory = new string("/mnt/container/images");
-        public static String docker_output_directory = new string("/mnt/container/output");
-        public static String processed_img_directory = new string("/mnt/data/mission/processed_images");
+        public static String docker_shared_directory = "/mnt/container";
+        public static String docker_image_directory = "/mnt/container/images";
+        public static String docker_output_directory = "/mnt/container/output";
+        public static String processed_img_directory = "/mnt/data/mission/processed_images";
 
         public PRIVERIOWorkflow() 
         {
