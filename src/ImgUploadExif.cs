@@ -89,16 +89,14 @@ namespace melneMex
                 // Speed
                 if (rcFile.Properties.ContainsKey(ExifTag.GPSSpeed))
                 {
-                    Object speed = rcFile.Properties[ExifTag.GPSSpeed].Value;
-                    tag.Speed = Convert.ToDouble(speed);
+                    tag.Speed = Convert.ToDouble(rcFile.Properties[ExifTag.GPSSpeed].Value);
                 }
 
                 if (!isAnafi)
                 {
                     if (rcFile.Properties.ContainsKey(ExifTag.GPSImgDirection))
                     {
-                        Object imgDir = rcFile.Properties[ExifTag.GPSImgDirection].Value;
-                        tag.Yaw = Convert.ToSingle(imgDir);
+                        tag.Yaw = Convert.ToSingle(rcFile.Properties[ExifTag.GPSImgDirection].Value);
                         tag.Course = tag.Yaw;
                     }
                     else
@@ -108,8 +106,7 @@ namespace melneMex
 
                     if (rcFile.Properties.ContainsKey(ExifTag.GPSTrack))
                     {
-                        Object headingTag = rcFile.Properties[ExifTag.GPSTrack].Value;
-                        tag.Roll = Convert.ToSingle(headingTag);
+                        tag.Roll = Convert.ToSingle(rcFile.Properties[ExifTag.GPSTrack].Value);
                     }
                     else
                     {
@@ -118,8 +115,7 @@ namespace melneMex
 
                     if (rcFile.Properties.ContainsKey(ExifTag.GPSDestDistance))
                     {
-                        Object bearingTag = rcFile.Properties[ExifTag.GPSDestDistance].Value;
-                        tag.Pitch = Convert.ToSingle(bearingTag);
+                        tag.Pitch = Convert.ToSingle(rcFile.Properties[ExifTag.GPSDestDistance].Value);
                     }
                     else
                     {
