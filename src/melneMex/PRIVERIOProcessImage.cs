@@ -51,8 +51,7 @@ namespace melneMex
             {
                 ReadImageExif reader = new ReadImageExif();
                 mavnetImagePosition position;
-                bool status_pos = reader.ReadGeoTag(ImageFile, out position);
-                if (status_pos)
+                if (reader.ReadGeoTag(ImageFile, out position))
                 {
                     Position = position;
                 } else
