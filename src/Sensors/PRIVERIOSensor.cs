@@ -34,7 +34,7 @@ namespace melneMex
         #region ISensor Impl
         public override List<SensorCommands> SupportedCommands()
         {
-            List<SensorCommands> Commands = new List<SensorCommands>()
+            return new List<SensorCommands>()
             {
                 SensorCommands.ProcessPicture,
                 SensorCommands.SensorStateOn,
@@ -44,8 +44,6 @@ namespace melneMex
                 SensorCommands.InternetCommOff,
                 SensorCommands.InternetCommOn
             };
-
-            return Commands;
         }
 
         public override void StartSensor()
@@ -215,8 +213,7 @@ namespace melneMex
 
                     log.Info("ProcessImage starting PRIVERIOWorkflow for image {0}", image_file);
 
-                    WorkflowManager wm = WorkflowManager.GetInstance();
-                    var priverio_id = wm.host.StartWorkflow("PRIVERIOWorkflow_Id", 1, imgObj);
+                    var priverio_id = WorkflowManager.GetInstance().host.StartWorkflow("PRIVERIOWorkflow_Id", 1, imgObj);
 
 
                 }
