@@ -43,13 +43,11 @@ namespace melneMex
 
         public static double ConvertDegreesToRadians(double degrees)
         {
-            double radians = (Math.PI / 180) * degrees;
-            return (radians);
+            return (Math.PI / 180) * degrees;
         }
         public static double ConvertRadiansToDegrees(double radians)
         {
-            double degrees = (180 / Math.PI) * radians;
-            return (degrees);
+            return (180 / Math.PI) * radians;
         }
 
         public static bool IsImageValid(mavnetImagePosition CameraPos)
@@ -130,8 +128,7 @@ namespace melneMex
                 Console.WriteLine("A Matrix[0,2]: {0}, {1}, {2}", A[0, 2], A[1, 2], A[2, 2]);
 
                 /* CoordinateSharp to convert Lat/Long to UTM (a,b) */
-                var cameraPos = new Coordinate(CameraPos.lat, CameraPos.lon, CameraPos.UTCTime);
-                var CameraUTM = cameraPos.UTM;
+                var CameraUTM = new Coordinate(CameraPos.lat, CameraPos.lon, CameraPos.UTCTime).UTM;
                 var CameraUTM_Easting = CameraUTM.Easting;
                 var CameraUTM_Northing = CameraUTM.Northing;
                 Console.WriteLine("Camera UTM (Easting, Northing): {0}, {1}", CameraUTM_Easting, CameraUTM_Northing);
@@ -165,13 +162,12 @@ namespace melneMex
                        CameraUTM.Northing + (lam * V[1, 0])));
 
                 /* Results */
-                var result = new mavnetPosition()
+                return new mavnetPosition()
                 {
                     Latitude = target_gps.Latitude.DecimalDegree,
                     Longitude = target_gps.Longitude.DecimalDegree,
                     Altitude = 0 
                 };
-                return (result);
 
             }
             catch (Exception e)
