@@ -185,8 +185,8 @@ namespace melneMex
                             response.EnsureSuccessStatusCode();
                             using (HttpContent content = response.Content)
                             {
-                                Dictionary<string, string> o = JsonConvert.DeserializeObject<Dictionary<string, string>>(content.ReadAsStringAsync().Result);
-                                if (o["Status"].Equals("OK"))
+                                Dictionary<string, string> reply = JsonConvert.DeserializeObject<Dictionary<string, string>>(content.ReadAsStringAsync().Result);
+                                if (reply["Status"].Equals("OK"))
                                 {
                                     return true;
                                 }
