@@ -26,9 +26,7 @@ namespace melneMex
             IServiceCollection services = new ServiceCollection();
             services.AddLogging(logging => logging.AddConsole().SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning));
             services.AddWorkflow(options => options.UseSqlite($"Data Source={DbFile}", true));
-            var serviceProvider = services.BuildServiceProvider();
-
-            host = serviceProvider.GetRequiredService<IWorkflowHost>();
+            host = services.BuildServiceProvider().GetRequiredService<IWorkflowHost>();
             host.RegisterWorkflow<ImgUploadWorkflow, ImgUploadObject>();
             host.RegisterWorkflow<PRIVERIOWorkflow, PRIVERIOImage>();
             host.Start();
