@@ -95,8 +95,7 @@ namespace melneMex
                         formData.Headers.ContentType.MediaType = "multipart/form-data";
 
                         // Add data
-                        var image = System.IO.File.OpenRead(fi.FullName);
-                        formData.Add(new StreamContent(image), "Filename", fi.Name);
+                        formData.Add(new StreamContent(System.IO.File.OpenRead(fi.FullName)), "Filename", fi.Name);
                         formData.Add(new StringContent(mavnetConfig.GetInstance().appConfig["SERIAL_NUMBER"]), "SerialNumber");
                         formData.Add(new StringContent(mavnetConfig.GetInstance().appConfig["CallSign"]), "Origin");
                         formData.Add(new StringContent(Position.lat.ToString()), "Lat");
@@ -120,8 +119,7 @@ namespace melneMex
                         {
                             formData.Add(new StringContent(Name), "AnnotationName");
                         }
-                        var annotationRGBA = new StringContent(AnnotationColor.R.ToString("X2") + AnnotationColor.G.ToString("X2") + AnnotationColor.B.ToString("X2") + "FF");
-                        formData.Add(annotationRGBA, "AnnotationColor");
+                        formData.Add(new StringContent(AnnotationColor.R.ToString("X2") + AnnotationColor.G.ToString("X2") + AnnotationColor.B.ToString("X2") + "FF"), "AnnotationColor");
                         formData.Add(new StringContent(mavnetConfig.GetInstance().appConfig["CommGroup"]), "AnnotationCommGroup");
                         formData.Add(new StringContent(GlobalVisibility ? "Global" : "Local"), "AnnotationVisibility");
 
