@@ -48,7 +48,6 @@ namespace melneMex
                     //4 0.4875 0.20972222222222223 0.06828703703703704 0.16666666666666666
                     //class x_center y_center width height confidence
                     string[] result = s.Split(" ");
-                    string name = $"{group}-{Path.GetFileNameWithoutExtension(results_file.Name)}-{index}";
 
                     PRIVERIO_InfrastructureItem i = new PRIVERIO_InfrastructureItem()
                     {
@@ -58,7 +57,7 @@ namespace melneMex
                         Width = double.Parse(result[3]),
                         Height = double.Parse(result[4]),
                         Confidence = double.Parse(result[5]),
-                        Name = name 
+                        Name = $"{group}-{Path.GetFileNameWithoutExtension(results_file.Name)}-{index}"
                     };
 
                     if (i.Center_Y * 1080 < skipDetects)
