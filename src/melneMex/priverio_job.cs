@@ -48,8 +48,7 @@ namespace melneMex
 
         private PRIVERIOJobQueue()
         {
-            var folder = Environment.SpecialFolder.LocalApplicationData;
-            var path = Environment.GetFolderPath(folder);
+            var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             DbPath = _dbname;
 
             Database.EnsureCreated();
