@@ -834,7 +834,7 @@ namespace melneMex
 
             // Tell the camera driver about the packet
             var cmd = msg.payload as MAVLink.mavlink_command_long_t;
-            if(cmd != null && cmd.target_component == 100)
+            if(cmd != null && cmd.target_component == (byte)MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA)
                 Utils.WriteLog("Got command for camera " + cmd.command, false);
             
             FieldInfo[] fields = msg.payload.GetType().GetFields();
@@ -842,7 +842,7 @@ namespace melneMex
             {
                 if (fields[i].Name.Equals("target_component"))
                 {
-                    if ((Byte)fields[i].GetValue(msg.payload) == 100)
+                    if ((Byte)fields[i].GetValue(msg.payload) == (byte)MAVLink.MAV_COMPONENT.MAV_COMP_ID_CAMERA)
                     {
                         CameraManager?.ProcessMavlink(msg);
                     }

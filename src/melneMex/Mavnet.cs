@@ -490,7 +490,7 @@ namespace melneMex
                     payload.system_status = template.system_status;
                     MavnetMessage msg = new MavnetMessage();
                     byte[] binMsg = msg.GenerateMAVLinkPacket(MAVLink.MAVLINK_MSG_ID.HEARTBEAT, payload, 255);
-                    mavnetCommMgr.GetInstance().SendToMavnet(new mavnetMessage(commMsgTypes.mavnet_Heartbeat) { binMsg = binMsg, AllowableTransferMethods = 0x02 /* must use cellular side of server */ });
+                    mavnetCommMgr.GetInstance().SendToMavnet(new mavnetMessage(commMsgTypes.mavnet_Heartbeat) { binMsg = binMsg, AllowableTransferMethods = (byte)mavnetCommMgr.Destinations.Cellular /* must use cellular side of server */ });
                 }
                 catch (Exception exc)
                 {
