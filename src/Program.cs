@@ -1015,9 +1015,9 @@ namespace melneMex
                 MAVLink.mavlink_global_position_int_t currentGBLPos = (MAVLink.mavlink_global_position_int_t)((MavnetMessage)msg).payload;
                 if (currentGBLPos.lat != 0 && atakSerialNumber != null)
                 {
-                    Latitude = ((double)currentGBLPos.lat * (double)1e-07).ToString();
-                    Longitude = ((double)currentGBLPos.lon * (double)1e-07).ToString();
-                    Altitude = ((double)currentGBLPos.alt * (double)0.001).ToString();
+                    Latitude = ((double)currentGBLPos.lat * 1e-07).ToString();
+                    Longitude = ((double)currentGBLPos.lon * 1e-07).ToString();
+                    Altitude = ((double)currentGBLPos.alt * 0.001).ToString();
                     if(gpsMessageCounter++ == 20){
                         atakCOT?.generateCoT(Latitude, Longitude, Altitude, atakSerialNumber);
                         gpsMessageCounter = 0;
