@@ -859,8 +859,7 @@ namespace melneMex
                 dynamic json = JObject.Parse(s);
                 if (json["code"] != null)
                 {
-                    int i = (int)json["code"];
-                    if (i != 0)
+                    if ((int)json["code"] != 0)
                     {
                         Utils.WriteLog("Error switching camera: " + s, true);
                     }
@@ -876,8 +875,7 @@ namespace melneMex
                 dynamic json = JObject.Parse(s);
                 if (json["code"] != null)
                 {
-                    int i = (int)json["code"];
-                    if (i != 0)
+                    if ((int)json["code"] != 0)
                     {
                         Utils.WriteLog("Error switching camera: " + s, true);
                     }

@@ -446,8 +446,7 @@ namespace melneMex
 
                 try
                 {
-                    var mavnetBoolResult = await (netComm?.MavnetCommCheck());
-                    if (mavnetBoolResult) // might be able to connect to mavnet, by default
+                    if (await (netComm?.MavnetCommCheck())) // might be able to connect to mavnet, by default
                     {
                         this.isConnectedtoInternet = true;
 

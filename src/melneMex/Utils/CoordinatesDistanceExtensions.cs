@@ -49,9 +49,7 @@ public static class CoordinatesDistanceExtensions
         lat2 = (180 / Math.PI) * lat2;
         lon2 = (180 / Math.PI) * lon2;
 
-        mavnetPosition result = new mavnetPosition(lat2, lon2, target.Altitude);
-
-        return result;
+        return new mavnetPosition(lat2, lon2, target.Altitude);
     }
 }
 
