@@ -332,10 +332,10 @@ namespace melneMex
                     IPAddress telem_address = ep.Address;
                     int telem_port = ep.Port;
 
-                    NetworkInterface? eth1code;
+                    NetworkInterface? telemInterface;
                     try{
-                        eth1code = NetworkInterface.GetAllNetworkInterfaces().First(x => x.Name.Equals(network[0]));
-                        if (eth1code.OperationalStatus != OperationalStatus.Up) {
+                        telemInterface = NetworkInterface.GetAllNetworkInterfaces().First(x => x.Name.Equals(network[0]));
+                        if (telemInterface.OperationalStatus != OperationalStatus.Up) {
                             logger.Error("TELEM_BACKUP Interface not operational: " + network[0]);
                             return;
                         }    
@@ -350,7 +350,7 @@ namespace melneMex
                         backupConnection = connectionType.MCAST;
                         try
                         {
-                            backup_udp_mcast = new UDPMulticastConnection(telem_address, telem_port, eth1code.Name);
+                            backup_udp_mcast = new UDPMulticastConnection(telem_address, telem_port, telemInterface.Name);
                             backup_udp_mcast.PacketReceived += udpPacketFromGCSBackup;
                         }catch(System.Exception e){
                             logger.Info("Error starting multicast UDP connection, " + e.Message);
@@ -358,12 +358,12 @@ namespace melneMex
                     }else if(Utils.IsBroadcastAddress(telem_address.ToString())){
                         Utils.WriteLog("Setting up the BACKUP connection, BROADCAST, " + telem_address.ToString() + ":" + telem_port.ToString(), true);
                         backupConnection = connectionType.BCAST;
-                        backup_udp = new UDP_Connection(telem_address, telem_port, eth1code.Name);
+                        backup_udp = new UDP_Connection(telem_address, telem_port, telemInterface.Name);
                         backup_udp.PacketReceived += udpPacketFromGCSBackup;
                     }else {
                         Utils.WriteLog("Setting up the BACKUP connection, UNICAST, " + telem_address.ToString() + ":" + telem_port.ToString(), true);
                         backupConnection = connectionType.UNICAST;
-                        backup_udp = new UDP_Connection(telem_address, telem_port, eth1code.Name);
+                        backup_udp = new UDP_Connection(telem_address, telem_port, telemInterface.Name);
                         backup_udp.PacketReceived += udpPacketFromGCSBackup;
                     }
                 }
@@ -393,11 +393,11 @@ namespace melneMex
                     IPAddress telem_address = ep.Address;
                     int telem_port = ep.Port;
 
-                    NetworkInterface? eth1code= null;
+                    NetworkInterface? telemInterface= null;
                     if (network[0].Length > 0){
                         try{
-                            eth1code = NetworkInterface.GetAllNetworkInterfaces().First(x => x.Name.Equals(network[0]));
-                            if (eth1code.OperationalStatus != OperationalStatus.Up) {
+                            telemInterface = NetworkInterface.GetAllNetworkInterfaces().First(x => x.Name.Equals(network[0]));
+                            if (telemInterface.OperationalStatus != OperationalStatus.Up) {
                                 logger.Error("TELEM_LOS Interface not operational: " + network[0]);
                                 return;
                             }    
@@ -408,7 +408,7 @@ namespace melneMex
                     }
                   
                     if (Utils.IsMulticastAddress(telem_address.ToString())) {
-                        if (eth1code == null)
+                        if (telemInterface == null)
                         {
                             logger.Error("Valid TELEM_LOS Interface required for MULTICAST");
                             return;
@@ -416,25 +416,25 @@ namespace melneMex
                         logger.Info("Setting up the LOS connection, MULTICAST, " + telem_address.ToString() + ":" + telem_port.ToString());
                         losConnection = connectionType.MCAST;
                         try{
-                            los_udp_mcast = new UDPMulticastConnection(telem_address, telem_port, eth1code.Name);
+                            los_udp_mcast = new UDPMulticastConnection(telem_address, telem_port, telemInterface.Name);
                             los_udp_mcast.PacketReceived += udpPacketFromGCSTelemLOS;
                         }catch(System.Exception e){
                             logger.Info("Error starting multicast UDP connection, " + e.Message);
                         }
                     }else if(Utils.IsBroadcastAddress(telem_address.ToString())){
-                        if (eth1code == null)
+                        if (telemInterface == null)
                         {
                             logger.Error("Valid TELEM_LOS Interface required for BROADCAST");
                             return;
                         }
                         Utils.WriteLog("Setting up the LOS connection, BROADCAST, " + telem_address.ToString() + ":" + telem_port.ToString(), true);
                         losConnection = connectionType.BCAST;
-                        los_udp = new UDP_Connection(telem_address, telem_port, eth1code.Name);
+                        los_udp = new UDP_Connection(telem_address, telem_port, telemInterface.Name);
                         los_udp.PacketReceived += udpPacketFromGCSTelemLOS;
                     }else{
                         Utils.WriteLog("Setting up the TELEM_LOS connection, UNICAST, " + telem_address.ToString() + ":" + telem_port.ToString(), true);
                         losConnection = connectionType.UNICAST;
-                        los_udp = new UDP_Connection(telem_address, telem_port, eth1code==null?"":eth1code.Name);
+                        los_udp = new UDP_Connection(telem_address, telem_port, telemInterface==null?"":telemInterface.Name);
                         los_udp.PacketReceived += udpPacketFromGCSTelemLOS;
                     }
                 }
