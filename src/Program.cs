@@ -1065,7 +1065,7 @@ namespace melneMex
         public static void ResetSequenceCounter(FileInfo proxyconfig, FileInfo mavnetconfig, FileInfo videoconfig)
         {
             Logger logger = LogManager.GetCurrentClassLogger();
-            List<string?> dictSerials = new();
+            List<string?> serialNumbers = new();
 
             try
             {
@@ -1074,10 +1074,10 @@ namespace melneMex
                 
                 var configInstance = mavnetConfig.GetInstance();
 
-                dictSerials.Add(configInstance.appConfig["SERIAL_NUMBER"]);
+                serialNumbers.Add(configInstance.appConfig["SERIAL_NUMBER"]);
 
                 //Append all connected sensor serial numbers, not just the first one
-                dictSerials.AddRange(SensorManager.GetSensorSerialNumbers());
+                serialNumbers.AddRange(SensorManager.GetSensorSerialNumbers());
 
                 // Tell MavNet what the new boot counter shoud start at
                 using (HttpClient client = new HttpClient())
@@ -1088,7 +1088,7 @@ namespace melneMex
                     client.Timeout = new TimeSpan(0, 0, 5);
                 
                     //iterate through all serial numbers
-                    foreach(string serialNumber in dictSerials){
+                    foreach(string serialNumber in serialNumbers){
                         try{
                             logger.Info("Asking MAVNet to reset serial number {0}", serialNumber);
                             var content = JsonConvert.SerializeObject(new Dictionary<string,string>() { { "SerialNumber", serialNumber } } , Formatting.Indented);
