@@ -1104,14 +1104,14 @@ namespace melneMex
 
                                     using (HttpContent httpcontent = response.Content)
                                     {
-                                        Dictionary<string, string> o = JsonConvert.DeserializeObject<Dictionary<string, string>>(httpcontent.ReadAsStringAsync().Result);
-                                        if (o["Status"].Equals("OK"))
+                                        Dictionary<string, string> reply = JsonConvert.DeserializeObject<Dictionary<string, string>>(httpcontent.ReadAsStringAsync().Result);
+                                        if (reply["Status"].Equals("OK"))
                                         {
                                             mavnetConfig.GetInstance().UpdateConfig("BootCounter", 0L);
                                         }
                                         else
                                         {
-                                            logger.Warn($"ResetSequenceCounter failed. Status returns {o["Status"]}");
+                                            logger.Warn($"ResetSequenceCounter failed. Status returns {reply["Status"]}");
                                         }
                                     }
                                 }
