@@ -71,9 +71,9 @@ namespace melneMex
                             continue;
                         if (line[0].Equals('#'))
                             continue;
-                        string[] vv = line.Split("=", 2);
-                        if (vv.Length == 2)
-                            appConfig[vv[0].TrimEnd()] = vv[1].TrimEnd() ;
+                        string[] keyValue = line.Split("=", 2);
+                        if (keyValue.Length == 2)
+                            appConfig[keyValue[0].TrimEnd()] = keyValue[1].TrimEnd() ;
                     }
 
                 }
