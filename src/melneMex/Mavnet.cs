@@ -123,10 +123,10 @@ namespace melneMex
         {
             try
             {
-                var homedir = mavnetConfig.GetInstance();
-                if (homedir.appConfig["VIDEOSERVER_HOST"] == null || homedir.appConfig["VIDEOSERVER_HOST"] == "" ||
-                    homedir.appConfig["VIDEOSERVER_PORT"] == null || homedir.appConfig["VIDEOSERVER_PORT"] == "" ||
-                    Convert.ToInt32(homedir.appConfig["VIDEOSERVER_BITRATE"]) == 0)
+                var config = mavnetConfig.GetInstance();
+                if (config.appConfig["VIDEOSERVER_HOST"] == null || config.appConfig["VIDEOSERVER_HOST"] == "" ||
+                    config.appConfig["VIDEOSERVER_PORT"] == null || config.appConfig["VIDEOSERVER_PORT"] == "" ||
+                    Convert.ToInt32(config.appConfig["VIDEOSERVER_BITRATE"]) == 0)
                 {
                     this.log.Info("Video Server is either not configured or disabled, stopping CheckVideoServer.");
                     ConnectivityTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -150,8 +150,8 @@ namespace melneMex
 
                     bool isgstServerFound = false;
 
-                    if (homedir.appConfig["VIDEOSERVER_HOST"] != null && homedir.appConfig["VIDEOSERVER_PORT"] != null
-                               && Convert.ToInt32(homedir.appConfig["VIDEOSERVER_BITRATE"]) != 0)
+                    if (config.appConfig["VIDEOSERVER_HOST"] != null && config.appConfig["VIDEOSERVER_PORT"] != null
+                               && Convert.ToInt32(config.appConfig["VIDEOSERVER_BITRATE"]) != 0)
                     {
                         string gstPipelines = "";
                         OperatingSystem.IgnoreErrors(() => gstPipelines = ShellHelper.Bash("gst-client list_pipelines").Trim());
@@ -235,25 +235,25 @@ namespace melneMex
         }
         private void Initialize()
         {
-            var homedir = mavnetConfig.GetInstance();
+            var config = mavnetConfig.GetInstance();
             // Get needed Configs into memory
-            MySerialNumber = homedir.appConfig["SERIAL_NUMBER"];
-            MyDeviceToken = homedir.appConfig["DEVICE_TOKEN"];
-            MyServerAddress = homedir.appConfig["SERVER_ADDRESS"];
-            MySysID = int.Parse(homedir.appConfig["MavnetSysid"]);
-            melneMexGCSId = int.Parse(homedir.appConfig["melneMexGCSId"]);
-            MyCommGroup = homedir.appConfig["CommGroup"];
-            MyCallSign = homedir.appConfig["CallSign"];
-            if (ulong.Parse(homedir.appConfig["BootCounter"]) == 0)
+            MySerialNumber = config.appConfig["SERIAL_NUMBER"];
+            MyDeviceToken = config.appConfig["DEVICE_TOKEN"];
+            MyServerAddress = config.appConfig["SERVER_ADDRESS"];
+            MySysID = int.Parse(config.appConfig["MavnetSysid"]);
+            melneMexGCSId = int.Parse(config.appConfig["melneMexGCSId"]);
+            MyCommGroup = config.appConfig["CommGroup"];
+            MyCallSign = config.appConfig["CallSign"];
+            if (ulong.Parse(config.appConfig["BootCounter"]) == 0)
                 MyBootCounter = Utils.epoch_sec();
             else
-                MyBootCounter = ulong.Parse(homedir.appConfig["BootCounter"]);
+                MyBootCounter = ulong.Parse(config.appConfig["BootCounter"]);
 
-            cell_state_interval = (int)homedir.GetConfigInteger("CellStateInterval", 5000);
-            sat_state_interval = (int)homedir.GetConfigInteger("SatStateInterval", 5000);
+            cell_state_interval = (int)config.GetConfigInteger("CellStateInterval", 5000);
+            sat_state_interval = (int)config.GetConfigInteger("SatStateInterval", 5000);
 
             state_sequence = ((long)MyBootCounter) << 16;
-            homedir.UpdateConfig("BootCounter", MyBootCounter + 1);
+            config.UpdateConfig("BootCounter", MyBootCounter + 1);
 
             MyAPMMavlink = new MavnetParser(null);
             MyAPMMavlink.PacketReceived += MyAPMMavlink_PacketReceived;
@@ -516,13 +516,13 @@ namespace melneMex
 
         private void WriteConfig()
         {
-            var homedir = mavnetConfig.GetInstance();
+            var config = mavnetConfig.GetInstance();
             // Save values to the SQLite file - either to update or just re-store value
-            homedir.UpdateConfig("MavnetSysid", MySysID);
-            homedir.UpdateConfig("CommGroup", MyCommGroup);
-            homedir.UpdateConfig("CallSign", MyCallSign);
-            homedir.UpdateConfig("CellStateInterval", cellular_state_interval);
-            homedir.UpdateConfig("SatStateInterval", satellite_state_interval);
+            config.UpdateConfig("MavnetSysid", MySysID);
+            config.UpdateConfig("CommGroup", MyCommGroup);
+            config.UpdateConfig("CallSign", MyCallSign);
+            config.UpdateConfig("CellStateInterval", cellular_state_interval);
+            config.UpdateConfig("SatStateInterval", satellite_state_interval);
         }
 
         #endregion
