@@ -95,9 +95,9 @@ internal class ATAKCoT
         var ipAddress = IPAddress.Parse(targetEndpoint.Address.ToString());
         sendClient.Send(sendBytes, sendBytes.Length, targetEndpoint);
 
-        if (IPAddress.TryParse(mavnetConfig.GetInstance().appConfig["SPARECOT_HOST"], out IPAddress ipAddress2))
+        if (IPAddress.TryParse(mavnetConfig.GetInstance().appConfig["SPARECOT_HOST"], out IPAddress spareAddress))
         {
-            var spareCOT = new IPEndPoint(ipAddress2, Convert.ToInt32(mavnetConfig.GetInstance().appConfig["SPARECOT_PORT"]));
+            var spareCOT = new IPEndPoint(spareAddress, Convert.ToInt32(mavnetConfig.GetInstance().appConfig["SPARECOT_PORT"]));
             sendClient.Send(sendBytes, sendBytes.Length, spareCOT);
         }
 
