@@ -444,7 +444,7 @@ namespace melneMex
 
             if (wind_t != null)
             {
-                heading = Utils.normalilze_degrees(wind_t.direction + 180);
+                heading = Utils.normalize_degrees(wind_t.direction + 180);
             }
 
             mavlink_mission_item_int_t sLand = new mavlink_mission_item_int_t()

@@ -51,7 +51,7 @@ public static class Utils
     public static bool epsilon_equal(float a, float b, double epsilon) => Math.Abs(a - b) <= epsilon;
 
     // 0 <= degrees < 360
-    public static double normalilze_degrees(float degrees) => ((degrees % 360) + 360) % 360;
+    public static double normalize_degrees(float degrees) => ((degrees % 360) + 360) % 360;
 
     public static double rad2deg(double radians) => priverio_Camera_ImgPixelTrans.ConvertRadiansToDegrees(radians);
 
