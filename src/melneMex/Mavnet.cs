@@ -51,17 +51,17 @@ namespace melneMex
 
         static Mavnet _instance = null;
 
-        public static Mavnet GetInstance(Interface_types? i = null)
+        public static Mavnet GetInstance(Interface_types? interfaceType = null)
         {
             lock (_padlock)
             {
                 if (_instance == null)
                 {
-                    if (i is null)
+                    if (interfaceType is null)
                     {
                         throw new ArgumentNullException("Interface can not be null");
                     }
-                    _instance = new Mavnet((Interface_types)i);
+                    _instance = new Mavnet((Interface_types)interfaceType);
                 }
                 return _instance;
             }
